@@ -1,0 +1,77 @@
+using Microsoft.Office.Interop.Excel;
+using OpenApiClientLib.Models.Dynamic;
+using OpenApiClientLib.Models.Subscription;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ZenreVex.Application.Contracts
+{
+    /// <summary>
+    /// Handles streamed subscription data and snapshots and maps them onto worksheet ranges, keyed
+    /// by reference id.
+    /// </summary>
+    public interface ISubscriptionDataHandler
+    {
+        /// <summary>
+        /// ConcurrentDictionary makes each single call atomic, but a lookup followed by a separate
+        /// add on these maps is not.
+        /// </summary>
+        ConcurrentDictionary<string, string> ActualRefToUriMapping { get; }
+
+        string GetExcelTraderRefid();
+
+        string GetIdPropertyName(string refId);
+
+        string GetUrl(string referenceId);
+
+        void HandleSubscriptionData(string json, bool isWebSocketImplementation = false);
+
+        void AddRange(string referenceId, Range r);
+
+        /// <summary>
+        /// A bare call passes null, not an empty array.
+        /// </summary>
+        void ResetSubscription(string[] refId = null);
+
+        void HandleHeartBeat(HeartBeat[] heartBeats);
+
+        void AddUrlForRef(string url, string refId);
+
+        void AddSnapShot(SubscriptionResponseDynamic snapshot);
+
+        void UnSubscribe(string referenceId);
+
+        SubscriptionResponseDynamic GetSnapShot(string refId);
+
+        void UpdateSnapShot(SubscriptionResponseDynamic snapShot, StreamingResponseJtoken streamResponse);
+
+        void ApplyBufferedUpdates(string referenceId);
+
+        void ClearBuffer();
+
+        ConcurrentDictionary<string, string> RefIdToActualBodyMapping { get; }
+
+        string[] GetHeaders(string parametersList);
+
+        ConcurrentDictionary<string, string> ExcelSubscriptionList { get; }
+
+        ConcurrentDictionary<Range, string> ParentCellRange { get; }
+
+        string FormatSubscriptionUri(string uri);
+
+        ConcurrentDictionary<string, string> RefToUriMapping { get; }
+
+        ConcurrentDictionary<string, List<Range>> ListOfRanges { get; }
+
+        ConcurrentDictionary<string, ConcurrentDictionary<string, Range>> SubscriptionRowCountCollection { get; }
+
+        /// <summary>
+        /// Failures surface only when the returned task is awaited.
+        /// </summary>
+        Task<int> ClearSubscription(string referenceId);
+
+        Task ClearAllSubscriptions();
+    }
+}

@@ -1,0 +1,17 @@
+namespace ZenreVex.Application.AccountBalances.Application
+{
+    /// <summary>
+    /// Ok comes first, so it is the zero default value.
+    /// </summary>
+    public enum CalculationReliability
+        {
+            Ok,
+            UnknownPrice,
+            CurrencyConversionFailed,
+            FailedToCalculateCollateral,
+            OkWithConditions,
+            PricePending,
+            NoMarketAccess,
+            SystemError
+        }
+}
