@@ -20,10 +20,10 @@ namespace OpenApiClientLib.JsonService
         {
             if (_indexBasedArrayDataUrls.Any(urlItem => uri.Contains(urlItem)))
             {
-                return new IndexBasedArrayDataStrategy(shouldDataTokenBeCloned: true);
+                return new IndexBasedArrayDataStrategy(isDataTokenCloned: true);
             }
 
-            return new PermutationBasedArrayDataStrategy(shouldDataTokenBeCloned: false);
+            return new PermutationBasedArrayDataStrategy(isDataTokenCloned: false);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace OpenApiClientLib.ServiceProxy
 
                 // ConfigureAwait(false) lets the rest of the method run without returning to the
                 // caller's synchronization context.
-                var response = await GetAsync(uri).ConfigureAwait(false);
+                var response = await GetAsync(uri, null).ConfigureAwait(false);
 
                 _logger.Log(LogLevel.Trace, response.IsSuccessStatusCode
                     ? string.Format("Documentation JSON received sucessfully for uri {0}", uri)

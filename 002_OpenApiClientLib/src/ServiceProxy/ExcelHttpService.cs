@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using OpenApiClientLib.Application;
 using OpenApiClientLib.Contract;
 using OpenApiClientLib.JsonService;
+using OpenApiClientLib.Models;
 using OpenApiClientLib.Utilities;
 using System;
 using System.Collections.Generic;
@@ -48,6 +49,15 @@ namespace OpenApiClientLib.ServiceProxy
             _clientContext = clientContext;
             serviceBase = new ServiceBase(httpHelper);
             _jsonConverterService = jsonConverterService;
+        }
+
+        /// <summary>
+        /// Raised when a call fails, as ServiceBase raises it.
+        /// </summary>
+        public event HttpErrorHandler OnHttpError
+        {
+            add { serviceBase.OnHttpError += value; }
+            remove { serviceBase.OnHttpError -= value; }
         }
 
         public async Task<HttpResponseMessage> Get(string endpointUri)

@@ -1,3 +1,5 @@
+using OpenApiSecurityLib.Services;
+
 namespace OpenApiSecurityLib.Models
 {
     /// <summary>

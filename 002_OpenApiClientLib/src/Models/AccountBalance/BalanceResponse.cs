@@ -1,4 +1,3 @@
-using OpenApiClientLib.Models.ReferenceData;
 using OpenApiClientLib.Models.Subscription;
 
 using Newtonsoft.Json;

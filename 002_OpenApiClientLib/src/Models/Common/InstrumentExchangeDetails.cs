@@ -1,4 +1,3 @@
-using OpenApiClientLib.Models.ReferenceData;
 
 namespace OpenApiClientLib.Models.Common
 {

@@ -1,6 +1,5 @@
 using OpenApiClientLib.Enum;
 using OpenApiClientLib.Models.Common;
-using OpenApiClientLib.Models.ReferenceData;
 using OpenApiClientLib.Models.Subscription;
 
 using System;

@@ -1,4 +1,4 @@
-namespace ZenreVex.Application.AccountBalances.Application
+namespace OpenApiClientLib.Enum
 {
     /// <summary>
     /// Ok comes first, so it is the zero default value.
