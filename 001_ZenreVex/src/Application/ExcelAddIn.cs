@@ -9,9 +9,6 @@ using OpenApiClientLib.Contract;
 using OpenApiClientLib.Utilities;
 using OpenApiSecurityLib.Models;
 using OpenApiSecurityLib.Services;
-using OpenApiSecurityLib.Utilities;
-using ZenreVex.Presentation;
-using ZenreVex.Presentation.Contracts;
 using ZenreVex.Utilities;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -53,6 +50,9 @@ namespace ZenreVex.Application
         /// </summary>
         public void AutoOpen()
         {
+            // Excel-DNA calls this before it creates the ribbon, which builds the container for
+            // the chosen environment again; until then the add-in's own configuration serves.
+            if (DIEngine.Container == null) Bootstrap.Init();
             // The logger is resolved first so that every later startup step can log.
             _logger = DIEngine.Container.Resolve<ILogger>();
 

@@ -3,7 +3,7 @@ using Microsoft.Practices.Unity;
 using OpenApiClientLib.Application;
 using ZenreVex.Application.RTDServer;
 using ZenreVex.Utilities;
-using ZenreVex.Utilities.Constants;
+using static ZenreVex.Utilities.Constants;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -10,7 +10,7 @@ using OpenApiClientLib.ServiceProxy;
 using OpenApiClientLib.Utilities;
 using ZenreVex.Application.Contracts;
 using ZenreVex.Utilities;
-using ZenreVex.Utilities.Constants;
+using static ZenreVex.Utilities.Constants;
 using ZenreVex.Utilities.Formatters;
 using System;
 

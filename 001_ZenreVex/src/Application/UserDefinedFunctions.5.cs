@@ -2,7 +2,6 @@ using ExcelDna.Integration;
 using ExcelDna.Integration.Rtd;
 using Microsoft.Practices.Unity;
 using ZenreVex.Application.Contracts;
-using ZenreVex.Application.SignalRServices;
 using System;
 
 namespace ZenreVex.Application

@@ -6,19 +6,13 @@ using System.Collections.Generic;
 using System.Linq;
 using OpenApiClientLib.Application;
 using ZenreVex.Utilities;
-using ZenreVex.RenmebexAuthentication;
 using Microsoft.Practices.Unity;
 using System.Collections.Concurrent;
-using ZenreVex.Application.Utilities;
 using OpenApiClientLib.Contract;
 using Newtonsoft.Json.Linq;
-using OpenApiSecurityLib.Contracts;
 using OpenApiSecurityLib.Services;
-using OpenApiClientLib.Application.MessageSerializers;
 using Microsoft.Office.Interop.Excel;
 using System.Runtime.InteropServices;
-using Microsoft.Office.Core;
-using ZenreVex.Application.Charts;
 
 namespace ZenreVex.Application
 {

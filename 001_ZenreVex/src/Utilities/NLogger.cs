@@ -5,6 +5,7 @@ using OpenApiClientLib.Contract;
 using System;
 using System.Diagnostics;
 using LogLevel = OpenApiClientLib.Application.LogLevel;
+using ILogger = OpenApiClientLib.Contract.ILogger;
 
 namespace ZenreVex.Utilities
 {

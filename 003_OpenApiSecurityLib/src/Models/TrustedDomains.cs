@@ -1,10 +1,10 @@
 namespace OpenApiSecurityLib.Models
 {
     /// <summary>
-    /// Internal holder for one base URL, which is stored without validation.
+    /// Holder, read from the certificate section, for one base URL, which is stored without validation.
     /// </summary>
-    class TrustedDomains
+    public class TrustedDomains
     {
-        public string BaseUrl { get; set; }
+        public string BaseURL { get; set; }
     }
 }

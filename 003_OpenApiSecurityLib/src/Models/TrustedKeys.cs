@@ -1,9 +1,9 @@
 namespace OpenApiSecurityLib.Models
 {
     /// <summary>
-    /// Internal holder for one public key hash, which is stored without validation.
+    /// Holder, read from the certificate section, for one public key hash, which is stored without validation.
     /// </summary>
-    class TrustedKeys
+    public class TrustedKeys
     {
         public string PublicKeyHash { get; set; }
     }

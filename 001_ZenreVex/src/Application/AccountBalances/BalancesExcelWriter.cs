@@ -7,7 +7,6 @@ using OpenApiClientLib.Models.AccountBalance;
 using OpenApiClientLib.Utilities;
 using ZenreVex.Application.Accounts;
 using Microsoft.Practices.Unity;
-using ZenreVex.Application.StreamingCacheUpdates;
 using Constants = ZenreVex.Utilities.Constants;
 
 namespace ZenreVex.Application.AccountBalances

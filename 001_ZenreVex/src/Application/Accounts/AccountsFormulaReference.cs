@@ -1,10 +1,7 @@
 using ExcelDna.Integration;
 using Microsoft.Practices.Unity;
 using NLog;
-using OpenApiClientLib.Application.Authentication;
 using OpenApiClientLib.Models;
-using OpenApiClientLib.Models.Port.NetPositions;
-using OpenApiClientLib.Models.Port.Orders;
 using Settings;
 
 namespace ZenreVex.Application.Accounts

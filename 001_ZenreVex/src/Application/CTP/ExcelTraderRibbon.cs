@@ -10,7 +10,6 @@ using ZenreVex.Application.Accounts;
 using ZenreVex.Application.CTP.MVP;
 using ZenreVex.Application.CTP.MVP.Help;
 using ZenreVex.Application.SampleService;
-using ZenreVex.Application.Utility;
 using ZenreVex.Properties;
 using Settings;
 using System;

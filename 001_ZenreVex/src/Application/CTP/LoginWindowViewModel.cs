@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Wpf;
-using OpenApiClientLib.ClientAuthentication.Validation;
 using OpenApiClientLib.Models;
 using OpenApiClientLib.ServiceProxy;
 using OpenApiSecurityLib.Services;

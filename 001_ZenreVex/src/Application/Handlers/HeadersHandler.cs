@@ -1,6 +1,5 @@
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using static ZenreVex.Application.XlHelpers;
 
 namespace ZenreVex.Application.Handlers;
 

@@ -5,7 +5,6 @@ using Microsoft.Office.Interop.Excel;
 using OpenApiClientLib.Application;
 using OpenApiClientLib.Contract;
 using OpenApiSecurityLib;
-using static ZenreVex.Application.XlHelpers;
 using MessageBox = System.Windows.MessageBox;
 
 namespace ZenreVex.Application.Handlers

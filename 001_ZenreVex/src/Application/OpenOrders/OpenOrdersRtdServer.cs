@@ -7,7 +7,6 @@ using ExcelDna.Integration.Rtd;
 using Microsoft.Practices.Unity;
 using OpenApiClientLib.Application;
 using OpenApiClientLib.Contract;
-using ZenreVex.Domain.Orders;
 using Timer = System.Timers.Timer;
 
 namespace ZenreVex.Application.OpenOrders

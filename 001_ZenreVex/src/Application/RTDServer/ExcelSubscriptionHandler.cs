@@ -25,7 +25,6 @@ using ZenreVex.Application.RTDServer;
 using Microsoft.Practices.Unity;
 using ZenreVex.Application.SampleService;
 using File = System.IO.File;
-using OpenApiClientLib.Application.Repository;
 
 
 namespace ZenreVex.Application.RTDServer
