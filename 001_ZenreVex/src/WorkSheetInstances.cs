@@ -39,6 +39,24 @@ namespace ZenreVex
         }
 
         /// <summary>
+        /// Finds a sheet by a "[Book]Sheet" name, or by a plain sheet name in the active workbook.
+        /// </summary>
+        internal Worksheet GetWorksheet(string sheetName)
+        {
+            var workBookName = ParseWorkBookNameFromSheetName(sheetName);
+            var workbook = workBookName == null ? Application.ActiveWorkbook : Application.Workbooks[workBookName];
+            return (Worksheet)workbook.Worksheets[ParseSheetName(sheetName)];
+        }
+
+        /// <summary>
+        /// The sheet that holds an Excel-DNA cell reference.
+        /// </summary>
+        internal static Worksheet GetWorksheetForCell(ExcelDna.Integration.ExcelReference cell)
+        {
+            return Utilities.ExcelUtilities.GetWorkSheetFromExcelReference(cell);
+        }
+
+        /// <summary>
         /// Expects a "[Book]Sheet" name. For "[Book1]Sheet1" the bracket is at index 6, so this
         /// returns "Book1". Returns null when there is no ']' or it is the first character.
         /// </summary>

@@ -54,7 +54,7 @@ namespace ZenreVex.Application
             DIEngine.Container.RegisterType<WorkSheetInstances, WorkSheetInstances>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<ModifyRegistry, ModifyRegistry>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<ITokenStorageService, TokenStorageService>(new ContainerControlledLifetimeManager());
-            DIEngine.Container.RegisterType<StreamingClient, StreamingClient>(new ContainerControlledLifetimeManager());
+            DIEngine.Container.RegisterType<StreamingClientV2, StreamingClientV2>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<IStreamingHandler, ExcelStreamingHandler>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<IStreamingHandlerV2, ExcelStreamingHandlerV2>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<ICertificateService, CertificateService>(new ContainerControlledLifetimeManager());

@@ -6,6 +6,9 @@ namespace ZenreVex.Application
     {
         private sealed partial class bd
         {
+            internal Range currentRange;
+            internal int numberOfRowsInserted;
+
             internal void ShiftRangeBelowInsertedRows(Range range)
             {
                 int currentRow = currentRange.Cells[1, 1].Row;

@@ -9,6 +9,12 @@ namespace ZenreVex.Application
     {
         private sealed partial class AutoResizeContext
         {
+            internal Range range;
+            internal object[,] resultWithHeaders;
+            internal bool includeHeaders;
+            internal string keyForGetRequest;
+            internal object getResult;
+
             internal void Resize()
             {
                 try

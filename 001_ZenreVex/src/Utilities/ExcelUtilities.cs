@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 
 namespace ZenreVex.Utilities
 {
-    public class ExcelUtilities
+    public static class ExcelUtilities
     {
         public static OpenApiClientLib.Contract.ILogger Logger;
 
@@ -152,7 +152,7 @@ namespace ZenreVex.Utilities
             return app.Range[rangeAdr];
         }
 
-        internal static Microsoft.Office.Interop.Excel.Range ConvertExcelReferenceToRange2(ExcelReference excelReference)
+        internal static Microsoft.Office.Interop.Excel.Range ConvertExcelReferenceToRange2(this ExcelReference excelReference)
         {
             Worksheet sheet = GetWorkSheetFromExcelReference(excelReference);
             // Adds 1 to the 0-based reference to get 1-based Cells indices. Unlike the other
@@ -160,6 +160,14 @@ namespace ZenreVex.Utilities
             var FirstCell = sheet.Cells[excelReference.RowFirst + 1, excelReference.ColumnFirst + 1];
             var LastCell = sheet.Cells[excelReference.RowLast + 1, excelReference.ColumnLast + 1];
             return sheet.Range[FirstCell, LastCell];
+        }
+
+        /// <summary>
+        /// The cell below, where a subscription's table starts.
+        /// </summary>
+        internal static Microsoft.Office.Interop.Excel.Range GetNextCell(this Microsoft.Office.Interop.Excel.Range cell)
+        {
+            return cell.Offset[1, 0];
         }
 
         internal static Microsoft.Office.Interop.Excel.Range GetCell(string worksheetName, int rowIndex, int colIndex)
@@ -228,7 +236,7 @@ namespace ZenreVex.Utilities
         /// message. Falls back to the reason phrase when nothing matches, when the body is empty or
         /// missing, or when parsing fails.
         /// </summary>
-        internal static string ParseErrorMessage(HttpResponseMessage response)
+        internal static string ParseErrorMessage(this HttpResponseMessage response)
         {
             // try to parse error message from response and handle any parsing exceptions
             try

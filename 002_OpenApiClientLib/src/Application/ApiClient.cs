@@ -1,6 +1,8 @@
 using OpenApiClientLib.Contract;
 using OpenApiClientLib.Models;
 using OpenApiClientLib.ServiceProxy;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace OpenApiClientLib.Application
 {
@@ -9,16 +11,50 @@ namespace OpenApiClientLib.Application
     /// </summary>
     public class ApiClient : IApiClient
     {
-        public ApiClient(ClientContext clientContext, PortfolioService portfolioService, ExcelHttpService excelHttpService)
+        private readonly StreamingClientV2 _streamingClient;
+
+        public ApiClient(ClientContext clientContext, PortfolioService portfolioService, ExcelHttpService excelHttpService, StreamingClientV2 streamingClient)
         {
             ClientContext = clientContext;
             PortfolioService = portfolioService;
             ExcelHttpService = excelHttpService;
+            _streamingClient = streamingClient;
         }
 
         public ClientContext ClientContext { get; }
         public PortfolioService PortfolioService { get; }
         public ExcelHttpService ExcelHttpService { get; }
+
+        /// <summary>
+        /// A new token starts the session: the calls carry it, the accounts are read (which lets
+        /// IsUserLoggedIn answer) and the streaming connection opens.
+        /// </summary>
+        public async Task StartSession(string accessToken)
+        {
+            ClientContext.AccessToken = accessToken;
+            await PortfolioService.InitializeAccounts().ConfigureAwait(false);
+            await _streamingClient.Start(ClientContext.StreamingCloudConnectUri, ClientContext.StreamingCloudAuthorizeUri, accessToken,
+                ClientContext.ContextId, ClientContext.CookieContainer, new CancellationTokenSource()).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A refreshed token reaches the calls and the streaming connection.
+        /// </summary>
+        public Task RefreshSession(string accessToken)
+        {
+            ClientContext.AccessToken = accessToken;
+            return _streamingClient.ReauthorizeAsync(accessToken);
+        }
+
+        /// <summary>
+        /// A deleted token ends the session: no token, not logged in, no streaming.
+        /// </summary>
+        public Task EndSession()
+        {
+            ClientContext.AccessToken = null;
+            PortfolioService.PortfolioInitWaitHandle.Reset();
+            return _streamingClient.StopWebSocket();
+        }
 
         /// <summary>
         /// Raised when a call of the session's services fails.

@@ -4,14 +4,14 @@ using System.Linq;
 
 namespace OpenApiClientLib.Utilities
 {
-    public class ArrayDataHelper
+    public static class ArrayDataHelper
     {
         /// <summary>
         /// This will remove empty rows and create a new array
         /// </summary>
         /// <param name="array">The array containing empty rows</param>
         /// <returns></returns>
-        public static object[,] GetRefinedArray(object[,] array)
+        public static object[,] GetRefinedArray(this object[,] array)
         {
             // The result has one row fewer than the input, because input row 0 is never copied;
             // output row i holds input row i+1.

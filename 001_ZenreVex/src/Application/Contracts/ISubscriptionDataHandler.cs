@@ -73,5 +73,13 @@ namespace ZenreVex.Application.Contracts
         Task<int> ClearSubscription(string referenceId);
 
         Task ClearAllSubscriptions();
+        /// <summary>
+        /// The header row and the snapshot's rows that were last written for a reference id.
+        /// </summary>
+        ConcurrentDictionary<string, object[,]> RefIdToHeaderMapping { get; }
+        /// <summary>
+        /// The headers over the snapshot's rows, or null while there is no snapshot.
+        /// </summary>
+        object GetCachedSubscriptionResult(string refId);
     }
 }

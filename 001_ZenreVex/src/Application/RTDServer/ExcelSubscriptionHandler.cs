@@ -814,7 +814,7 @@ namespace ZenreVex.Application.RTDServer
             
             if(DIEngine.Container != null)
             {
-                var sampleService = DIEngine.Container.Resolve<SampleService>();
+                var sampleService = DIEngine.Container.Resolve<SampleService.SampleService>();
                 var sampleIdName = sampleService.GetUniqueIdForEndPoint(urlFromJson);
                 if (!string.IsNullOrEmpty(sampleIdName))
                 {
@@ -1058,6 +1058,27 @@ namespace ZenreVex.Application.RTDServer
             _heartBeatHandler = heartBeatHandler;
             _logger = logger;
             AttachHandler();
+        }
+
+        public ConcurrentDictionary<string, object[,]> RefIdToHeaderMapping { get; } = new ConcurrentDictionary<string, object[,]>();
+
+        public object GetCachedSubscriptionResult(string refId)
+        {
+            var snapShot = GetSnapShot(refId);
+            if (snapShot == null || !ExcelSubscriptionList.TryGetValue(refId, out var parametersList))
+            {
+                return null;
+            }
+
+            var headers = GetHeaders(parametersList);
+            var rows = ExcelHttpService.GetObjectResponse(snapShot.Snapshot, parametersList, url: GetUrl(refId));
+            var result = new object[rows.GetLength(0) + 1, headers.Length];
+            for (int column = 0; column < headers.Length; column++)
+            {
+                result[0, column] = headers[column];
+                for (int row = 0; row < rows.GetLength(0); row++) result[row + 1, column] = rows[row, column];
+            }
+            return result;
         }
 
         public string[] GetHeaders(string parametersList)
