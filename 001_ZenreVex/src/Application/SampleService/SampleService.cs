@@ -4,9 +4,8 @@ using ZenreVex.Application.CTP.ServiceModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Windows;
+using MessageBox = System.Windows.Forms.MessageBox;
 using Parameter = ZenreVex.Application.CTP.MVP.DynamicControl.Parameter;
 using ST = System.Timers;
 using System.Collections.Concurrent;
@@ -61,16 +60,21 @@ namespace ZenreVex.Application.SampleService
       "String []"};
         private ILogger _logger;
         /// <summary>
+        /// Where the service groups' documentation is served, e.g. "http://host/openapi".
+        /// </summary>
+        private static string DocumentationUrl => System.Configuration.ConfigurationManager.AppSettings["DocumentationUrl"];
+
+        /// <summary>
         /// One documentation source per group. The key also forms the on-disk cache file name in
         /// LoadServiceCache.
         /// </summary>
-        private readonly IDictionary<string, string> _serviveGroupsDestination = new Dictionary<string, string> { { "Portfolio", "https://gateway.saxobank.com/sim/openapi/port/documentation" },
-                                                                                                                    { "ReferenceData", "https://gateway.saxobank.com/sim/openapi/ref/documentation" },
-                                                                                                                    { "Root", "https://gateway.saxobank.com/sim/openapi/root/documentation" },
-                                                                                                                    { "Trading", "https://gateway.saxobank.com/sim/openapi/trade/documentation" },
-                                                                                                                    { "ValueAdd", "https://gateway.saxobank.com/sim/openapi/vas/documentation" },
-                                                                                                                    { "ClientServices", "https://gateway.saxobank.com/sim/openapi/cs/documentation" },
-                                                                                                                    { "Charts", "https://gateway.saxobank.com/sim/openapi/chart/documentation" } };
+        private readonly IDictionary<string, string> _serviveGroupsDestination = new Dictionary<string, string> { { "Portfolio", DocumentationUrl + "/port/documentation" },
+                                                                                                                    { "ReferenceData", DocumentationUrl + "/ref/documentation" },
+                                                                                                                    { "Root", DocumentationUrl + "/root/documentation" },
+                                                                                                                    { "Trading", DocumentationUrl + "/trade/documentation" },
+                                                                                                                    { "ValueAdd", DocumentationUrl + "/vas/documentation" },
+                                                                                                                    { "ClientServices", DocumentationUrl + "/cs/documentation" },
+                                                                                                                    { "Charts", DocumentationUrl + "/chart/documentation" } };
 
 
         public SampleService(IDocumentationService docService, ILogger logger)

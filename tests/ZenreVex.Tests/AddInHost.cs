@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace ZenreVex.Tests
+{
+    /// <summary>
+    /// Runs the add-in in the host that plays Excel (stubs/ExcelHost) with commands on its
+    /// standard input, next to the stand-in server (stubs/OpenApiServer), both as built with the
+    /// solution.
+    /// </summary>
+    public static class AddInHost
+    {
+        private static readonly object Sync = new object();
+        private static Process _server;
+
+        public static string Root
+        {
+            get
+            {
+                var folder = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(folder, "ZenreVex.sln"))) folder = Path.GetDirectoryName(folder);
+                return folder;
+            }
+        }
+
+        public static string HostFolder => Path.Combine(Root, "stubs", "ExcelHost", "bin", "Debug", "net48");
+
+        /// <summary>
+        /// The host's output for the commands, which it runs one after another before it quits.
+        /// </summary>
+        public static string Run(params string[] commands)
+        {
+            EnsureServer();
+            var start = new ProcessStartInfo("mono", "ExcelHost.exe")
+            {
+                WorkingDirectory = HostFolder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            using (var host = Process.Start(start))
+            {
+                var error = host.StandardError.ReadToEndAsync();
+                foreach (var command in commands) host.StandardInput.WriteLine(command);
+                host.StandardInput.WriteLine("quit");
+                var output = host.StandardOutput.ReadToEndAsync();
+                if (!host.WaitForExit(180000)) host.Kill();
+                return output.Result + error.Result;
+            }
+        }
+
+        /// <summary>
+        /// Starts the stand-in server on 127.0.0.1:5080 unless it answers there already.
+        /// </summary>
+        public static void EnsureServer()
+        {
+            lock (Sync)
+            {
+                if (Answers()) return;
+                var dll = Path.Combine(Root, "stubs", "OpenApiServer", "bin", "Debug", "net10.0", "OpenApiServer.dll");
+                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:5080")
+                {
+                    WorkingDirectory = Path.GetDirectoryName(dll),
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                _server.OutputDataReceived += (sender, e) => { };
+                _server.BeginOutputReadLine();
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { _server.Kill(); } catch (InvalidOperationException) { } };
+                for (int i = 0; i < 100 && !Answers(); i++) Thread.Sleep(200);
+            }
+        }
+
+        private static bool Answers()
+        {
+            try
+            {
+                using (var client = new TcpClient()) { client.Connect("127.0.0.1", 5080); return true; }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+    }
+}
