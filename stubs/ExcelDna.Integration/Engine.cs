@@ -256,7 +256,7 @@ namespace ExcelDna.Integration
             {
                 case null: return "";
                 case bool b: return b ? "TRUE" : "FALSE";
-                case double d: return d.ToString("G10", CultureInfo.InvariantCulture);
+                case double d: return d.ToString(Math.Abs(d) < 1e11 && d == Math.Round(d) ? "0" : "G10", CultureInfo.InvariantCulture);
                 case ExcelError e:
                     return e == ExcelError.ExcelErrorNA ? "#N/A" : e == ExcelError.ExcelErrorName ? "#NAME?" : e == ExcelError.ExcelErrorRef ? "#REF!" : "#VALUE!";
                 default: return value.ToString();
@@ -399,6 +399,7 @@ namespace ExcelDna.Integration
         internal static void SetValues(Worksheet s, Rect area, object value)
         {
             var array = ToArray2D(value);
+            if (value is string text && text.Length > 1 && text[0] == '=') Parse(text); // a bad formula changes nothing
             Edit(s, area, true, batch =>
             {
                 for (var r = area.R1; r <= area.R2; r++)
@@ -412,10 +413,10 @@ namespace ExcelDna.Integration
         private static void Put(Worksheet s, int r, int c, object value, Batch batch)
         {
             var cell = GetOrAdd(s, r, c);
+            var unit = value is string text && text.Length > 1 && text[0] == '=' && cell.NumberFormat != "@" ? Parse(text) : null;
             if (cell.Unit != null) Kill(cell.Unit, batch);
-            if (value is string text && text.Length > 1 && text[0] == '=' && cell.NumberFormat != "@")
+            if (unit != null)
             {
-                var unit = Parse(text);
                 unit.Sheet = s;
                 unit.Area = new Rect(r, c, r, c);
                 cell.Unit = unit;
@@ -435,7 +436,7 @@ namespace ExcelDna.Integration
                 case string s when s.Length == 0: return null;
                 case string s when s[0] == '\'': return s.Substring(1);
                 case string s when cell.NumberFormat == "@": return s;
-                case string s when double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d): return d;
+                case string s when NumberText.IsMatch(s): return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
                 case string s when Same(s, "TRUE") || Same(s, "FALSE"): return Same(s, "TRUE");
                 case string _: case bool _: case double _: case ExcelError _: return value;
                 case DateTime t: return t.ToOADate();
@@ -443,6 +444,8 @@ namespace ExcelDna.Integration
                 default: throw ComError("Type mismatch", unchecked((int)0x80020005));
             }
         }
+
+        private static readonly Regex NumberText = new Regex(@"^\s*[+-]?(?:[0-9]+(?:\.[0-9]*)?|\.[0-9]+)(?:[eE][+-]?[0-9]+)?\s*$");
 
         private static object[,] ToArray2D(object value)
         {

@@ -3,9 +3,20 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using Xunit;
 
 namespace ZenreVex.Tests
 {
+    /// <summary>
+    /// The tests that run the add-in share the host's folder and the server, one at a time; the
+    /// server they started stops after them.
+    /// </summary>
+    [CollectionDefinition("AddIn")]
+    public class AddInCollection : ICollectionFixture<AddInCollection>, IDisposable
+    {
+        public void Dispose() => AddInHost.StopServer();
+    }
+
     /// <summary>
     /// Runs the add-in in the host that plays Excel (stubs/ExcelHost) with commands on its
     /// standard input, next to the stand-in server (stubs/OpenApiServer), both as built with the
@@ -70,8 +81,16 @@ namespace ZenreVex.Tests
                 });
                 _server.OutputDataReceived += (sender, e) => { };
                 _server.BeginOutputReadLine();
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { _server.Kill(); } catch (InvalidOperationException) { } };
                 for (int i = 0; i < 100 && !Answers(); i++) Thread.Sleep(200);
+            }
+        }
+
+        public static void StopServer()
+        {
+            lock (Sync)
+            {
+                if (_server != null && !_server.HasExited) _server.Kill();
+                _server = null;
             }
         }
 

@@ -5,6 +5,7 @@ namespace ZenreVex.Tests
     /// <summary>
     /// The add-in as the host starts it: AutoOpen, the container, the ribbon, a worksheet function.
     /// </summary>
+    [Collection("AddIn")]
     public class AddInStartTests
     {
         [Fact]
