@@ -26,7 +26,7 @@ namespace ExcelHost
   press <controlId> [itemId]      press a ribbon button, toggle button or drop-down item
   sheet                           print the active sheet's cells
   wait [seconds]                  run queued macros and RTD updates for the time given, or until idle (1 s, at most 10 s)
-  login <user> <password>         sign in (not available yet)
+  login <user> <password>         sign in, as the login window's browser would
   quit";
 
         private static Ribbon _ribbon;
@@ -137,8 +137,7 @@ namespace ExcelHost
                     Wait(parts.Length > 1 ? double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : (double?)null);
                     break;
                 case "login":
-                    // Placeholder: signing in from the host is implemented by a later issue.
-                    Console.WriteLine("login: not available yet");
+                    Login.SignIn(Arg(1), Arg(2));
                     break;
                 default:
                     Console.WriteLine(Usage);

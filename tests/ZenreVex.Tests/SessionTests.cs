@@ -1,0 +1,73 @@
+using Microsoft.Practices.Unity;
+using OpenApiClientLib.Application;
+using OpenApiClientLib.Contract;
+using OpenApiSecurityLib.Models;
+using OpenApiSecurityLib.Services;
+using Settings;
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+using ZenreVex;
+using ZenreVex.Application;
+using ZenreVex.Application.Config;
+
+namespace ZenreVex.Tests
+{
+    /// <summary>
+    /// Signing in, staying signed in and signing out: the session functions through the host, the
+    /// token's life through the add-in's own code in this process.
+    /// </summary>
+    [Collection("AddIn")]
+    public class SessionTests
+    {
+        [Fact]
+        public void TheSessionFunctionsAnswerOnlyAfterSigningIn()
+        {
+            var output = AddInHost.Run("set A1 =OpenAPIGetClientKey()", "login alice wrong", "set A2 =OpenAPIGetClientKey()",
+                "login alice alice-pass", "wait 2", "set A3 =OpenAPIGetClientKey()", "set A4 =OpenAPIGetAccountKey()",
+                "set A5 =OpenAPIGetAccountKey(\"9100001-EUR-2\")", "set A6 =OpenAPIGetContextId()", "sheet");
+
+            Assert.Contains("A1: You are unauthorized.", output);
+            Assert.Contains("login: signing in failed: Wrong user name or password.", output);
+            Assert.Contains("A2: You are unauthorized.", output);
+            Assert.Contains("login: token stored", output);
+            Assert.Contains("A3: ck-alice", output);
+            Assert.Contains("A4: ak-alice-1", output);
+            Assert.Contains("A5: ak-alice-2", output);
+            Assert.Matches("A6: excel_[0-9]+", output);
+        }
+
+        [Fact]
+        public void ARefreshedTokenKeepsTheSessionAndADeletedOneEndsIt()
+        {
+            AddInHost.EnsureServer();
+            AppConfig.Change(Path.Combine(AddInHost.HostFolder, "OpenApi-AddIn.xll.config"));
+            Bootstrap.Init();
+            ExcelHost.Login.SignIn("alice", "alice-pass");
+            Assert.Equal("ck-alice", Eventually(UserDefinedFunctions.OpenApiGetClientKey, "ck-alice"));
+
+            var storage = DIEngine.Container.Resolve<ITokenStorageService>();
+            var context = DIEngine.Container.Resolve<ApiClient>().ClientContext;
+            var config = DIEngine.Container.Resolve<IConfigSetting>();
+            var refreshed = OpenApiService.ProcessRefreshTokenRequest(config.AuthorizationServerUrl, AppSettings.ApplicationKey, AppSettings.ApplicationSecret,
+                storage.OAuth2Token.RefreshToken, DIEngine.Container.Resolve<ILogger>(), DIEngine.Container.Resolve<IRestClient>()).Result;
+            Assert.True(storage.RefreshToken(new OpenApiOAuth2Token { AccessToken = refreshed.AccessToken, RefreshToken = refreshed.RefreshToken, ExpireDate = DateTime.UtcNow.AddSeconds(refreshed.ExpiresIn) }));
+            Assert.Equal(refreshed.AccessToken, context.AccessToken);
+            Assert.Equal("ak-alice-1", UserDefinedFunctions.OpenApiGetAccountKey(null));
+
+            storage.DeleteToken();
+            Assert.Equal("You are unauthorized.", Eventually(UserDefinedFunctions.OpenApiGetClientKey, "You are unauthorized."));
+            Assert.Null(context.AccessToken);
+            DIEngine.Release();
+            Assert.Null(DIEngine.Container);
+        }
+
+        private static string Eventually(Func<string> read, string expected)
+        {
+            string value = read();
+            for (int i = 0; i < 100 && value != expected; i++) { Thread.Sleep(100); value = read(); }
+            return value;
+        }
+    }
+}
