@@ -45,6 +45,8 @@ namespace ZenreVex.Tests
         public static string Run(params string[] commands)
         {
             EnsureServer();
+            var log = Path.Combine(HostFolder, "logs", "OpenApi-AddIn.log");
+            if (File.Exists(log)) File.Delete(log);
             var start = new ProcessStartInfo("mono", "ExcelHost.exe")
             {
                 WorkingDirectory = HostFolder,
@@ -63,6 +65,11 @@ namespace ZenreVex.Tests
                 return output.Result + error.Result;
             }
         }
+
+        /// <summary>
+        /// What the add-in logged in the host's last run.
+        /// </summary>
+        public static string Log() => File.ReadAllText(Path.Combine(HostFolder, "logs", "OpenApi-AddIn.log"));
 
         /// <summary>
         /// Starts the stand-in server on 127.0.0.1:5080 unless it answers there already.

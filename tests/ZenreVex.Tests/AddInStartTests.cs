@@ -11,14 +11,12 @@ namespace ZenreVex.Tests
         [Fact]
         public void TheAddInStartsAndItsFunctionsAnswerNotSignedIn()
         {
-            var logFile = System.IO.Path.Combine(AddInHost.HostFolder, "logs", "OpenApi-AddIn.log");
-            if (System.IO.File.Exists(logFile)) System.IO.File.Delete(logFile);
             var output = AddInHost.Run("set A1 =OpenAPIGetClientKey()", "sheet");
 
             Assert.Contains("ribbon: btnLogin enabled=True", output);
             Assert.Contains("ribbon: btnSample enabled=False", output);
             Assert.Contains("A1: You are unauthorized.   [=OpenAPIGetClientKey()]", output);
-            var log = System.IO.File.ReadAllText(logFile);
+            var log = AddInHost.Log();
             Assert.Contains("AutoOpen called.", log);
             Assert.Contains("DI Registered.", log);
         }

@@ -741,10 +741,10 @@ namespace ZenreVex.Application
                     int columnCount = headersWithResultCache.GetLength(1);
 
                     // Range rows and columns are 1-based and ExcelReference is 0-based, hence the
-                    // -1 offsets. Example: rCell at C5 (row 5, column 3) with 4 rows and 2 columns
-                    // gives rows 4..7 and columns 2..3, which is C5:D8.
+                    // -1 and -2 offsets. Example: rCell at C5 (row 5, column 3) with 4 rows and 2
+                    // columns gives rows 4..7 and columns 2..3, which is C5:D8.
                     ExcelReference outputRange =
-                        new ExcelReference(rCell.Row - 1, rCell.Row + rowCount - 1, rCell.Column - 1,
+                        new ExcelReference(rCell.Row - 1, rCell.Row + rowCount - 2, rCell.Column - 1,
                             rCell.Column + columnCount - 2, currentCell.SheetId);
 
                     // DateTime cells are replaced in place by their ToString text, which depends

@@ -163,11 +163,11 @@ namespace ZenreVex.Utilities
         }
 
         /// <summary>
-        /// The cell below, where a subscription's table starts.
+        /// The cell to the right, where the rest of a subscription's table starts.
         /// </summary>
         internal static Microsoft.Office.Interop.Excel.Range GetNextCell(this Microsoft.Office.Interop.Excel.Range cell)
         {
-            return cell.Offset[1, 0];
+            return cell.Offset[0, 1];
         }
 
         internal static Microsoft.Office.Interop.Excel.Range GetCell(string worksheetName, int rowIndex, int colIndex)

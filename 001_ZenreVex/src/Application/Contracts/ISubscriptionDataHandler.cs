@@ -74,11 +74,12 @@ namespace ZenreVex.Application.Contracts
 
         Task ClearAllSubscriptions();
         /// <summary>
-        /// The header row and the snapshot's rows that were last written for a reference id.
+        /// The part of the table that was last written next to a subscription formula.
         /// </summary>
         ConcurrentDictionary<string, object[,]> RefIdToHeaderMapping { get; }
         /// <summary>
-        /// The headers over the snapshot's rows, or null while there is no snapshot.
+        /// The table of the snapshot, headers over rows, without its first column, which the
+        /// formula's own cell heads; null while there is no snapshot.
         /// </summary>
         object GetCachedSubscriptionResult(string refId);
     }

@@ -1072,11 +1072,11 @@ namespace ZenreVex.Application.RTDServer
 
             var headers = GetHeaders(parametersList);
             var rows = ExcelHttpService.GetObjectResponse(snapShot.Snapshot, parametersList, url: GetUrl(refId));
-            var result = new object[rows.GetLength(0) + 1, headers.Length];
-            for (int column = 0; column < headers.Length; column++)
+            var result = new object[rows.GetLength(0) + 1, headers.Length - 1];
+            for (int column = 1; column < headers.Length; column++)
             {
-                result[0, column] = headers[column];
-                for (int row = 0; row < rows.GetLength(0); row++) result[row + 1, column] = rows[row, column];
+                result[0, column - 1] = headers[column];
+                for (int row = 0; row < rows.GetLength(0); row++) result[row + 1, column - 1] = rows[row, column];
             }
             return result;
         }
