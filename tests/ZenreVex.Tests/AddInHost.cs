@@ -67,6 +67,26 @@ namespace ZenreVex.Tests
         }
 
         /// <summary>
+        /// Starts the add-in in this process as the host does (its own configuration, then the
+        /// container), against the stand-in server.
+        /// </summary>
+        public static void StartHere()
+        {
+            EnsureServer();
+            ZenreVex.Application.Config.AppConfig.Change(Path.Combine(HostFolder, "OpenApi-AddIn.xll.config"));
+            ZenreVex.Application.Bootstrap.Init();
+        }
+
+        /// <summary>
+        /// Signs in in this process as the host's login command does, and waits for the session.
+        /// </summary>
+        public static void SignInHere(string user, string password, string clientKey)
+        {
+            ExcelHost.Login.SignIn(user, password);
+            for (int i = 0; i < 100 && ZenreVex.Application.UserDefinedFunctions.OpenApiGetClientKey() != clientKey; i++) Thread.Sleep(100);
+        }
+
+        /// <summary>
         /// What the add-in logged in the host's last run.
         /// </summary>
         public static string Log() => File.ReadAllText(Path.Combine(HostFolder, "logs", "OpenApi-AddIn.log"));

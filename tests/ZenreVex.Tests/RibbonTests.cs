@@ -28,7 +28,8 @@ namespace ZenreVex.Tests
         [Fact]
         public void TheFormulaBuilderWritesAGetAndASubscriptionFormulaThatRun()
         {
-            SignIn();
+            AddInHost.StartHere();
+            AddInHost.SignInHere("alice", "alice-pass", "ck-alice");
             var get = Build("Balances", HttpVerb.Get, "/v1/balances/me", "B2", "CashBalance", "Currency");
             var subscription = Build("Orders", HttpVerb.Subscription, "/v1/orders/subscriptions", "E2", "OrderId", "Amount");
             Assert.StartsWith("=OpenAPIGet", get.Formula);
@@ -86,15 +87,6 @@ namespace ZenreVex.Tests
             Assert.Contains("> press tglTrace", output);
             Assert.DoesNotContain("Getting data for uri http://127.0.0.1:5080/openapi/port/v1/users/me", log);
             Assert.Contains("Getting data for uri http://127.0.0.1:5080/openapi/port/v1/clients/me", log);
-        }
-
-        private static void SignIn()
-        {
-            AddInHost.EnsureServer();
-            AppConfig.Change(Path.Combine(AddInHost.HostFolder, "OpenApi-AddIn.xll.config"));
-            Bootstrap.Init();
-            ExcelHost.Login.SignIn("alice", "alice-pass");
-            for (int i = 0; i < 100 && UserDefinedFunctions.OpenApiGetClientKey() != "ck-alice"; i++) Thread.Sleep(100);
         }
 
         /// <summary>

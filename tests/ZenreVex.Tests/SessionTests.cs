@@ -39,13 +39,16 @@ namespace ZenreVex.Tests
         }
 
         [Fact]
-        public void ARefreshedTokenKeepsTheSessionAndADeletedOneEndsIt()
+        public void AnUnauthorizedCallIsReportedARefreshedTokenKeepsTheSessionAndADeletedOneEndsIt()
         {
-            AddInHost.EnsureServer();
-            AppConfig.Change(Path.Combine(AddInHost.HostFolder, "OpenApi-AddIn.xll.config"));
-            Bootstrap.Init();
-            ExcelHost.Login.SignIn("alice", "alice-pass");
-            Assert.Equal("ck-alice", Eventually(UserDefinedFunctions.OpenApiGetClientKey, "ck-alice"));
+            AddInHost.StartHere();
+            var apiClient = DIEngine.Container.Resolve<ApiClient>();
+            var refused = new System.Collections.Generic.List<System.Net.HttpStatusCode>();
+            apiClient.OnHttpError += (sender, e) => refused.Add(e.StatusCode);
+            apiClient.ExcelHttpService.Get("port/v1/users/me").Wait();
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Assert.Single(refused));
+            AddInHost.SignInHere("alice", "alice-pass", "ck-alice");
+            Assert.Equal("ck-alice", UserDefinedFunctions.OpenApiGetClientKey());
 
             var storage = DIEngine.Container.Resolve<ITokenStorageService>();
             var context = DIEngine.Container.Resolve<ApiClient>().ClientContext;

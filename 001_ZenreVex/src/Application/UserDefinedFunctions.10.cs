@@ -2,9 +2,11 @@ using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 using OpenApiClientLib.Application;
-using OpenApiClientLib.Configuration;
 using OpenApiClientLib.Models.Dynamic;
 using ZenreVex.Application.Contracts;
+using ZenreVex.Application.RTDServer;
+using ZenreVex.Utilities;
+using Microsoft.Practices.Unity;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,7 +33,7 @@ namespace ZenreVex.Application
                 // The calling cell is read twice: as an ExcelReference for SetValue, and as an
                 // interop Range, which is the key the handler maps use.
                 ExcelReference currentCell = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
-                Range currentCellRange = (Range)XlCall.Excel(XlCall.xlfCaller, currentCell);
+                Range currentCellRange = currentCell.ConvertExcelReferenceToRange2();
                 var workbook = currentCellRange.Worksheet.Parent as Workbook;
                 ISubscriptionDataHandler excelSubscriptionHandler;
                 string refId = null;
@@ -39,7 +41,7 @@ namespace ZenreVex.Application
                 // share subscriptions.
                 if (!ExcelAdapter.RenmebexWorkBookVsDataHandler.TryGetValue(workbook.Name, out excelSubscriptionHandler))
                 {
-                    excelSubscriptionHandler = new ExcelSubscriptionDataHandler();
+                    excelSubscriptionHandler = DIEngine.Container.Resolve<ISubscriptionDataHandler>();
                     ExcelAdapter.RenmebexWorkBookVsDataHandler.TryAdd(workbook.Name, excelSubscriptionHandler);
                 }
 
@@ -85,7 +87,7 @@ namespace ZenreVex.Application
                 }
                 else
                 {
-                    excelSubscriptionHandler.ParentCellRange.AddOrUpdate(currentCellRange, Guid.NewGuid().ToString(), (k, v) => refId);
+                    excelSubscriptionHandler.ParentCellRange.AddOrUpdate(currentCellRange, CellRefId(currentCell, uri, arguments), (k, v) => refId);
                     excelSubscriptionHandler.ChildCellRange.AddOrUpdate(excelSubscriptionHandler.ParentCellRange[currentCellRange], currentCellRange, (k, v) => currentCellRange);
                     // Read back from the map so refId is whatever value the map actually holds for
                     // this cell.
@@ -144,13 +146,13 @@ namespace ZenreVex.Application
                                 // A new RTD server instance is created per call. SetUpRTD is
                                 // private static and is reached by reflection, so parametersArray
                                 // must match its eight parameters in order.
-                                var rtd = (IRtdServer)Activator.CreateInstance(Type.GetTypeFromProgID("RenmebexRTDServer.RtdServer"));
+                                var rtd = ExcelTraderRtdServer.Server;
                                 var instance = Type.GetType("ZenreVex.Application.UserDefinedFunctions");
-                                MethodInfo mi = instance.GetMethod("SetUpRTD", BindingFlags.NonPublic | BindingFlags.Static);
+                                MethodInfo mi = instance.GetMethod("SetUpRTD", BindingFlags.NonPublic | BindingFlags.Static, null, SetUpRtdParameters, null);
                                 object[] parametersArray = new object[] { currentCell, currentCellRange, excelSubscriptionHandler, null, refId, columnHeaders, userBody, rtd  };
                                 // While the definitional context is open, the cell only shows
                                 // "Loading..." and no RTD is set up.
-                                if(ApiClientConfig.IsDefinitionalContextOpen) return "Loading...";
+                                if(CheckIfFunctionInEditMode()) return "Loading...";
                                 // "Loading..." followed by the body is the text the first-time
                                 // branch returns when the snapshot has no error code.
                                 if (Convert.ToString(innerValue) == $"Loading...{userBody}") return userBody;                            
@@ -184,7 +186,7 @@ namespace ZenreVex.Application
                             {
                                 lock (_rtdMutex)
                                 {
-                                    var subscriptionTask = excelSubscriptionHandler.AttachedRenmebexClients[uri].CreateSubscriptionAsync(body);
+                                    var subscriptionTask = excelSubscriptionHandler.AttachedRenmebexClients[uri].CreateSubscriptionAsync(body, refId);
                                     subscriptionTask.Wait();
                                     var subscriptionResponse = subscriptionTask.Result;
 
@@ -199,8 +201,8 @@ namespace ZenreVex.Application
                                         else if (subscriptionResponse.Snapshot["Data"] != null && subscriptionResponse.Snapshot["Data"].Any())
                                         {
                                             var instance = Type.GetType("ZenreVex.Application.UserDefinedFunctions");
-                                            var rtd = (IRtdServer)Activator.CreateInstance(Type.GetTypeFromProgID("RenmebexRTDServer.RtdServer"));
-                                            MethodInfo mi = instance.GetMethod("SetUpRTD", BindingFlags.NonPublic | BindingFlags.Static);
+                                            var rtd = ExcelTraderRtdServer.Server;
+                                            MethodInfo mi = instance.GetMethod("SetUpRTD", BindingFlags.NonPublic | BindingFlags.Static, null, SetUpRtdParameters, null);
                                             object[] parametersArray2 = new object[] { currentCell, currentCellRange, excelSubscriptionHandler, subscriptionResponse.Snapshot, refId, columnHeaders, arguments, rtd };
 
                                             var returnVal = (string)mi.Invoke(instance, parametersArray2);
@@ -216,7 +218,7 @@ namespace ZenreVex.Application
                                         // No error code means data has not arrived yet. The
                                         // arguments are appended so the branch above can recognise
                                         // this text.
-                                        return String.IsNullOrEmpty(subscriptionResponse.Snapshot.ErrorCode) ? $"Loading...{arguments}" : $"{subscriptionResponse.Snapshot.ErrorMessage}, {subscriptionResponse.Snapshot.Response.RequestMessage.RequestUri}";
+                                        return String.IsNullOrEmpty((string)subscriptionResponse.Snapshot["ErrorCode"]) ? $"Loading...{arguments}" : $"{subscriptionResponse.Snapshot["ErrorMessage"]}, {uri}";
                                     }
                                 }
                                 return "Error";
@@ -253,7 +255,7 @@ namespace ZenreVex.Application
                         {
                             lock (_rtdMutex)
                             {
-                                var subscriptionTask = excelSubscriptionHandler.AttachedRenmebexClients[uri].CreateSubscriptionAsync(body);
+                                var subscriptionTask = excelSubscriptionHandler.AttachedRenmebexClients[uri].CreateSubscriptionAsync(body, refId);
                                 // The lock covers only starting the request. The continuation runs
                                 // later, outside it, while the cell already shows the refId
                                 // returned below.
@@ -316,7 +318,7 @@ namespace ZenreVex.Application
                                             {
                                                 // This passes the response Fields, and the rewritten
                                                 // body, to SetUpRTD.
-                                                SetUpRTD(currentCell, currentCellRange, excelSubscriptionHandler, subscriptionResponse.Fields, refId, columnHeaders, body);
+                                                SetUpRTD(currentCell, currentCellRange, excelSubscriptionHandler, subscriptionResponse.Fields, refId, columnHeaders, body.ToString());
                                                 excelSubscriptionHandler.RefIdToActualBodyMapping.AddOrUpdate(refId, userBody, (k, v) => userBody);
                                                 excelSubscriptionHandler.ApplyBufferedUpdates(refId);
                                             }
@@ -359,12 +361,12 @@ namespace ZenreVex.Application
             try
             {
                 ExcelReference currentCell = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
-                Range currentCellRange = (Range)XlCall.Excel(XlCall.xlfCaller, currentCell);
+                Range currentCellRange = currentCell.ConvertExcelReferenceToRange2();
                 var workbook = currentCellRange.Worksheet.Parent as Workbook;
 
                 if (!ExcelAdapter.RenmebexWorkBookVsDataHandler.TryGetValue(workbook.Name, out var excelSubscriptionHandler))
                 {
-                    excelSubscriptionHandler = new ExcelSubscriptionDataHandler();
+                    excelSubscriptionHandler = DIEngine.Container.Resolve<ISubscriptionDataHandler>();
                     ExcelAdapter.RenmebexWorkBookVsDataHandler.TryAdd(workbook.Name, excelSubscriptionHandler);
                 }
 
@@ -394,9 +396,9 @@ namespace ZenreVex.Application
 
                 string parametersList = string.Join(",", excelSubscriptionHandler.CommandsByCell.GetOrAdd(currentCellRange, new KeyValuePair<string, string>(uri, parameters)).Value);
 
-                // A new key on every call means each recalc of this volatile function starts a
-                // fresh observable and a fresh request.
-                var keyForGetRequest = Guid.NewGuid().ToString();
+                // One key per cell and request, so the recalc that the no-data and error paths
+                // force finds their marker instead of starting a fresh request.
+                var keyForGetRequest = $"{currentCell.SheetId}|{currentCell.RowFirst}|{currentCell.ColumnFirst}|{uri}/{parameters}";
                 if (_getPreviousResults.TryGetValue(keyForGetRequest, out var storedValue) && storedValue is KeyValuePair<string, Exception> previousValue)
                 {
                     if (previousValue.Key == _noDataMessage)

@@ -1,6 +1,11 @@
 using OpenApiClientLib.Contract;
 using OpenApiClientLib.Models;
 using OpenApiClientLib.ServiceProxy;
+using OpenApiClientLib.Models.RefData;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -54,6 +59,21 @@ namespace OpenApiClientLib.Application
             ClientContext.AccessToken = null;
             PortfolioService.PortfolioInitWaitHandle.Reset();
             return _streamingClient.StopWebSocket();
+        }
+
+        /// <summary>
+        /// Reference data: a GET of the uri with the members of queryParams as its query. Null when
+        /// the reply has no items; a failed call throws with the server's message.
+        /// </summary>
+        public async Task<RefDataResponse> GetDataAsync(string uri, JObject queryParams)
+        {
+            var query = string.Join("&", queryParams.Properties().Select(p => Uri.EscapeDataString(p.Name) + "=" + Uri.EscapeDataString(p.Value.ToString())));
+            var response = await ExcelHttpService.Get(query.Length == 0 ? uri : uri + (uri.Contains("?") ? "&" : "?") + query).ConfigureAwait(false);
+            var reply = JToken.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+            if (!response.IsSuccessStatusCode) throw new ApplicationException((reply as JObject)?["Message"]?.ToString() ?? response.ReasonPhrase);
+            var items = (reply as JObject)?["Data"] ?? reply;
+            var data = items is JArray list ? list.ToList() : new List<JToken> { items };
+            return data.Count == 0 ? null : new RefDataResponse { Data = data };
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using Microsoft.Office.Interop.Excel;
 using OpenApiClientLib.Models.Dynamic;
 using OpenApiClientLib.Models.Subscription;
+using OpenApiClientLib.Models.RefData;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -82,5 +84,29 @@ namespace ZenreVex.Application.Contracts
         /// formula's own cell heads; null while there is no snapshot.
         /// </summary>
         object GetCachedSubscriptionResult(string refId);
+
+        /// <summary>
+        /// Formula cell to the uri and arguments it was last called with.
+        /// </summary>
+        ConcurrentDictionary<Range, KeyValuePair<string, string>> CommandsByCell { get; }
+
+        /// <summary>
+        /// Reference id to its formula cell, the reverse of ParentCellRange.
+        /// </summary>
+        ConcurrentDictionary<string, Range> ChildCellRange { get; }
+
+        ConcurrentDictionary<string, string> RefIdToSubscriptionParms { get; }
+
+        /// <summary>
+        /// Instrument symbol to its Uic and AssetType, from the reference data read so far.
+        /// </summary>
+        ConcurrentDictionary<string, InstrumentIdentity> SubscatoryUrls { get; }
+
+        /// <summary>
+        /// A subscription client per subscription uri.
+        /// </summary>
+        RenmebexClients AttachedRenmebexClients { get; }
+
+        Task<RefDataResponse> GetDataAsync(string uri, JObject queryParams);
     }
 }

@@ -24,6 +24,7 @@ using ZenreVex.Application.ExcelFormula;
 using ZenreVex.Application.RTDServer;
 using Microsoft.Practices.Unity;
 using ZenreVex.Application.SampleService;
+using OpenApiClientLib.Models.RefData;
 using File = System.IO.File;
 
 
@@ -201,7 +202,8 @@ namespace ZenreVex.Application.RTDServer
                                     try
                                     {
                                         isFormulaExists =
-                                            formulaManager.IsCellContainsFormula(range, "OpenApiSubscribe(");
+                                            formulaManager.IsCellContainsFormula(range, "OpenApiSubscribe(")
+                                            || formulaManager.IsCellContainsFormula(range, "RENMEBEXTraderGetSubscription(");
                                     }
                                     catch
                                     {
@@ -1079,6 +1081,25 @@ namespace ZenreVex.Application.RTDServer
                 for (int row = 0; row < rows.GetLength(0); row++) result[row + 1, column - 1] = rows[row, column];
             }
             return result;
+        }
+
+        public ConcurrentDictionary<Range, KeyValuePair<string, string>> CommandsByCell { get; } = new ConcurrentDictionary<Range, KeyValuePair<string, string>>();
+
+        public ConcurrentDictionary<string, Range> ChildCellRange { get; } = new ConcurrentDictionary<string, Range>();
+
+        public ConcurrentDictionary<string, string> RefIdToSubscriptionParms { get; } = new ConcurrentDictionary<string, string>();
+
+        public ConcurrentDictionary<string, InstrumentIdentity> SubscatoryUrls { get; } = new ConcurrentDictionary<string, InstrumentIdentity>();
+
+        public RenmebexClients AttachedRenmebexClients { get; } = new RenmebexClients();
+
+        public async Task<RefDataResponse> GetDataAsync(string uri, JObject queryParams)
+        {
+            var response = await DIEngine.Container.Resolve<ApiClient>().GetDataAsync(uri, queryParams).ConfigureAwait(false);
+            // Instruments read are kept by symbol, so a subscription may name its Uic by symbol.
+            foreach (var item in response?.Data.OfType<JObject>().Where(i => i["Symbol"] != null && i["Identifier"] != null && i["AssetType"] != null) ?? Enumerable.Empty<JObject>())
+                SubscatoryUrls[(string)item["Symbol"]] = new InstrumentIdentity((int)item["Identifier"], (string)item["AssetType"]);
+            return response;
         }
 
         public string[] GetHeaders(string parametersList)

@@ -7,7 +7,13 @@ namespace OpenApiClientLib.Models.Dynamic
     /// Untyped variants that keep the payload as a JToken for callers that read the JSON without a
     /// model.
     /// </summary>
-    public class SubscriptionResponseDynamic : SubscriptionResponse<JToken> {}
+    public class SubscriptionResponseDynamic : SubscriptionResponse<JToken>
+    {
+        /// <summary>
+        /// The comma-separated JSON paths shown for the snapshot's items (not part of the reply).
+        /// </summary>
+        public string Fields { get; set; }
+    }
 
     public class StreamingResponseJtoken : StreamingResponse<JToken> { }
 }
