@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -41,6 +44,8 @@ namespace ZenreVex.Tests
 
         /// <summary>
         /// The host's output for the commands, which it runs one after another before it quits.
+        /// A command "!post URL" is the server's side: sent by the test, once the host has printed
+        /// every sheet asked for before it.
         /// </summary>
         public static string Run(params string[] commands)
         {
@@ -55,15 +60,35 @@ namespace ZenreVex.Tests
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
+            var output = new StringBuilder();
             using (var host = Process.Start(start))
             {
-                var error = host.StandardError.ReadToEndAsync();
-                foreach (var command in commands) host.StandardInput.WriteLine(command);
+                host.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+                host.ErrorDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+                host.BeginOutputReadLine();
+                host.BeginErrorReadLine();
+                int sheets = 0;
+                foreach (var command in commands)
+                {
+                    if (command.StartsWith("!post "))
+                    {
+                        for (int i = 0; i < 600 && Regex.Matches(Text(output), "\\[Book1\\]").Count < sheets; i++) Thread.Sleep(100);
+                        using (var client = new HttpClient()) client.PostAsync(command.Substring(6), null).Wait();
+                        continue;
+                    }
+                    if (command == "sheet") sheets++;
+                    host.StandardInput.WriteLine(command);
+                }
                 host.StandardInput.WriteLine("quit");
-                var output = host.StandardOutput.ReadToEndAsync();
                 if (!host.WaitForExit(180000)) host.Kill();
-                return output.Result + error.Result;
+                host.WaitForExit();
+                return Text(output).Replace("\r", "");
             }
+        }
+
+        private static string Text(StringBuilder output)
+        {
+            lock (output) return output.ToString();
         }
 
         /// <summary>

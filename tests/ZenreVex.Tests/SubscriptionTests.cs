@@ -56,15 +56,10 @@ namespace ZenreVex.Tests
         [Fact]
         public void ASubscriptionTheServerDropsIsMadeAgainAndOneItRefusesShowsWhy()
         {
-            var reset = Task.Run(() =>
-            {
-                Thread.Sleep(9000);
-                using (var client = new HttpClient()) client.PostAsync("http://127.0.0.1:5080/admin/reset-subscriptions", null).Wait();
-            });
             var output = AddInHost.Run("login alice alice-pass", "wait 2",
                 "set A1 =OpenAPISubscribe(\"port/v1/balances/subscriptions\",\"ClientKey:ck-alice,AccountKey:ak-alice-2\",\"\",\"CashBalance,Currency\")",
-                "set E1 =OpenAPISubscribe(\"port/v1/orders\",\"ClientKey:ck-alice\",\"\",\"OrderId\")", "wait 10", "sheet");
-            reset.Wait();
+                "set E1 =OpenAPISubscribe(\"port/v1/orders\",\"ClientKey:ck-alice\",\"\",\"OrderId\")", "wait 7", "sheet",
+                "!post http://127.0.0.1:5080/admin/reset-subscriptions", "wait 4", "sheet");
             var log = AddInHost.Log();
 
             Assert.Contains("E1: POST is not allowed on /port/v1/orders.", output);
@@ -72,7 +67,9 @@ namespace ZenreVex.Tests
             var resetId = Regex.Match(log, "Resetting subscription for reference id: (ExcelTrader_[-0-9a-f]+)").Groups[1].Value;
             Assert.NotEmpty(resetId);
             Assert.Matches("A2: 25000   {=OPENAPISUBSCRIBERTD\\(\"ExcelTrader_", output);
-            Assert.DoesNotContain(resetId, output.Split(new[] { "> sheet" }, StringSplitOptions.None)[1]);
+            var sheets = output.Split(new[] { "> sheet" }, StringSplitOptions.None);
+            Assert.Contains(resetId, sheets[1]);
+            Assert.DoesNotContain(resetId, sheets[2]);
         }
     }
 }
