@@ -62,8 +62,13 @@ namespace ZenreVex.Tests
             storage.DeleteToken();
             Assert.Equal("You are unauthorized.", Eventually(UserDefinedFunctions.OpenApiGetClientKey, "You are unauthorized."));
             Assert.Null(context.AccessToken);
+            // The rest of the ribbon's log-out, in its order, after the login window's sign-out.
+            ZenreVex.Application.Accounts.AccountsHandler.CleanAccountsLists();
             DIEngine.Release();
             Assert.Null(DIEngine.Container);
+            Assert.True(UserDefinedFunctions.OpenAPIRefreshFormula());
+            ExcelDna.Integration.StandInHost.RunPendingWork();
+            Assert.Equal("You are unauthorized.", UserDefinedFunctions.OpenApiGetClientKey());
         }
 
         private static string Eventually(Func<string> read, string expected)
