@@ -143,9 +143,9 @@ namespace ZenreVex.Application
                             currentCell.SetValue("Loading...");
                             lock (_rtdMutex)
                             {
-                                // A new RTD server instance is created per call. SetUpRTD is
-                                // private static and is reached by reflection, so parametersArray
-                                // must match its eight parameters in order.
+                                // The add-in's RTD server is handed on. SetUpRTD is private
+                                // static and is reached by reflection, so parametersArray must
+                                // match its eight parameters in order.
                                 var rtd = ExcelTraderRtdServer.Server;
                                 var instance = Type.GetType("ZenreVex.Application.UserDefinedFunctions");
                                 MethodInfo mi = instance.GetMethod("SetUpRTD", BindingFlags.NonPublic | BindingFlags.Static, null, SetUpRtdParameters, null);
