@@ -52,7 +52,7 @@ namespace ZenreVex.Tests
             var placed = Regex.Matches(sheets[1], "E[12]: {\"OrderId\":\"([0-9]+)\"}").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
             Assert.Equal(2, placed.Length);
-            Assert.Contains("A1: #N/A", sheets[1]);
+            Assert.DoesNotContain(": " + placed[0] + "   {", sheets[1]);
             Assert.Contains(": " + placed[0] + "   {", sheets[2]);
             Assert.Contains(": " + placed[1] + "   {", sheets[2]);
 
