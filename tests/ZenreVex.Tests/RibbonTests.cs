@@ -78,6 +78,22 @@ namespace ZenreVex.Tests
         }
 
         [Fact]
+        public void AfterAboutHasOpenedSignInFormulasOrdersAndSubscriptionsStillAnswer()
+        {
+            var output = AddInHost.Run("press btnAbout", "wait 1", "login bob bob-pass", "wait 2",
+                "set A1 =OpenAPIGet(\"port/v1/clients/me\",\"ClientKey\")",
+                "set C1 =OpenAPISubscribe(\"port/v1/orders/subscriptions\",\"ClientKey:ck-bob\",\"\",\"OrderId,Amount\")", "wait 3",
+                "set A2 =OpenAPIPost(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,Uic:1002,AssetType:Stock,BuySell:Buy,Amount:6,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
+                "wait 3", "sheet");
+            var order = System.Text.RegularExpressions.Regex.Match(output, "A2: {\"OrderId\":\"([0-9]+)\"}").Groups[1].Value;
+
+            Assert.Contains("login: token stored", output);
+            Assert.Contains("A1: ck-bob", output);
+            Assert.NotEmpty(order);
+            Assert.Matches("C[0-9]+: " + order + "   {=OPENAPISUBSCRIBERTD", output);
+        }
+
+        [Fact]
         public void TheTraceToggleAddsTraceMessagesToTheLog()
         {
             var output = AddInHost.Run("login alice alice-pass", "wait 2", "set A1 =OpenAPIGet(\"port/v1/users/me\",\"UserKey\")",

@@ -516,7 +516,7 @@ namespace OpenApiClientLib.ServiceProxy
             try
             {
                 _logger.Log(LogLevel.Trace, string.Format("Deleting Subscription for uri {0}", uri));
-                var response = await this.serviceBase.DeleteAsync(uri, accessToken, _clientContext.CookieContainer);
+                var response = await this.serviceBase.DeleteAsync(uri, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Info : LogLevel.Error,
                     response.IsSuccessStatusCode
                         ? string.Format("Subscription deleted successfully for uri {0}", uri)
@@ -555,7 +555,7 @@ namespace OpenApiClientLib.ServiceProxy
                 _logger.Log(LogLevel.Debug, string.Format("Post call for uri {0}", uri));
                 // The request body is logged only at Trace level.
                 _logger.Log(LogLevel.Trace, string.Format("Body Data for uri {0} is {1}", uri, body));
-                var response = await this.serviceBase.PostAsync(uri, accessToken, newObj, _clientContext.CookieContainer);
+                var response = await this.serviceBase.PostAsync(uri, accessToken, newObj, _clientContext.CookieContainer).ConfigureAwait(false);
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Info : LogLevel.Error,
                     response.IsSuccessStatusCode
                         ? string.Format("Data successfully posted for uri {0}", uri)
@@ -593,7 +593,7 @@ namespace OpenApiClientLib.ServiceProxy
                 _logger.Log(LogLevel.Trace, string.Format("Updating data for uri {0}", uri));
                 // Here the body is parsed inside the try block, so malformed JSON is logged and
                 // rethrown.
-                var response = await this.serviceBase.PutAsync(uri, accessToken, Newtonsoft.Json.JsonConvert.DeserializeObject(body), _clientContext.CookieContainer);
+                var response = await this.serviceBase.PutAsync(uri, accessToken, Newtonsoft.Json.JsonConvert.DeserializeObject(body), _clientContext.CookieContainer).ConfigureAwait(false);
                 // The failure message reads the reply body synchronously.
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Info : LogLevel.Error,
                     response.IsSuccessStatusCode
@@ -627,7 +627,7 @@ namespace OpenApiClientLib.ServiceProxy
             try
             {
                 _logger.Log(LogLevel.Trace, string.Format("Patching data for uri {0}", uri));
-                var response = await this.serviceBase.PatchAsync(uri, accessToken, Newtonsoft.Json.JsonConvert.DeserializeObject(body), _clientContext.CookieContainer);
+                var response = await this.serviceBase.PatchAsync(uri, accessToken, Newtonsoft.Json.JsonConvert.DeserializeObject(body), _clientContext.CookieContainer).ConfigureAwait(false);
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Debug : LogLevel.Error,
                     response.IsSuccessStatusCode
                         ? string.Format("Data successfully patched for uri {0}", uri)
@@ -659,7 +659,7 @@ namespace OpenApiClientLib.ServiceProxy
             try
             {
                 _logger.Log(LogLevel.Debug, string.Format("Deleting data for uri {0}", uri));
-                var response = await this.serviceBase.DeleteAsync(uri, accessToken, _clientContext.CookieContainer);
+                var response = await this.serviceBase.DeleteAsync(uri, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Info : LogLevel.Error,
                     response.IsSuccessStatusCode
                         ? string.Format("Data successfully deleted for uri {0} with status code {1}", uri, response.StatusCode)

@@ -136,7 +136,7 @@ namespace OpenApiClientLib.ServiceProxy
             // It is awaited only after the account fields are applied, and not at all when
             // accounts come back null.
             var currencyTask = GetDefaultCurrency();
-            dynamic accounts = await GetAccounts();
+            dynamic accounts = await GetAccounts().ConfigureAwait(false);
             if (accounts == null)
             {
                 return false;
@@ -147,7 +147,7 @@ namespace OpenApiClientLib.ServiceProxy
             // account key and the client key.
             _clientContext.AccountKey = accounts.Data[0].AccountKey;
             _clientContext.ClientKey = accounts.Data[0].ClientKey;
-            var currency = await currencyTask;
+            var currency = await currencyTask.ConfigureAwait(false);
             // GetDefaultCurrency returns null on a failed or throwing request, so this line needs
             // a successful clients/me response.
             _clientContext.DefaultCurrency = currency.DefaultCurrency;
@@ -287,10 +287,10 @@ namespace OpenApiClientLib.ServiceProxy
                 string accessToken = _clientContext.AccessToken;
                 var fullUrl = new Uri(baseUri, "port/v1/users/me");
 
-                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer);
+                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
                 if (message.IsSuccessStatusCode)
                 {
-                    var content = await message.Content.ReadAsStringAsync();
+                    var content = await message.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     var response = JsonConvert.DeserializeObject<UserResponse>(content);
                     _logger.Log(LogLevel.Trace, string.Format("Logged In User data {0}", content));
@@ -322,10 +322,10 @@ namespace OpenApiClientLib.ServiceProxy
                 string accessToken = _clientContext.AccessToken;
                 var fullUrl = new Uri(baseUri, "port/v1/accounts/me");
 
-                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer);
+                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
                 if (message.IsSuccessStatusCode)
                 {
-                    var content = await message.Content.ReadAsStringAsync();
+                    var content = await message.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     var response = JsonConvert.DeserializeObject<AccountResponse>(content);
                     _logger.Log(LogLevel.Trace, string.Format("accounts data {0}", content));
@@ -378,10 +378,10 @@ namespace OpenApiClientLib.ServiceProxy
                 var accessToken = _clientContext.AccessToken;
                 var fullUrl = new Uri(baseUri, "port/v1/clients/me");
 
-                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer);
+                var message = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
                 if (message.IsSuccessStatusCode)
                 {
-                    var content = await message.Content.ReadAsStringAsync();
+                    var content = await message.Content.ReadAsStringAsync().ConfigureAwait(false);
                     _logger.Log(LogLevel.Trace, $"client information received sucessfully..{content}");
                     return JsonConvert.DeserializeObject(content);
                 }

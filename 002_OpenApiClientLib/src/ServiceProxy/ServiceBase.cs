@@ -23,7 +23,7 @@ namespace OpenApiClientLib.ServiceProxy
         {
             // Because request is dynamic, this call is bound at runtime, so an unmatched overload
             // fails only when executed.
-            var response = await _httpHelpers.PostAsync(uri, accessToken, request, cookieContainer);
+            var response = await _httpHelpers.PostAsync(uri, accessToken, request, cookieContainer).ConfigureAwait(false);
             // Any status outside 200–299 counts as an error.
             if (!response.IsSuccessStatusCode)
             {
@@ -34,7 +34,7 @@ namespace OpenApiClientLib.ServiceProxy
         }
         public async Task<HttpResponseMessage> GetAsync(Uri uri, string accessToken, CookieContainer cookieContainer = null)
         {
-            var response = await _httpHelpers.GetAsync(uri, accessToken, cookieContainer);
+            var response = await _httpHelpers.GetAsync(uri, accessToken, cookieContainer).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 RaiseHttpError(response);
@@ -44,7 +44,7 @@ namespace OpenApiClientLib.ServiceProxy
         }
         public async Task<HttpResponseMessage> DeleteAsync(Uri uri, string accessToken, CookieContainer cookieContainer = null)
         {
-            var response = await _httpHelpers.DeleteAsync(uri, accessToken, cookieContainer);
+            var response = await _httpHelpers.DeleteAsync(uri, accessToken, cookieContainer).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 RaiseHttpError(response);
@@ -54,7 +54,7 @@ namespace OpenApiClientLib.ServiceProxy
         }
         public async Task<HttpResponseMessage> PutAsync(Uri uri, string accessToken, dynamic request, CookieContainer cookieContainer = null)
         {
-            var response = await _httpHelpers.PutAsync(uri, accessToken, request, cookieContainer);
+            var response = await _httpHelpers.PutAsync(uri, accessToken, request, cookieContainer).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 RaiseHttpError(response);
@@ -64,7 +64,7 @@ namespace OpenApiClientLib.ServiceProxy
         }
         public async Task<HttpResponseMessage> PatchAsync(Uri uri, string accessToken, dynamic request, CookieContainer cookieContainer = null)
         {
-            var response = await _httpHelpers.PatchAsync(uri, accessToken, request, cookieContainer);
+            var response = await _httpHelpers.PatchAsync(uri, accessToken, request, cookieContainer).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 RaiseHttpError(response);

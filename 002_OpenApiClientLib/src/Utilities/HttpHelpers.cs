@@ -62,7 +62,7 @@ namespace OpenApiClientLib.Utilities
                    "Bearer", accessToken);
             }
 
-            var task = await client.GetAsync(uri);
+            var task = await client.GetAsync(uri).ConfigureAwait(false);
             if (!task.IsSuccessStatusCode)
             {
                 LogRequestInfo(uri, string.Empty, task);
@@ -80,7 +80,7 @@ namespace OpenApiClientLib.Utilities
             // Add authorization header
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
-            var task = await client.DeleteAsync(uri);
+            var task = await client.DeleteAsync(uri).ConfigureAwait(false);
             if (!task.IsSuccessStatusCode)
             {
                 LogRequestInfo(uri, string.Empty, task);
@@ -109,7 +109,7 @@ namespace OpenApiClientLib.Utilities
             // does not depend on the disposed content.
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
-                var task = await client.PostAsync(uri, content);
+                var task = await client.PostAsync(uri, content).ConfigureAwait(false);
                 if (!task.IsSuccessStatusCode)
                 {
                     LogRequestInfo(uri, req, task);
@@ -136,7 +136,7 @@ namespace OpenApiClientLib.Utilities
 
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
-                var task = await client.PutAsync(uri, content);
+                var task = await client.PutAsync(uri, content).ConfigureAwait(false);
                 if (!task.IsSuccessStatusCode)
                 {                  
                     LogRequestInfo(uri, req, task);
@@ -164,7 +164,7 @@ namespace OpenApiClientLib.Utilities
             // .NET Framework 4.8 has no HttpClient.PatchAsync, so the PATCH request is built by
             // hand and sent through SendAsync.
             var httpRequestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), uri) { Content = content };
-            var task = await client.SendAsync(httpRequestMessage);
+            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
 
             if (!task.IsSuccessStatusCode)
             {

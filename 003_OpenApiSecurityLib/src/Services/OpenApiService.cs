@@ -32,7 +32,7 @@ namespace OpenApiSecurityLib.Services
 
             logger.Log(LogLevel.Trace, string.Format("Calling {0} to process authorization code", authorizationServerUrl));
 
-            return await restClient.PostAsync<OpenApiOAuth2TokenResponse>(authorizationServerUrl, content, headers);
+            return await restClient.PostAsync<OpenApiOAuth2TokenResponse>(authorizationServerUrl, content, headers).ConfigureAwait(false);
         }
 
         public static async Task<OpenApiOAuth2TokenResponse> ProcessRefreshTokenRequest(string authorizationServerUrl, string applicationKey, string applicationSecret, string refreshToken, ILogger logger, IRestClient restClient)
@@ -52,7 +52,7 @@ namespace OpenApiSecurityLib.Services
 
             logger.Log(LogLevel.Debug, string.Format("Calling {0} to process refresh token", authorizationServerUrl));
 
-            return await restClient.PostAsync<OpenApiOAuth2TokenResponse>(authorizationServerUrl, content, headers);
+            return await restClient.PostAsync<OpenApiOAuth2TokenResponse>(authorizationServerUrl, content, headers).ConfigureAwait(false);
         }
 
         private static string CreateBasicAuthenticationHeader(string applicationKey, string applicationSecret)

@@ -64,7 +64,7 @@ namespace OpenApiSecurityLib.Services
         /// </summary>
         public async Task<T> GetAsync<T>(string resource, object urlContent, object headers) where T : class
         {
-            return await this.SendAsync<T>(resource, HttpMethod.Get, urlContent, headers);
+            return await this.SendAsync<T>(resource, HttpMethod.Get, urlContent, headers).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace OpenApiSecurityLib.Services
         /// </summary>
         public async Task<T> PostAsync<T>(string resource, object urlContent, object headers) where T : class
         {
-            return await this.SendAsync<T>(resource, HttpMethod.Post, urlContent, headers);
+            return await this.SendAsync<T>(resource, HttpMethod.Post, urlContent, headers).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace OpenApiSecurityLib.Services
                 }
 
 
-                var response = await _httpClient.SendAsync(msg);
+                var response = await _httpClient.SendAsync(msg).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     // A non-success status throws before the body is read, carrying the status

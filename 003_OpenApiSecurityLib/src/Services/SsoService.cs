@@ -287,7 +287,7 @@ namespace OpenApiSecurityLib.Services
         {
             _logger.Log(LogLevel.Debug, "Calling Authorization Server to exchange authorization code for token.");
 
-            return await OpenApiService.ProcessAuthorizationCodeRequest(_config.AuthServerUrl, _config.AppKey, _config.AppSecret, authorizationCode, _logger, _restClient);
+            return await OpenApiService.ProcessAuthorizationCodeRequest(_config.AuthServerUrl, _config.AppKey, _config.AppSecret, authorizationCode, _logger, _restClient).ConfigureAwait(false);
         }
 
         private void StoreTokenResponse(OpenApiOAuth2TokenResponse result)
