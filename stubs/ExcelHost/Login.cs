@@ -1,19 +1,20 @@
 // The host's `login` command: the browser's part of signing in, which the add-in's login window
-// (WPF and WebView2, which do not run here) does in Excel: see README.
+// (WPF and WebView2, which do not run here) does in Excel, handed to the add-in's SsoService as
+// its page handler hands it: see README.
 using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using Microsoft.Practices.Unity;
-using OpenApiClientLib.Contract;
 using OpenApiSecurityLib.Infrastructure;
 using OpenApiSecurityLib.Models;
 using OpenApiSecurityLib.Models.OAuth2.SSO.WPF.Models;
 using OpenApiSecurityLib.Services;
-using Settings;
 using ZenreVex;
 using ZenreVex.Application;
 
@@ -22,11 +23,19 @@ namespace ExcelHost
     public static class Login
     {
         /// <summary>
-        /// Posts the add-in's SAML request to the sign-in page, signs in there, reads the
-        /// authorization code from the page it answers with, and hands the code to the add-in's
-        /// own exchange and token storage, as SsoService does after its page.
+        /// Signs in on the sign-in page and hands what the Idp page holds to the add-in's SsoService.
         /// </summary>
         public static void SignIn(string user, string password)
+        {
+            var page = IdpPage(user, password);
+            if (page != null) HandOver(page);
+        }
+
+        /// <summary>
+        /// Posts the add-in's SAML request to the sign-in page, signs in there and reads the SAML
+        /// token and authorization code from the Idp page it answers with; null when signing in failed.
+        /// </summary>
+        public static AuthenticationTokenCompletedEventArgs IdpPage(string user, string password)
         {
             var config = DIEngine.Container.Resolve<IConfigSetting>();
             var signInUrl = HttpHelper.AddToUrlPath(HttpHelper.AddToUrlPath(config.SsoIdentityProviderUrl, "authnrequest"), "en");
@@ -53,9 +62,10 @@ namespace ExcelHost
                 if (!state.Contains("service=IDP") || token.Length == 0)
                 {
                     Console.WriteLine("login: signing in failed: " + Regex.Match(page, "<p[^>]*>([^<]*)</p>").Groups[1].Value);
-                    return;
+                    return null;
                 }
-                Exchange(AuthorizationCode(Encoding.UTF8.GetString(Convert.FromBase64String(token))), config);
+                var samlToken = Encoding.UTF8.GetString(Convert.FromBase64String(token));
+                return new AuthenticationTokenCompletedEventArgs(samlToken, AuthorizationCode(samlToken), null);
             }
         }
 
@@ -75,23 +85,38 @@ namespace ExcelHost
         }
 
         /// <summary>
-        /// The code for a token through the add-in's OpenApiService, stored as SsoService stores it.
+        /// Hands the Idp page's token and code to the add-in's own SsoService as its page handler
+        /// does, with OnAuthenticationTokenReceived attached as LogIn attaches it (both are
+        /// non-public or behind WebView2, so reached by reflection, in the host only). SsoService
+        /// exchanges the code, stores the token, starts its refresh timer and raises LoginSuccess;
+        /// the command waits, letting open windows work, until the token is stored.
         /// </summary>
-        private static void Exchange(string authorizationCode, IConfigSetting config)
+        private static void HandOver(AuthenticationTokenCompletedEventArgs args)
         {
-            var result = OpenApiService.ProcessAuthorizationCodeRequest(config.AuthorizationServerUrl, AppSettings.ApplicationKey, AppSettings.ApplicationSecret,
-                authorizationCode, DIEngine.Container.Resolve<ILogger>(), DIEngine.Container.Resolve<IRestClient>()).Result;
-            var stored = DIEngine.Container.Resolve<ITokenStorageService>().SetToken(new OpenApiOAuth2Token
+            var sso = DIEngine.Container.Resolve<ISsoService>();
+            var storage = DIEngine.Container.Resolve<ITokenStorageService>();
+            const BindingFlags nonPublic = BindingFlags.NonPublic | BindingFlags.Instance;
+            var completed = sso.GetType().GetEvent("AuthenticationTokenCompleted", nonPublic);
+            var received = Delegate.CreateDelegate(completed.EventHandlerType, sso, sso.GetType().GetMethod("OnAuthenticationTokenReceived", nonPublic));
+            completed.GetRemoveMethod(true).Invoke(sso, new object[] { received });
+            completed.GetAddMethod(true).Invoke(sso, new object[] { received });
+
+            var stored = new ManualResetEvent(false);
+            EventHandler onStored = (sender, e) => stored.Set();
+            storage.OnTokenAcquired += onStored;
+            try
             {
-                AccessToken = result.AccessToken,
-                ExpireDate = DateTime.UtcNow.AddSeconds(result.ExpiresIn),
-                ExpiresIn = result.ExpiresIn,
-                Type = result.TokenType,
-                RefreshToken = result.RefreshToken,
-                RefreshTokenExpiresIn = result.RefreshTokenExpiresIn,
-                RefreshTokenExpireDate = DateTime.UtcNow.AddSeconds(result.RefreshTokenExpiresIn)
-            });
-            Console.WriteLine(stored ? "login: token stored" : "login: the token was refused");
+                // What OnAuthenticationTokenCompleted does when no page request is left to dispose:
+                // it raises the event. Under Mono that method does not load (it names the WebView2
+                // request type).
+                ((Delegate)sso.GetType().GetField("AuthenticationTokenCompleted", nonPublic).GetValue(sso)).DynamicInvoke(sso, args);
+                for (var end = DateTime.UtcNow.AddSeconds(10); !stored.WaitOne(50) && DateTime.UtcNow < end;) Program.Forms.Pump();
+            }
+            finally
+            {
+                storage.OnTokenAcquired -= onStored;
+            }
+            Console.WriteLine(stored.WaitOne(0) ? "login: token stored" : "login: the token was refused");
         }
     }
 }

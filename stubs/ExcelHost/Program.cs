@@ -202,7 +202,7 @@ namespace ExcelHost
         }
 
         /// <summary>Lets the add-in's open WinForms windows work between commands (under Xvfb).</summary>
-        private static class Forms
+        internal static class Forms
         {
             private static bool _broken;
 

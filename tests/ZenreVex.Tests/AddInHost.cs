@@ -1,3 +1,8 @@
+using Microsoft.Practices.Unity;
+using OpenApiClientLib.Contract;
+using OpenApiSecurityLib.Models;
+using OpenApiSecurityLib.Services;
+using Settings;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -7,6 +12,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using ZenreVex.Application;
 
 namespace ZenreVex.Tests
 {
@@ -103,11 +109,15 @@ namespace ZenreVex.Tests
         }
 
         /// <summary>
-        /// Signs in in this process as the host's login command does, and waits for the session.
+        /// Signs in in this process: the host's login page, then the code exchange and token
+        /// storage that SsoService does (it does not load in this process); waits for the session.
         /// </summary>
         public static void SignInHere(string user, string password, string clientKey)
         {
-            ExcelHost.Login.SignIn(user, password);
+            var config = DIEngine.Container.Resolve<IConfigSetting>();
+            var token = OpenApiService.ProcessAuthorizationCodeRequest(config.AuthorizationServerUrl, AppSettings.ApplicationKey, AppSettings.ApplicationSecret,
+                ExcelHost.Login.IdpPage(user, password).AuthorizationCode, DIEngine.Container.Resolve<ILogger>(), DIEngine.Container.Resolve<IRestClient>()).Result;
+            DIEngine.Container.Resolve<ITokenStorageService>().SetToken(new OpenApiOAuth2Token { AccessToken = token.AccessToken, RefreshToken = token.RefreshToken, ExpireDate = DateTime.UtcNow.AddSeconds(token.ExpiresIn) });
             for (int i = 0; i < 100 && ZenreVex.Application.UserDefinedFunctions.OpenApiGetClientKey() != clientKey; i++) Thread.Sleep(100);
         }
 

@@ -13,7 +13,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void SubscriptionsShowTheirRowsAndFollowTheServer()
         {
-            var output = AddInHost.Run("login alice alice-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2",
                 "set A1 =RENMEBEXTraderGetSubscription(\"trade/v1/infoprices/subscriptions\",\"\",\"{\"\"Uic\"\":\"\"1002\"\",\"\"Arguments\"\":{\"\"Uics\"\":\"\"1002,1003\"\",\"\"AssetType\"\":\"\"Stock\"\"}}\")",
                 "set A10 =RENMEBEXTraderGetSubscription(\"port/v1/orders/subscriptions\",\"\",\"{\"\"Uic\"\":\"\"\"\",\"\"Arguments\"\":{\"\"ClientKey\"\":\"\"ck-alice\"\"}}\")",
                 "wait 4", "sheet", "!post http://127.0.0.1:5080/admin/price?Uic=1002&AssetType=Stock&Bid=31&Ask=31.5",
@@ -34,7 +34,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void ReferenceDataShowsForEachQueryAndTheErrorPathsShowTheCodesText()
         {
-            var output = AddInHost.Run("login alice alice-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2",
                 "set A1 =RENMEBEXTraderGetRefData(\"ref/v1/instruments\",\"{\"\"AssetTypes\"\":\"\"Stock\"\"}\")",
                 "set A5 =RENMEBEXTraderGetRefData(\"ref/v1/instruments\",\"{\"\"AssetTypes\"\":\"\"Etf\"\"}\")",
                 "set A8 =RENMEBEXTraderGetRefData(\"ref/v1/instruments\",\"{\"\"AssetTypes\"\":\"\"Bond\"\"}\")",

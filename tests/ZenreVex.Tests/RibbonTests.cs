@@ -38,7 +38,7 @@ namespace ZenreVex.Tests
             Assert.StartsWith("=OpenAPISubscribe(", subscription.Formula);
             Assert.Contains("port/v1/orders/subscriptions", subscription.Formula);
 
-            var output = AddInHost.Run("login alice alice-pass", "wait 2", "set B2 " + get.Formula, "set E2 " + subscription.Formula, "wait 3", "sheet");
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2", "set B2 " + get.Formula, "set E2 " + subscription.Formula, "wait 3", "sheet");
             Assert.Contains("B3: EUR", output);
             Assert.Contains("E2: OrderId", output);
             Assert.Contains("F3: 100   {=OPENAPISUBSCRIBERTD(", output);
@@ -80,7 +80,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void AfterAboutHasOpenedSignInFormulasOrdersAndSubscriptionsStillAnswer()
         {
-            var output = AddInHost.Run("press btnAbout", "wait 1", "login bob bob-pass", "wait 2",
+            var output = AddInHost.Run("press btnAbout", "wait 1", "press btnLogin", "login bob bob-pass", "wait 2",
                 "set A1 =OpenAPIGet(\"port/v1/clients/me\",\"ClientKey\")",
                 "set C1 =OpenAPISubscribe(\"port/v1/orders/subscriptions\",\"ClientKey:ck-bob\",\"\",\"OrderId,Amount\")", "wait 3",
                 "set A2 =OpenAPIPost(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,Uic:1002,AssetType:Stock,BuySell:Buy,Amount:6,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
@@ -96,7 +96,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void TheTraceToggleAddsTraceMessagesToTheLog()
         {
-            var output = AddInHost.Run("login alice alice-pass", "wait 2", "set A1 =OpenAPIGet(\"port/v1/users/me\",\"UserKey\")",
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2", "set A1 =OpenAPIGet(\"port/v1/users/me\",\"UserKey\")",
                 "press tglTrace", "set A2 =OpenAPIGet(\"port/v1/clients/me\",\"ClientKey\")");
             var log = AddInHost.Log();
 

@@ -24,14 +24,17 @@ namespace ZenreVex.Tests
         [Fact]
         public void TheSessionFunctionsAnswerOnlyAfterSigningIn()
         {
-            var output = AddInHost.Run("set A1 =OpenAPIGetClientKey()", "login alice wrong", "set A2 =OpenAPIGetClientKey()",
+            var output = AddInHost.Run("set A1 =OpenAPIGetClientKey()", "press btnLogin", "login alice wrong", "set A2 =OpenAPIGetClientKey()", "sheet",
                 "login alice alice-pass", "wait 2", "set A3 =OpenAPIGetClientKey()", "set A4 =OpenAPIGetAccountKey()",
-                "set A5 =OpenAPIGetAccountKey(\"9100001-EUR-2\")", "set A6 =OpenAPIGetContextId()", "sheet");
+                "set A5 =OpenAPIGetAccountKey(\"9100001-EUR-2\")", "set A6 =OpenAPIGetContextId()", "press btnRefreshAll", "wait 1", "sheet");
+            var sheets = output.Split(new[] { "> sheet" }, StringSplitOptions.None);
 
-            Assert.Contains("A1: You are unauthorized.", output);
+            Assert.Contains("A1: You are unauthorized.", sheets[1]);
             Assert.Contains("login: signing in failed: Wrong user name or password.", output);
-            Assert.Contains("A2: You are unauthorized.", output);
+            Assert.Contains("A2: You are unauthorized.", sheets[1]);
             Assert.Contains("login: token stored", output);
+            Assert.Contains("ribbon: btnRefreshAll enabled=True", output);
+            Assert.Contains("A1: ck-alice", sheets[2]);
             Assert.Contains("A3: ck-alice", output);
             Assert.Contains("A4: ak-alice-1", output);
             Assert.Contains("A5: ak-alice-2", output);

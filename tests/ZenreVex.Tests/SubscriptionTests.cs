@@ -21,7 +21,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void SubscribedRowsFollowTheServersChangesWithoutARefresh()
         {
-            var output = AddInHost.Run("login bob bob-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login bob bob-pass", "wait 2",
                 "set F1 =OpenAPIPost(\"trade/v2/orders\",\"" + Order.Replace("AMOUNT", "7") + "\")", "wait 1",
                 SubscribeOrders,
                 "set J1 =OpenAPISubscribe(\"port/v1/balances/subscriptions\",\"ClientKey:ck-bob,AccountKey:ak-bob-1\",\"\",\"CashBalance,Currency\")",
@@ -40,7 +40,7 @@ namespace ZenreVex.Tests
             Assert.Matches("A[0-9]+: " + second + "   {=OPENAPISUBSCRIBERTD", sheets[2]);
             Assert.Matches("C[0-9]+: 8   {=OPENAPISUBSCRIBERTD", sheets[2]);
 
-            output = AddInHost.Run("login bob bob-pass", "wait 2", SubscribeOrders, "wait 3", "sheet",
+            output = AddInHost.Run("press btnLogin", "login bob bob-pass", "wait 2", SubscribeOrders, "wait 3", "sheet",
                 "set F1 =OpenAPIPatch(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,OrderId:" + first + ",Amount:9,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
                 "set F2 =OpenAPIDelete(\"trade/v2/orders/" + second + "?AccountKey=ak-bob-1\")", "wait 3", "sheet",
                 "set A1", "wait 7");
@@ -56,7 +56,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void ASubscriptionTheServerDropsIsMadeAgainAndOneItRefusesShowsWhy()
         {
-            var output = AddInHost.Run("login alice alice-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2",
                 "set A1 =OpenAPISubscribe(\"port/v1/balances/subscriptions\",\"ClientKey:ck-alice,AccountKey:ak-alice-2\",\"\",\"CashBalance,Currency\")",
                 "set E1 =OpenAPISubscribe(\"port/v1/orders\",\"ClientKey:ck-alice\",\"\",\"OrderId\")", "wait 7", "sheet",
                 "!post http://127.0.0.1:5080/admin/reset-subscriptions", "wait 4", "sheet");

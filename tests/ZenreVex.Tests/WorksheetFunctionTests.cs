@@ -18,7 +18,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void GetFunctionsFillTheirCellsWithTheRequestedFields()
         {
-            var output = AddInHost.Run("login alice alice-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login alice alice-pass", "wait 2",
                 "set A1 =OpenAPIGet(\"/openapi/port/v1/balances/me\",\"CashBalance,Currency\")",
                 "array A3:C4 =OpenAPIGet(" + Orders + ")",
                 "array A6:B6 =OpenAPIGetAsync(\"port/v1/clients/me\",\"ClientKey,DefaultCurrency\")",
@@ -43,7 +43,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void WritesChangeTheServersOrdersAndRefreshShowsThem()
         {
-            var output = AddInHost.Run("login bob bob-pass", "wait 2",
+            var output = AddInHost.Run("press btnLogin", "login bob bob-pass", "wait 2",
                 "array A1:C3 =OpenAPIGet(" + Orders + ")",
                 "set E1 =OpenAPIPost(\"trade/v2/orders\"," + NewOrder + ")",
                 "set E2 =OpenAPIPost(\"trade/v2/orders\"," + NewOrder + ")", "wait 1", "sheet",
@@ -56,7 +56,7 @@ namespace ZenreVex.Tests
             Assert.Contains(": " + placed[0] + "   {", sheets[2]);
             Assert.Contains(": " + placed[1] + "   {", sheets[2]);
 
-            output = AddInHost.Run("login bob bob-pass", "wait 2",
+            output = AddInHost.Run("press btnLogin", "login bob bob-pass", "wait 2",
                 "array A1:C3 =OpenAPIGet(" + Orders + ")",
                 "set E3 =OpenAPIPatch(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,OrderId:" + placed[0] + ",Amount:30,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
                 "set E4 =OpenAPIDelete(\"trade/v2/orders/" + placed[1] + "?AccountKey=ak-bob-1\")", "wait 1", "sheet",
@@ -74,7 +74,7 @@ namespace ZenreVex.Tests
         {
             var fields = string.Join(",", Enumerable.Range(1, 21).Select(i => "F" + i));
             var output = AddInHost.Run("set A1 =OpenAPIGet(\"port/v1/orders/me\",\"OrderId\")",
-                "login alice alice-pass", "wait 2",
+                "press btnLogin", "login alice alice-pass", "wait 2",
                 "set A2 =OpenAPIGet(\"\",\"OrderId\")",
                 "set A3 =OpenAPIGetAutoResize(\"port/v1/orders/me\",\"" + fields + "\",TRUE)",
                 "set A4 =OpenAPIPost(\"charts/v1/charts/subscriptions\",\"{A:B}\")",
