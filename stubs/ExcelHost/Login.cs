@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Microsoft.Practices.Unity;
+using OpenApiClientLib.Application;
 using OpenApiSecurityLib.Infrastructure;
 using OpenApiSecurityLib.Models;
 using OpenApiSecurityLib.Models.OAuth2.SSO.WPF.Models;
@@ -89,7 +90,8 @@ namespace ExcelHost
         /// does, with OnAuthenticationTokenReceived attached as LogIn attaches it (both are
         /// non-public or behind WebView2, so reached by reflection, in the host only). SsoService
         /// exchanges the code, stores the token, starts its refresh timer and raises LoginSuccess;
-        /// the command waits, letting open windows work, until the token is stored.
+        /// the command waits, letting open windows work, until the token is stored and the session
+        /// that it starts has read the accounts, as a user would before going on.
         /// </summary>
         private static void HandOver(AuthenticationTokenCompletedEventArgs args)
         {
@@ -110,7 +112,8 @@ namespace ExcelHost
                 // it raises the event. Under Mono that method does not load (it names the WebView2
                 // request type).
                 ((Delegate)sso.GetType().GetField("AuthenticationTokenCompleted", nonPublic).GetValue(sso)).DynamicInvoke(sso, args);
-                for (var end = DateTime.UtcNow.AddSeconds(10); !stored.WaitOne(50) && DateTime.UtcNow < end;) Program.Forms.Pump();
+                var session = DIEngine.Container.Resolve<ApiClient>().PortfolioService;
+                for (var end = DateTime.UtcNow.AddSeconds(10); !(stored.WaitOne(50) && session.WaitForLogin(0)) && DateTime.UtcNow < end;) Program.Forms.Pump();
             }
             finally
             {
