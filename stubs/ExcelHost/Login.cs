@@ -111,7 +111,7 @@ namespace ExcelHost
                 // What OnAuthenticationTokenCompleted does when no page request is left to dispose:
                 // it raises the event. Under Mono that method does not load (it names the WebView2
                 // request type).
-                ((Delegate)sso.GetType().GetField("AuthenticationTokenCompleted", nonPublic).GetValue(sso)).DynamicInvoke(sso, args);
+                ((EventHandler<AuthenticationTokenCompletedEventArgs>)sso.GetType().GetField("AuthenticationTokenCompleted", nonPublic).GetValue(sso))(sso, args);
                 var session = DIEngine.Container.Resolve<ApiClient>().PortfolioService;
                 for (var end = DateTime.UtcNow.AddSeconds(10); !(stored.WaitOne(50) && session.WaitForLogin(0)) && DateTime.UtcNow < end;) Program.Forms.Pump();
             }
