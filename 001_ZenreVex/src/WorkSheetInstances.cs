@@ -85,7 +85,7 @@ namespace ZenreVex
         {
             try
             {
-                var workbook = worksheet.Application.ActiveWorkbook;
+                var workbook = (Workbook)worksheet.Parent;
                 var moduleName = string.IsNullOrEmpty(worksheet.CodeName)
                                            ? worksheet.Name
                                            : worksheet.CodeName;

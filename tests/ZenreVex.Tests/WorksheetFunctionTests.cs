@@ -58,7 +58,7 @@ namespace ZenreVex.Tests
 
             output = AddInHost.Run("press btnLogin", "login bob bob-pass", "wait 2",
                 "array A1:C3 =OpenAPIGet(" + Orders + ")",
-                "set E3 =OpenAPIPatch(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,OrderId:" + placed[0] + ",Amount:30,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
+                "set E3 =OpenAPIPatch(\"trade/v2/orders\",\"{AccountKey:ak-bob-1,OrderId:" + placed[0] + ",ExternalReference:my,ref,Amount:30,OrderType:Limit,OrderPrice:5,OrderDuration:{DurationType:DayOrder}}\")",
                 "set E4 =OpenAPIDelete(\"trade/v2/orders/" + placed[1] + "?AccountKey=ak-bob-1\")", "wait 1", "sheet",
                 "set G2 =OpenAPIRefreshCurrentSheetFormula()", "wait 2", "sheet");
             sheets = output.Split(new[] { "> sheet" }, StringSplitOptions.None);

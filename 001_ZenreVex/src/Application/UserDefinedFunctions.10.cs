@@ -47,19 +47,21 @@ namespace ZenreVex.Application
 
                 Task removeEarlierSubscriptionTask = null;
                 // GetOrAdd never replaces the stored pair. A mismatch means the cell's uri or
-                // arguments changed since the last call, and the map still holds the earlier pair.
+                // arguments changed since the last call: the earlier pair is replaced below.
                 if (!excelSubscriptionHandler.CommandsByCell.GetOrAdd(currentCellRange, new KeyValuePair<string, string>(uri, arguments)).Equals(new KeyValuePair<string, string>(uri, arguments)))
                 {
                     KeyValuePair<string, string> earlierSubscription = excelSubscriptionHandler.CommandsByCell[currentCellRange];
+                    excelSubscriptionHandler.CommandsByCell[currentCellRange] = new KeyValuePair<string, string>(uri, arguments);
                     // The stored pair's key is the earlier uri. The earlier subscription is
                     // cleared only if a client is attached for it.
                     if (excelSubscriptionHandler.AttachedRenmebexClients.TryGetValue(earlierSubscription.Key, out var renmebexClient))
                     {
-                        // The clear runs in the background. The continuation below waits on this
-                        // task before setting up the new subscription.
+                        // The earlier refId is read now, before this call maps the cell to the new
+                        // one. The clear runs in the background; the continuation below waits on
+                        // this task before setting up the new subscription.
+                        excelSubscriptionHandler.ParentCellRange.TryGetValue(currentCellRange, out var earlierRefId);
                         removeEarlierSubscriptionTask = Task.Run(() =>
                         {
-                            excelSubscriptionHandler.ParentCellRange.TryGetValue(currentCellRange, out var earlierRefId);
                             excelSubscriptionHandler.ClearSubscription(earlierRefId);
                         });
                     }
@@ -67,7 +69,7 @@ namespace ZenreVex.Application
                 }
 
 
-                // This uses the arguments stored for the cell, not necessarily the ones passed in.
+                // This uses the arguments stored for the cell, which are the ones passed in.
                 string parametersList = string.Join(",", excelSubscriptionHandler.CommandsByCell.GetOrAdd(currentCellRange, new KeyValuePair<string, string>(uri, arguments)).Value);
 
                 // A linear scan for a refId already bound to the same body. If several match,
@@ -87,7 +89,8 @@ namespace ZenreVex.Application
                 }
                 else
                 {
-                    excelSubscriptionHandler.ParentCellRange.AddOrUpdate(currentCellRange, CellRefId(currentCell, uri, arguments), (k, v) => refId);
+                    refId = CellRefId(currentCell, uri, arguments);
+                    excelSubscriptionHandler.ParentCellRange.AddOrUpdate(currentCellRange, refId, (k, v) => refId);
                     excelSubscriptionHandler.ChildCellRange.AddOrUpdate(excelSubscriptionHandler.ParentCellRange[currentCellRange], currentCellRange, (k, v) => currentCellRange);
                     // Read back from the map so refId is whatever value the map actually holds for
                     // this cell.
@@ -234,9 +237,8 @@ namespace ZenreVex.Application
                     }
 
 
-                    _getPreviousResults.TryRemove(keyForGetRequest, out var removedValue2);
-
-                    if (_getPreviousResults.TryGetValue(keyForGetRequest, out var storedValue) && storedValue is KeyValuePair<string, Exception> previousValue)
+                    // The error marker of a failed request is read as it is removed.
+                    if (_getPreviousResults.TryRemove(keyForGetRequest, out var storedValue) && storedValue is KeyValuePair<string, Exception> previousValue)
                     {
 
 
@@ -314,7 +316,9 @@ namespace ZenreVex.Application
                                     if (subscriptionResponse != null)
                                     {
 
-                                        if (!(subscriptionResponse.Snapshot is JArray) && subscriptionResponse.Snapshot["Data"] != null && subscriptionResponse.Snapshot["Data"].Any() || subscriptionResponse.Snapshot != null)
+                                        // As on the first subscription, a JArray snapshot is no
+                                        // data, and a null one has nothing to lay out.
+                                        if (subscriptionResponse.Snapshot != null && !(subscriptionResponse.Snapshot is JArray))
                                             {
                                                 // This passes the response Fields, and the rewritten
                                                 // body, to SetUpRTD.
@@ -382,13 +386,14 @@ namespace ZenreVex.Application
                 if (!excelSubscriptionHandler.CommandsByCell.GetOrAdd(currentCellRange, new KeyValuePair<string, string>(uri, parameters)).Equals(new KeyValuePair<string, string>(uri, parameters)))
                 {
                     KeyValuePair<string, string> earlierSubscription = excelSubscriptionHandler.CommandsByCell[currentCellRange];
+                    excelSubscriptionHandler.CommandsByCell[currentCellRange] = new KeyValuePair<string, string>(uri, parameters);
                     Task removeEarlierSubscriptionTask = null;
                     if (excelSubscriptionHandler.AttachedRenmebexClients.TryGetValue(earlierSubscription.Key, out var renmebexClient))
                     {
+                        excelSubscriptionHandler.ParentCellRange.TryGetValue(currentCellRange, out var earlierRefId);
                         removeEarlierSubscriptionTask = Task.Run(() =>
                         {
-                            excelSubscriptionHandler.ParentCellRange.TryGetValue(currentCellRange, out var refId);
-                            excelSubscriptionHandler.ClearSubscription(refId);
+                            excelSubscriptionHandler.ClearSubscription(earlierRefId);
                         });
                     }
                     

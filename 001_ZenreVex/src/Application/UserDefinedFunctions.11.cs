@@ -19,9 +19,9 @@ namespace ZenreVex.Application
 
         public static void SubscribeFx(string arguments, string excelRefId, string[] columnHeaders, string parametersList, ISubscriptionDataHandler excelSubscriptionHandler, ExcelReference currentCell, Range currentCellRange)
         {
-            // Runs on a pool thread, so the calling routine returns before any rows are cleared or
-            // written.
-            Task.Run(() =>
+            // Queued as a macro, so the rows are cleared and written on Excel's main thread after
+            // the calling routine returns.
+            ExcelAsyncUtil.QueueAsMacro(() =>
             {
                 try
                 {
@@ -104,12 +104,11 @@ namespace ZenreVex.Application
                                                             currentCell.ColumnFirst + columnHeaders.Count() - 1,
                                                             currentCell.SheetId);
 
-                                            // The first item adds no offset. Each later item adds
-                                            // its own row count to the offset used by the next
-                                            // item. For example, with the anchor on row 10 and
-                                            // item 2 taking 3 rows, item 2 is written at row 12
-                                            // and item 3 at row 16.
-                                            rowTotal = i == 1 ? 0 : rowTotal + numberOfRows;
+                                            // Each item adds its rows beyond its first to the
+                                            // offset used by the next item. For example, with the
+                                            // anchor on row 10 and item 2 taking 3 rows, item 2 is
+                                            // written at row 12 and item 3 at row 15.
+                                            rowTotal += numberOfRows;
                                             if (el is JObject elObject)
                                             {
                                                 var uicToken = elObject.GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase);
@@ -141,7 +140,7 @@ namespace ZenreVex.Application
                                                 currentCell.ColumnFirst,
                                                 currentCell.ColumnFirst + columnHeaders.Count() - 1,
                                                 currentCell.SheetId);
-                                        rowTotal = i == 1 ? 0 : rowTotal + numberOfRows;
+                                        rowTotal += numberOfRows;
 
                                         Range rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
                                         string formula = string.Format(
@@ -159,7 +158,7 @@ namespace ZenreVex.Application
                                 // This branch handles a snapshot with no Data member. The whole
                                 // object is treated as a single item keyed by uniqueId.
                                 if (snapshot.Snapshot != null && !(snapshot.Snapshot is JArray) &&
-                                    (snapshot.Snapshot["Data"] == null && snapshot.Snapshot.Any() || snapshot.Snapshot["Data"].Any()))
+                                    (snapshot.Snapshot["Data"] == null && snapshot.Snapshot.Any() || snapshot.Snapshot["Data"] != null && snapshot.Snapshot["Data"].Any()))
                                 {
                                     var uic = snapshot.Snapshot.Value<string>(uniqueId);
                                     int numberOfRows = GetNumberOfRowsForRange(snapshot.Snapshot, parametersList, uniqueId, uic, excelRefId);
@@ -170,7 +169,7 @@ namespace ZenreVex.Application
                                             currentCell.ColumnFirst + columnHeaders.Count() - 1,
                                             currentCell.SheetId);
 
-                                    rowTotal = i == 1 ? 0 : rowTotal + numberOfRows;
+                                    rowTotal += numberOfRows;
                                     var rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
                                     string formula = string.Format(CultureInfo.InvariantCulture,
                                             @"=OPENAPISUBSCRIBERTD(""{0}"",""{1}"",""{2}"")",
@@ -193,7 +192,7 @@ namespace ZenreVex.Application
                                             currentCell.ColumnFirst,
                                             currentCell.ColumnFirst + columnHeaders.Count() - 1,
                                             currentCell.SheetId);
-                                    rowTotal = i == 1 ? 0 : rowTotal + numberOfRows;
+                                    rowTotal += numberOfRows;
                                     var rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
                                     string formula = string.Format(CultureInfo.InvariantCulture,
                                             @"=OPENAPISUBSCRIBERTD(""{0}"",""{1}"",""{2}"")",

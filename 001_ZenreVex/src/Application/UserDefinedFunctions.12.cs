@@ -162,7 +162,7 @@ namespace ZenreVex.Application
                 //Store our subscription and info related to it before returning the function.
                 DataBaseStoredObjects.MasterSubscriptions[_currentSubscribeType].TryAdd(subRefName, subscribeArguments);
 
-                XlCall.Excel(XlCall.xlUDF, "\"OPENAPISUBSCRIBERTD\"");
+                XlCall.Excel(XlCall.xlUDF, "OPENAPISUBSCRIBERTD");
 
                 string urlString = subscribeArguments["referenceId"].ToString();
                 object rtdReturn = RTD.Excel(_defaultRTDFunction, null, urlString, uic.ToString());
@@ -385,14 +385,16 @@ namespace ZenreVex.Application
                 while (possibleRange.Row + numberOfRowsInserted < currentRange.Row)
                 {
                     var newRow = possibleRange.Row + numberOfRowsInserted + 1;
+                    // The inserted rows shift the start once; later passes step one row.
+                    numberOfRowsInserted = 0;
 
                     var possibleCell = ((Worksheet)possibleRange.Worksheet).Cells[(object)newRow, (object)1];
 
 
 
-                    possibleRange = ((Worksheet)possibleRange.Worksheet).Range[possibleCell, possibleCell.Offset[possibleRange.Rows.Count, possibleRange.Columns.Count]];
+                    possibleRange = ((Worksheet)possibleRange.Worksheet).Range[possibleCell, possibleCell.Offset[possibleRange.Rows.Count - 1, possibleRange.Columns.Count - 1]];
 
-                    if (possibleRange.HasArray && possibleRange.FormulaArray is string arrayVersion)
+                    if (!(possibleRange.HasArray?.GetType() == typeof(DBNull)) && possibleRange.HasArray && possibleRange.FormulaArray is string arrayVersion)
                     {
                         if (arrayVersion.StartsWith("=" + _defaultRTDFunction + "(\"" + refID, StringComparison.OrdinalIgnoreCase))
                         {
@@ -406,7 +408,7 @@ namespace ZenreVex.Application
 
                 // If no match is found, the result falls back to A1 of the current sheet, not to
                 // currentRange.
-                if (possibleRange.HasArray && possibleRange.FormulaArray is string arrayVersions)
+                if (!(possibleRange.HasArray?.GetType() == typeof(DBNull)) && possibleRange.HasArray && possibleRange.FormulaArray is string arrayVersions)
                 {
                     if (arrayVersions.StartsWith("=" + _defaultRTDFunction + "(\"" + refID, StringComparison.OrdinalIgnoreCase))
                     {

@@ -100,13 +100,14 @@ namespace ZenreVex.Application
             if (!_refreshingSheetThroughFormula)
             {
                 _logger.Log(LogLevel.Information, "Refreshing all formulas of current worksheet.");
+                var currentApplication = ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application;
+                // The sheet is captured now. The sheet recalculated is the one active at call
+                // time, even if the user switches sheets before the macro runs. An active sheet
+                // that is no worksheet throws here, before the flag is raised.
+                Worksheet currentSheet = currentApplication.ActiveWorkbook.ActiveSheet;
                 // Unlike the full refresh, the flag is raised before queueing. A second call made
                 // before the macro runs is therefore ignored.
                 _refreshingSheetThroughFormula = true;
-                var currentApplication = ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application;
-                // The sheet is captured now. The sheet recalculated is the one active at call
-                // time, even if the user switches sheets before the macro runs.
-                Worksheet currentSheet = currentApplication.ActiveWorkbook.ActiveSheet;
                 ExcelAsyncUtil.QueueAsMacro(() =>
                 {
                     try
@@ -690,7 +691,7 @@ namespace ZenreVex.Application
                         }
                     if (t.Result != null)
                     {
-                        if ((!(t.Result.Snapshot is JArray) && t.Result.Snapshot["Data"] != null && t.Result.Snapshot["Data"].Any()) || t.Result.Snapshot != null)
+                        if (t.Result.Snapshot != null)
                         {
                             SetUpRTD(currentCell, currentCellRange, excelSubscriptionHandler, fields, excelRefId, columnHeaders, body);
                             // The stored body is the one without the reference id, keyed by the

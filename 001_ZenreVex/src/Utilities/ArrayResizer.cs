@@ -139,15 +139,18 @@ namespace ZenreVex.Utilities
         {
             Range resizeRange = ExcelUtilities.ConvertExcelReferenceToRange2(target);
 
-            var currentArray = resizeRange.FormulaArray;
+            // The formula is read from the target's first cell, which the current array holds
+            // whether the target is larger or smaller than it.
+            var currentArray = resizeRange.Cells[1, 1].FormulaArray;
 
-            // Clears the whole existing array the target belongs to. Unlike DeleteFormula, errors
-            // are not caught here: the failing job is already dequeued, and jobs behind it stay
-            // queued for the next run.
+            // Clears the whole existing array the target belongs to, then enters the formula
+            // again over the target. Unlike DeleteFormula, errors are not caught here: the
+            // failing job is already dequeued, and jobs behind it stay queued for the next run.
             if (resizeRange.HasArray)
             {
                 resizeRange.CurrentArray.ClearContents();
             }
+            resizeRange.FormulaArray = currentArray;
         }
     }
 }

@@ -93,7 +93,7 @@ namespace ZenreVex.Utilities
             bool exists = ZenreVex.Application.DIEngine.Container.Resolve<WorkSheetInstances>().CheckMacroExistsInSheet(worksheet, macroName);
             if (!exists)
             {
-                var workbook = worksheet.Application.ActiveWorkbook;
+                var workbook = (Workbook)worksheet.Parent;
                 var moduleName = string.IsNullOrEmpty(worksheet.CodeName)
                                            ? worksheet.Name
                                            : worksheet.CodeName;

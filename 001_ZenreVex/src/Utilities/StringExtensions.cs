@@ -21,8 +21,9 @@ namespace ZenreVex.Utilities
             var doubleQuote = '\'';
             var arArguments = input.Split(new[] { seperator });
 
-            foreach (var item in arArguments)
+            for (int index = 0; index < arArguments.Length; index++)
             {
+                var item = arArguments[index];
                 var keyvaluePair = item.Split(new[] { keyvalueSeperator });
 
                 //Add quotes only for the non-numeric strings
@@ -53,10 +54,8 @@ namespace ZenreVex.Utilities
                 }
 
                 //Dont add seperator char at the end
-                if (arArguments.Last() != item)
+                if (index != arArguments.Length - 1)
                 {
-                    // Last() compares by value, so an earlier item equal to the last one also gets
-                    // no separator after it.
                     quotedString.Append(seperator);
                 }
             }
@@ -144,7 +143,7 @@ namespace ZenreVex.Utilities
                             if (nextSpecialCharIndex > nextIndexCommaLocation && nextIndexCommaLocation > 0)
                             {
                                 var wordTillSpecialChar = input.Substring(nextSeperatorChar + 1, nextSpecialCharIndex);
-                                var lastIndex = nextInput.LastIndexOf(',');
+                                var lastIndex = wordTillSpecialChar.LastIndexOf(',');
 
                                 jsonResult.Append(',');
                                 jsonResult.Append(wordTillSpecialChar.Substring(0, lastIndex));

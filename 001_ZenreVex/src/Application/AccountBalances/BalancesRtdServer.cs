@@ -32,9 +32,9 @@ namespace ZenreVex.Application.AccountBalances
         {
             var refIdPrefix = topicInfo[0];
 
-            // Topics are keyed by the first topic argument. TryAdd keeps the first topic for a
-            // key, so later topics with the same key are never notified.
-            _balanceRtdTopics.TryAdd(refIdPrefix, topic);
+            // Topics are keyed by the first topic argument. The topic connected last for a key
+            // replaces an earlier one, which Excel has disconnected.
+            _balanceRtdTopics[refIdPrefix] = topic;
 
             return base.ConnectData(topic, topicInfo, ref newValues);
         }

@@ -4,6 +4,7 @@ using Microsoft.Practices.Unity;
 using ZenreVex.Application.Handlers;
 using ZenreVex.Utilities;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ZenreVex.Application.InstrumentSearch
 {
@@ -71,7 +72,7 @@ namespace ZenreVex.Application.InstrumentSearch
                     if (linkCount == 0) break;
                     // Remove 
                     foreach (var link in currentRange.Worksheet.Range[worksheet.Cells[currentRange.Row + replicatedRow, currentRange.Column + GetHeaders().Length],
-                                                     worksheet.Cells[currentRange.Row + replicatedRow, currentRange.Column + GetHeaders().Length + linkCount]].Cells.Hyperlinks)
+                                                     worksheet.Cells[currentRange.Row + replicatedRow, currentRange.Column + GetHeaders().Length + linkCount]].Cells.Hyperlinks.Cast<Hyperlink>().ToList())
                     {
                         ((Hyperlink)link).TextToDisplay = " ";
                         ((Hyperlink)link).Delete();

@@ -161,7 +161,7 @@ namespace ZenreVex.Application.RTDServer
 
         public void ClearBuffer()
         {
-            _buffer.Clear();
+            lock (_snapShotSync) _buffer.Clear();
             _logger.Log(LogLevel.Information, "Buffer is cleared");
         }
 
@@ -231,11 +231,12 @@ namespace ZenreVex.Application.RTDServer
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        _logger.Log(LogLevel.Error, ex);
                     }
 
-                    // The outer catch ignores every error so this line is always reached. If the
+                    // The outer catch logs every error and goes on, so this line is always reached. If the
                     // flag stayed set, no further pass would run.
                     _timerBusy = false;
                 });
@@ -531,8 +532,8 @@ namespace ZenreVex.Application.RTDServer
             if (snapShot == null)
             {
                 // Updates that arrive before AddSnapShot are held here and replayed by
-                // ApplyBufferedUpdates.
-                _buffer.Add(streamResponse);
+                // ApplyBufferedUpdates, under the same lock.
+                lock (_snapShotSync) _buffer.Add(streamResponse);
                 _logger.Log(LogLevel.Warning, "ExcelStreaming: buffer added, snapshot not created yet for reference id " +
                                             streamResponse.ReferenceId);
                 return;
@@ -603,6 +604,8 @@ namespace ZenreVex.Application.RTDServer
 
                         if (dataItem == null)
                         {
+                            // A deletion of an item the snapshot doesn't hold changes nothing.
+                            if (update["__meta_deleted"] != null) continue;
                             snapshotData.Add(update);
                             RefreshRtdFormula(streamResponse.ReferenceId, propertyName, propertyValue, "inserted");
                             continue;

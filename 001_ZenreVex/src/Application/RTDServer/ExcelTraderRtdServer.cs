@@ -31,10 +31,10 @@ namespace ZenreVex.Application.RTDServer
         protected override object ConnectData(Topic topic, IList<string> topicInfo, ref bool newValues)
         {
             // topicInfo must hold at least two strings. For example, "R1" and "A5" give the key
-            // "R1|A5". TryAdd keeps the first topic when a key repeats.
+            // "R1|A5". A topic connected again with the same key replaces the earlier one.
             string uniqueId = topicInfo[0] + "|" + topicInfo[1];
             _excelSubscriptionHandler = DIEngine.Container.Resolve<ISubscriptionDataHandler>();
-            _topicsById.TryAdd(uniqueId, topic);
+            _topicsById[uniqueId] = topic;
             return base.ConnectData(topic, topicInfo, ref newValues);
         }
 
@@ -77,9 +77,9 @@ namespace ZenreVex.Application.RTDServer
             int result = 0;
             try
             {
-                // Matches every key that begins with refId. Returns the number of matched topics,
-                // or 0 if the lookup throws before counting.
-                var topics = _topicsById.Where((item) => item.Key.StartsWith(refId)).Select(item => item.Value);
+                // Matches every key "refId|...". Returns the number of matched topics, or 0 if the
+                // lookup throws before counting.
+                var topics = _topicsById.Where((item) => item.Key.StartsWith(refId + "|")).Select(item => item.Value);
                 result = topics.Count();
                 foreach (Topic value in topics)
                 {

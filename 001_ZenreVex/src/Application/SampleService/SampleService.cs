@@ -41,6 +41,7 @@ namespace ZenreVex.Application.SampleService
         private bool _cacheLoaded;
         private readonly IDocumentationService _docService;
         private ConcurrentBag<ServicesGroup> _serviceGroups;
+        private readonly object _parseSync = new object();
         /// <summary>
         /// Entries must match the documented type name exactly after trimming, including the space
         /// before "[]". Primitive arrays whose names are not listed produce no column in GetString.
@@ -244,8 +245,8 @@ namespace ZenreVex.Application.SampleService
             var tasks = new List<Task>();
             foreach (var serviceGroupUrl in _serviveGroupsDestination)
             {
-                // One task per group downloads and parses in parallel, and all tasks add to the
-                // shared bag. The error flag is only ever set to true, so concurrent writes cannot
+                // One task per group downloads in parallel, and each parses into the shared bag in
+                // turn. The error flag is only ever set to true, so concurrent writes cannot
                 // lose a failure.
                 tasks.Add(Task.Run(async () =>
                 {
@@ -254,7 +255,7 @@ namespace ZenreVex.Application.SampleService
                         var getDocumentationObject = await LoadServiceCache(serviceGroupUrl);
                         if (getDocumentationObject != null && getDocumentationObject.HasValues)
                         {
-                            ParseServiceDocumentaionObject(getDocumentationObject);
+                            lock (_parseSync) ParseServiceDocumentaionObject(getDocumentationObject);
                         }
                         else
                         {
@@ -309,10 +310,10 @@ namespace ZenreVex.Application.SampleService
             var excelFile = Path.GetTempPath() + $"{serviceGroupUrl.Key}" + "excelcache_v2.txt";
             var documentationObject = new JObject();
             // A missing file is treated as eight days old, which forces a download.
-            var lastWriteTime = DateTime.Now.AddDays(-8);
+            var lastWriteTime = DateTime.UtcNow.AddDays(-8);
             var isExcelFileAvailable = File.Exists(excelFile);
             if (isExcelFileAvailable)
-                lastWriteTime = File.GetLastWriteTime(excelFile);
+                lastWriteTime = File.GetLastWriteTimeUtc(excelFile);
             // The file is reused while the computed age is at most one day, and otherwise the
             // documentation is fetched again.
             var cacheOutOfDate = (DateTime.UtcNow - lastWriteTime).TotalDays > 1;

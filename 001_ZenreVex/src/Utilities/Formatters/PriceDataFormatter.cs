@@ -58,9 +58,9 @@ namespace ZenreVex.Utilities.Formatters
                 var bid = quote != null && quote.Bid != null ? priceData.Quote.Bid.Value : 0;
                 var ask = quote != null && quote.Ask != null ? priceData.Quote.Ask.Value : 0;
 
-                // Throws when the quote, bid or ask is missing; the catch then leaves the string
-                // empty and "{}" is returned.
-                double spread = CalculateSpread(priceData);
+                // Without a quote, bid or ask there is no spread, and 0 stands in as for the
+                // other fields.
+                double spread = quote != null && quote.Bid != null && quote.Ask != null ? CalculateSpread(priceData) : 0;
 
                 // Ten items, with an empty string in the latency slot; numbers print in the
                 // current culture, which is why the separator is chosen from it.
