@@ -33,6 +33,9 @@ namespace ZenreVex.Tests
         {
             var grid = ExcelHttpService.GetObjectResponse(JToken.Parse(Orders), "OrderId,Amount,Status");
             Assert.Equal(new object[,] { { "1", 10L, " " }, { "2", 5L, " " } }, grid);
+
+            var emptyTags = ExcelHttpService.GetObjectResponse(JToken.Parse("{\"Data\":[{\"OrderId\":\"1\",\"Tags\":[]}]}"), "OrderId,Tags");
+            Assert.Equal(new object[,] { { "1", " " } }, emptyTags);
         }
 
         [Fact]
@@ -47,6 +50,24 @@ namespace ZenreVex.Tests
         {
             var grid = ExcelHttpService.GetObjectResponse(JToken.Parse(Orders), "OrderId,Legs[].Uic,Legs[].Side", url: "port/v1/orders/me");
             Assert.Equal(new object[,] { { "1", "21", "Buy" }, { "1", "22", "Sell" }, { "2", "31", "Buy" } }, ToStrings(grid));
+
+            var rootArray = ExcelHttpService.GetObjectResponse(JToken.Parse("[{\"OrderId\":\"1\",\"Legs\":[{\"Uic\":21}]},{\"OrderId\":\"2\",\"Legs\":[]}]"), "OrderId,Legs[].Uic", url: "port/v1/orders/me");
+            Assert.Equal(new object[,] { { "1", "21" }, { "2", "" } }, ToStrings(rootArray));
+        }
+
+        [Fact]
+        public void AnItemInAnotherOrderOrWithAnEmptyValueKeepsItsCells()
+        {
+            // The second item has no OrderId, so it is added at the item's end.
+            var reordered = ExcelHttpService.GetObjectResponse(JToken.Parse("{\"Data\":[{\"OrderId\":\"1\",\"Amount\":10,\"Legs\":[{\"Uic\":21}]},{\"Amount\":5,\"Legs\":[{\"Uic\":31}]}]}"),
+                "OrderId,Amount,Legs[].Uic", url: "port/v1/orders/me");
+            Assert.Equal(new object[,] { { "1", "10", "21" }, { "", "5", "31" } }, ToStrings(reordered));
+
+            var emptyValue = ExcelHttpService.GetObjectResponse(JToken.Parse("{\"Data\":[{\"Tag\":\"a\",\"Legs\":[{\"Uic\":21}]},{\"Tag\":{},\"Legs\":[{\"Uic\":31}]}]}"),
+                "Tag,Legs[].Uic", url: "port/v1/orders/me");
+            Assert.Equal(new object[,] { { "a", "21" }, { "", "31" } }, ToStrings(emptyValue));
+
+            Assert.Equal("{\"A\":{\"B\":{\"C\":\"\"}}}", JsonUtility.AddMissingProperty(new JObject(), "A.B.C").ToString(Formatting.None));
         }
 
         [Fact]

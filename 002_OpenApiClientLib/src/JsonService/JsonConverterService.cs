@@ -115,7 +115,7 @@ namespace OpenApiClientLib.JsonService
                     // Keeps Data elements whose uniqueKey value (name matched case-insensitively)
                     // differs from uniqueValue, then removes them. The ToList call materialises
                     // the list before any removal alters the children.
-                    List<JToken> foundChildren = dataChild.Children().Where(p => ((JObject)p).GetValue(uniqueKey, StringComparison.InvariantCultureIgnoreCase).ToString() != uniqueValue).ToList();
+                    List<JToken> foundChildren = dataChild.Children().Where(p => ((JObject)p).GetValue(uniqueKey, StringComparison.InvariantCultureIgnoreCase)?.ToString() != uniqueValue).ToList();
                     foundChildren.ForEach(token => { token.Remove(); });
                 }
                 return resultToken;
@@ -193,7 +193,7 @@ namespace OpenApiClientLib.JsonService
                     var columnName = _regex.Replace(jToken.Path, JsonArraySimbol);
                     // The comparison is case-insensitive through upper-casing. A name first met as
                     // a sibling never becomes its own column; its values are reached through the
-                    // sibling list of the leaf before it.
+                    // sibling list of the elder leaf in the same object.
                     if (!siblingsWithoutIndexer.ContainsKey(columnName.ToUpperInvariant()))
                     {
                         List<string> paths = null;
@@ -211,7 +211,7 @@ namespace OpenApiClientLib.JsonService
                         if (paths != null)
                         {
                             paths.Add(jToken.Path);
-                            FindAndAddSiblings((JValue)jToken, allSiblingColumns, jToken.Path, jsonData, allSiblings, siblingsWithoutIndexer);
+                            FindAndAddSiblings(jToken, allSiblingColumns, jToken.Path, jsonData, allSiblings, siblingsWithoutIndexer);
                             FillDataInDictionary(jsonData, jToken.Path, jToken);
                         }
                         else
@@ -287,7 +287,7 @@ namespace OpenApiClientLib.JsonService
         /// <param name="allSiblingWithoutIndexer"></param>
         /// <returns></returns>
         private Dictionary<string, List<string>> FindAndAddSiblings(
-            JValue jValue,
+            JToken jValue,
             Dictionary<string, List<string>> allSiblingColumns,
             string elderProperty,
             Dictionary<string, string> jsonData,
@@ -306,16 +306,17 @@ namespace OpenApiClientLib.JsonService
             if (jValue.Parent.GetType() != typeof(JArray))
             {
                 var jProperty = (JProperty)jValue.Parent;
-                while (jProperty.Next != null)
+                // Scalars before the elder count too: a later element may hold its properties in
+                // another order, e.g. when a missing one was added at its end.
+                foreach (JProperty next in jProperty.Parent.Children())
                 {
-                    if ((((JProperty)jProperty.Next).Value).GetType() != typeof(JArray)
-                        && (((JProperty)jProperty.Next).Value).GetType() != typeof(JObject))
+                    if (next != jProperty && next.Value.GetType() != typeof(JArray)
+                        && next.Value.GetType() != typeof(JObject))
                     {
-                        var next = (JProperty)jProperty.Next;
                         siblingList.Add(next.Path);
                         // The first elder to reach a path keeps it. Because that elder claims
-                        // every later scalar in the object, those later leaves are skipped as
-                        // elders themselves.
+                        // every other scalar in the object, those leaves are skipped as elders
+                        // themselves.
                         if (!allSiblings.ContainsKey(next.Path))
                         {
                             allSiblings[next.Path] = elderProperty;
@@ -328,7 +329,6 @@ namespace OpenApiClientLib.JsonService
                         }
                         FillDataInDictionary(jsonData, next.Path, next);
                     }
-                    jProperty = (JProperty)jProperty.Next;
                 }
             }
             return allSiblingColumns;

@@ -125,7 +125,7 @@ namespace OpenApiClientLib.JsonService
         /// Creates the first segment as a placeholder object if it is absent, then fills the rest.
         /// Example "A.B": A becomes {"Template":""}, then B="" is added and Template is removed.
         /// For "A.B.C", the recursive call builds B with C, so the later Property call for B finds
-        /// it already present.
+        /// it already present, and A's placeholder is removed after it.
         /// </summary>
         private static JToken AddMissingObject(JToken snapshot, string property, TokenType propertyType)
         {
@@ -154,8 +154,9 @@ namespace OpenApiClientLib.JsonService
                             snapshotBranch,
                             string.Join(
                                 ".",
-                                childProperties.Where(str => !string.Equals(str.Trim(), childProperties[0], StringComparison.OrdinalIgnoreCase))),
+                                childProperties.Skip(1)),
                             TokenType.Object);
+                        JsonUtility.RemoveTemplateObject(snapshotBranch, JsonUtility.TemplatePropertyName);
                     }
 
                     AddMissingProperty(
@@ -219,7 +220,7 @@ namespace OpenApiClientLib.JsonService
                                 item,
                                 string.Join(
                                     ".",
-                                    childProperties.Where(str => !string.Equals(str.Trim(), childProperties[0], StringComparison.OrdinalIgnoreCase))),
+                                    childProperties.Skip(1)),
                                 TokenType.Object);
                         }
                         else if (childProperties.Count() > 1)
@@ -239,7 +240,7 @@ namespace OpenApiClientLib.JsonService
                         token,
                         string.Join(
                             ".",
-                            childProperties.Where(str => !string.Equals(str.Trim(), childProperties[0], StringComparison.OrdinalIgnoreCase))),
+                            childProperties.Skip(1)),
                         TokenType.ObjectArray);
                     JsonUtility.RemoveTemplateObject(token, JsonUtility.TemplatePropertyName);
                 }

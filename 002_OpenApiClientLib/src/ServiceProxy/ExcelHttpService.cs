@@ -129,6 +129,13 @@ namespace OpenApiClientLib.ServiceProxy
             // This method is used when we are dealing with many/all child property of single root element. In such cases we are unable to identify only those child properties which are called by user in case they are null in response
             if (parameters.Any(p => p.Contains("[]")))
             {
+                // A root array is wrapped as "Data", because the converter reads the rows of an
+                // object; the caller's token is left as it is.
+                if (jtoken is JArray)
+                {
+                    jtoken = new JObject { { "Data", jtoken.DeepClone() } };
+                }
+
                 var actualResponse = jtoken;
                 // Paging markers or a single top-level property mean the rows sit under "Data". If
                 // that single property has another name, actualResponse is null and the else
@@ -197,7 +204,7 @@ namespace OpenApiClientLib.ServiceProxy
             {
                 // No need to check/iterate for other elements once filter criteria is met
                 var filteredItem = ((jtoken is JArray) ? (JArray)jtoken : (JArray)jdata["Data"]).FirstOrDefault(
-                            item => ((JObject)item).GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase).Value<string>() == uniqueValue);
+                            item => ((JObject)item).GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase)?.Value<string>() == uniqueValue);
                 if (filteredItem == null)
                 {
                     // When no item matches, the result is still a 1×1 grid with an empty string
@@ -255,8 +262,9 @@ namespace OpenApiClientLib.ServiceProxy
                         if (val.GetType() == typeof(JArray))
                         {
                             var arrayVal = val.ToObject<JArray>();
-                            // Only the first element of an array value is shown in the cell.
-                            result[i, j] = arrayVal.First().Value<JValue>().Value;
+                            // Only the first element of an array value is shown in the cell; an
+                            // empty array shows as a missing path does.
+                            result[i, j] = arrayVal.Any() ? arrayVal.First().Value<JValue>().Value : " ";
                         }
 
                         // Object values match neither branch and leave the cell null.
@@ -507,7 +515,7 @@ namespace OpenApiClientLib.ServiceProxy
             // Keeps endpointUri up to and including its last '/', appends the subscriptions
             // segment, and then appends contextId and referenceId.
             var index = endpointUri.LastIndexOf("/", StringComparison.InvariantCulture);
-            endpointUri = endpointUri.Substring(0, index + 1) + "/subscriptions/";
+            endpointUri = endpointUri.Substring(0, index + 1) + "subscriptions/";
             index = endpointUri.LastIndexOf("/", StringComparison.InvariantCulture);
             endpointUri = endpointUri.Substring(0, index + 1) + (contextId + "/" + referenceId);
             var baseUri = this._clientContext.BaseUri;
