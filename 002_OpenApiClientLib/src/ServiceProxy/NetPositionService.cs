@@ -5,6 +5,7 @@ namespace OpenApiClientLib.ServiceProxy
     using OpenApiClientLib.Models;
     using OpenApiClientLib.Utilities;
     using System;
+    using System.Net;
     using System.Net.Http;
     using System.Threading.Tasks;
 
@@ -75,15 +76,15 @@ namespace OpenApiClientLib.ServiceProxy
         {
             // FieldGroups is fixed. Account-group and account keys are appended only when
             // non-empty.
-            var parameterString = $"port/v1/netpositions?ClientKey={(string.IsNullOrEmpty(clientKey) ? _clientContext.ClientKey : clientKey)}&FieldGroups={("NetPositionBase, NetPositionView, DisplayAndFormat")}";
+            var parameterString = $"port/v1/netpositions?ClientKey={WebUtility.UrlEncode(string.IsNullOrEmpty(clientKey) ? _clientContext.ClientKey : clientKey)}&FieldGroups={("NetPositionBase, NetPositionView, DisplayAndFormat")}";
             if (!string.IsNullOrEmpty(accountGroupKey))
             {
-                parameterString += $"&AccountGroupKey={accountGroupKey}";
+                parameterString += $"&AccountGroupKey={WebUtility.UrlEncode(accountGroupKey)}";
             }
 
             if (!string.IsNullOrEmpty(accountKey))
             {
-                parameterString += $"&AccountKey={accountKey}";
+                parameterString += $"&AccountKey={WebUtility.UrlEncode(accountKey)}";
             }
 
             var baseUri = _clientContext.BaseUri;
@@ -94,7 +95,7 @@ namespace OpenApiClientLib.ServiceProxy
             try
             {
                 // Blocks the calling thread until the reply arrives.
-                var response = this.GetAsync(uri, accessToken, _clientContext.CookieContainer).Result;
+                var response = this.GetAsync(uri, accessToken, _clientContext.CookieContainer).GetAwaiter().GetResult();
                 _logger.Log(LogLevel.Debug, "NetPosition fetched successfully.");
                 return response;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -63,9 +64,8 @@ namespace OpenApiClientLib.ServiceProxy
             {
                 var baseUri = _clientContext.BaseUri;
                 var accessToken = _clientContext.AccessToken;
-                // FieldGroups and Status are fixed. The three keys are inserted into the query as
-                // given.
-                var url = string.Format(CultureInfo.InvariantCulture, "port/v1/orders/me?ClientKey={0}&AccountGroupKey={1}&AccountKey={2}&FieldGroups={3}&Status={4}", clientKey, accountGroupKey, accountKey, "DisplayAndFormat", "All");
+                // FieldGroups and Status are fixed. The three keys are URL-encoded into the query.
+                var url = string.Format(CultureInfo.InvariantCulture, "port/v1/orders/me?ClientKey={0}&AccountGroupKey={1}&AccountKey={2}&FieldGroups={3}&Status={4}", WebUtility.UrlEncode(clientKey), WebUtility.UrlEncode(accountGroupKey), WebUtility.UrlEncode(accountKey), "DisplayAndFormat", "All");
                 var fullUrl = new Uri(baseUri, url);
                 _logger.Log(LogLevel.Trace, string.Format("Getting  orders infomation"));
                 var response = await GetAsync(fullUrl, accessToken, _clientContext.CookieContainer);
@@ -148,9 +148,9 @@ namespace OpenApiClientLib.ServiceProxy
             _clientContext.AccountKey = accounts.Data[0].AccountKey;
             _clientContext.ClientKey = accounts.Data[0].ClientKey;
             var currency = await currencyTask.ConfigureAwait(false);
-            // GetDefaultCurrency returns null on a failed or throwing request, so this line needs
-            // a successful clients/me response.
-            _clientContext.DefaultCurrency = currency.DefaultCurrency;
+            // GetDefaultCurrency returns null on a failed or throwing request, and the currency
+            // then stays null.
+            _clientContext.DefaultCurrency = currency?.DefaultCurrency;
             // Set only after all four context fields are assigned, so callers released by
             // WaitForLogin see a complete context. Nothing shown here resets the event, so it
             // stays signalled from then on.
@@ -353,7 +353,7 @@ namespace OpenApiClientLib.ServiceProxy
         {
             string clientKeyForDefaultAccount = _clientContext.Accounts.First(acc => acc.AccountKey == _clientContext.AccountKey).ClientKey;
             clientKey = string.IsNullOrWhiteSpace(clientKey) ? clientKeyForDefaultAccount : clientKey;
-            Uri url = new Uri(_clientContext.BaseUri, $"port/v1/accounts?ClientKey={clientKey}&IncludeSubAccounts=true");
+            Uri url = new Uri(_clientContext.BaseUri, $"port/v1/accounts?ClientKey={WebUtility.UrlEncode(clientKey)}&IncludeSubAccounts=true");
 
             var message = await GetAsync(url, _clientContext.AccessToken, _clientContext.CookieContainer);
             if (!message.IsSuccessStatusCode)
@@ -461,22 +461,22 @@ namespace OpenApiClientLib.ServiceProxy
         {
             var baseUri = _clientContext.BaseUri;
             var accessToken = _clientContext.AccessToken;
-            var positionsString = String.Format("port/v1/positions?ClientKey={0}&FieldGroups={1}", string.IsNullOrEmpty(clientKey) ? _clientContext.ClientKey : clientKey, "ExchangeInfo,PositionBase, PositionView, DisplayAndFormat");
+            var positionsString = String.Format("port/v1/positions?ClientKey={0}&FieldGroups={1}", WebUtility.UrlEncode(string.IsNullOrEmpty(clientKey) ? _clientContext.ClientKey : clientKey), "ExchangeInfo,PositionBase, PositionView, DisplayAndFormat");
             // The group and account filters are added only when given, so GetPositions(null, null,
             // null) queries every position of the context's client.
             if (!string.IsNullOrEmpty(accountGroupKey))
             {
-                positionsString += string.Format("&AccountGroupKey={0}", accountGroupKey);
+                positionsString += string.Format("&AccountGroupKey={0}", WebUtility.UrlEncode(accountGroupKey));
             }
             if (!string.IsNullOrEmpty(accountKey))
             {
-                positionsString += string.Format("&AccountKey={0}", accountKey);
+                positionsString += string.Format("&AccountKey={0}", WebUtility.UrlEncode(accountKey));
             }
             var fullUrl = new Uri(baseUri, positionsString);
             _logger.Log(LogLevel.Debug, "Fetching Positions.");
             try
             {
-                var response = GetAsync(fullUrl, accessToken, _clientContext.CookieContainer).Result;
+                var response = GetAsync(fullUrl, accessToken, _clientContext.CookieContainer).GetAwaiter().GetResult();
                 _logger.Log(LogLevel.Debug, string.Format("Position fetched successfully."));
                 return response;
             }
@@ -507,14 +507,14 @@ namespace OpenApiClientLib.ServiceProxy
                 bool accountKeyFound = false;
                 if(_clientContext.Accounts == null)
                 {
-                    GetAccounts();
+                    _clientContext.Accounts = (await GetAccounts())?.Data;
                 }
                 foreach (var account in _clientContext.Accounts)
                 {
                     if (account.AccountId == accountId)
                     {
                         // Pairs the context's client key with the matched account's key.
-                        apiEndpoint = $"port/v1/balances?ClientKey={_clientContext.ClientKey}&AccountKey={ account.AccountKey }";
+                        apiEndpoint = $"port/v1/balances?ClientKey={WebUtility.UrlEncode(_clientContext.ClientKey)}&AccountKey={ WebUtility.UrlEncode(account.AccountKey) }";
                         accountKeyFound = true;
                         break;
                     }
@@ -652,8 +652,9 @@ namespace OpenApiClientLib.ServiceProxy
 
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _clientContext.AccessToken);
                 var response = await client.SendAsync(request);
-                // The response status is not checked first. ReadAsMultipartAsync expects a
+                // A failure status throws with that status, since ReadAsMultipartAsync expects a
                 // multipart body back.
+                response.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsMultipartAsync();
             }
         }

@@ -71,10 +71,10 @@ namespace OpenApiClientLib.ServiceProxy
         }
         public async Task<ListResult<Instruments>> GetInstruments(string searchTerm, int skippedRows, string assetTypes)
         {
-            // BaseUri is joined as plain text, so it must end with "/". For example, "abc", skip
-            // 20 and "Stock" give
+            // BaseUri is joined as plain text, so it must end with "/". The term is URL-escaped.
+            // For example, "abc", skip 20 and "Stock" give
             // "ref/v1/instruments?AssetTypes=Stock&keywords=abc&IncludeNonTradable=true&$skip=20".
-            string requestUrl = _clientContext.BaseUri?.ToString() + string.Format("ref/v1/instruments?AssetTypes={2}&keywords={0}&IncludeNonTradable=true&$skip={1}", searchTerm, skippedRows, assetTypes);
+            string requestUrl = _clientContext.BaseUri?.ToString() + string.Format("ref/v1/instruments?AssetTypes={2}&keywords={0}&IncludeNonTradable=true&$skip={1}", WebUtility.UrlEncode(searchTerm), skippedRows, assetTypes);
             var response = await this.GetAsync(new Uri(requestUrl), this._clientContext.AccessToken, null);
             this._logger.Log(LogLevel.Trace, String.Format("Searching instruments for keyword: {0}", searchTerm));
             if (response.IsSuccessStatusCode)
@@ -102,7 +102,7 @@ namespace OpenApiClientLib.ServiceProxy
         /// </summary>
         public async Task<ListResult<Instruments>> GetInstruments(string searchTerm, int top, int skippedRows, string assetTypes)
         {
-            string requestUrl = _clientContext.BaseUri?.ToString() + string.Format("ref/v1/instruments?AssetTypes={3}&keywords={0}&IncludeNonTradable=true&$top={1}&$skip={2}", searchTerm, top, skippedRows, assetTypes);
+            string requestUrl = _clientContext.BaseUri?.ToString() + string.Format("ref/v1/instruments?AssetTypes={3}&keywords={0}&IncludeNonTradable=true&$top={1}&$skip={2}", WebUtility.UrlEncode(searchTerm), top, skippedRows, assetTypes);
             var response = await this.GetAsync(new Uri(requestUrl), this._clientContext.AccessToken, null);
             this._logger.Log(LogLevel.Trace, String.Format("Searching instruments for keyword: {0}", searchTerm));
             if (response.IsSuccessStatusCode)

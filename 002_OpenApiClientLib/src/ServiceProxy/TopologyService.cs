@@ -37,9 +37,9 @@ namespace OpenApiClientLib.ServiceProxy
                 {
                     // Picks the first active DTE entry whose Department contains "OPENAPI" in any
                     // letter case. Entries with a null or empty department are excluded before
-                    // ToUpper runs.
+                    // ToUpperInvariant runs.
                     _topologyEnvironment = topologyEnvironmens.FirstOrDefault(obj =>
-                        obj.IsActiveDte && !string.IsNullOrEmpty(obj.Department) && obj.Department.ToUpper().Contains("OPENAPI"));
+                        obj.IsActiveDte && !string.IsNullOrEmpty(obj.Department) && obj.Department.ToUpperInvariant().Contains("OPENAPI"));
                     if (_topologyEnvironment == null)
                         _logger.Log(LogLevel.Trace, "No active OpenApi DTE environment found. Topology service returns the response :" + JsonConvert.SerializeObject(topologyEnvironmens));
                 }

@@ -63,9 +63,8 @@ namespace OpenApiClientLib.Utilities
 
                     // Decimals is kept when the update omits it.
                     target.DisplayAndFormat.Decimals = sourceDisplayFormat.Decimals ?? target.DisplayAndFormat.Decimals;
-                    // Format is copied even when it is null, so an update without a Format clears
-                    // the stored one.
-                    target.DisplayAndFormat.Format = sourceDisplayFormat.Format;
+                    // Format is kept when the update omits it.
+                    target.DisplayAndFormat.Format = sourceDisplayFormat.Format ?? target.DisplayAndFormat.Format;
                     if (sourceDisplayFormat.Symbol != null)
                         target.DisplayAndFormat.Symbol = sourceDisplayFormat.Symbol;
                 }
