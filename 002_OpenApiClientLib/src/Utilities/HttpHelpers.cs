@@ -54,15 +54,16 @@ namespace OpenApiClientLib.Utilities
         public async Task<HttpResponseMessage> GetAsync(Uri uri, string accessToken, CookieContainer cookieContainer = null)
         {
             // The match is against the whole URI, query included, and is case-sensitive. A
-            // matching call sets no header, so the request carries whatever bearer value an
-            // earlier call left on the shared client, or none.
+            // matching call sends no bearer value. The header is set on each request, not on the
+            // shared client, so overlapping calls keep their own tokens.
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, uri);
             if (!uri.ToString().Contains("document"))
             {
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+                httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                    "Bearer", accessToken);
             }
 
-            var task = await client.GetAsync(uri).ConfigureAwait(false);
+            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
             if (!task.IsSuccessStatusCode)
             {
                 LogRequestInfo(uri, string.Empty, task);
@@ -78,9 +79,10 @@ namespace OpenApiClientLib.Utilities
         public async Task<HttpResponseMessage> DeleteAsync(Uri uri, string accessToken, CookieContainer cookieContainer = null)
         {
             // Add authorization header
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Delete, uri);
+            httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
-            var task = await client.DeleteAsync(uri).ConfigureAwait(false);
+            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
             if (!task.IsSuccessStatusCode)
             {
                 LogRequestInfo(uri, string.Empty, task);
@@ -102,14 +104,16 @@ namespace OpenApiClientLib.Utilities
             var req = JsonConvert.SerializeObject(request);
 
             // Add authorization header
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, uri);
+            httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
 
             // The content is disposed when the call returns. Logging uses the req string, so it
             // does not depend on the disposed content.
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
-                var task = await client.PostAsync(uri, content).ConfigureAwait(false);
+                httpRequestMessage.Content = content;
+                var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
                 if (!task.IsSuccessStatusCode)
                 {
                     LogRequestInfo(uri, req, task);
@@ -131,12 +135,14 @@ namespace OpenApiClientLib.Utilities
             var req = JsonConvert.SerializeObject(request);
 
             // Add authorization header
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Put, uri);
+            httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
 
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
-                var task = await client.PutAsync(uri, content).ConfigureAwait(false);
+                httpRequestMessage.Content = content;
+                var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
                 if (!task.IsSuccessStatusCode)
                 {                  
                     LogRequestInfo(uri, req, task);
@@ -156,14 +162,13 @@ namespace OpenApiClientLib.Utilities
             string accessToken, dynamic request, CookieContainer cookieContainer = null)
         {
             var req = JsonConvert.SerializeObject(request);
-            // Add authorization header
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
-                "Bearer", accessToken);
-
             var content = new StringContent(req, Encoding.UTF8, "application/json");
             // .NET Framework 4.8 has no HttpClient.PatchAsync, so the PATCH request is built by
             // hand and sent through SendAsync.
             var httpRequestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), uri) { Content = content };
+            // Add authorization header
+            httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
+                "Bearer", accessToken);
             var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
 
             if (!task.IsSuccessStatusCode)
