@@ -2,10 +2,12 @@ using Microsoft.Practices.Unity;
 using OpenApiClientLib.Application;
 using OpenApiClientLib.Contract;
 using OpenApiSecurityLib.Models;
+using OpenApiSecurityLib.Models.OAuth2.SSO.WPF.Models;
 using OpenApiSecurityLib.Services;
 using Settings;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 using ZenreVex;
@@ -72,6 +74,42 @@ namespace ZenreVex.Tests
             Assert.True(UserDefinedFunctions.OpenAPIRefreshFormula());
             ExcelDna.Integration.StandInHost.RunPendingWork();
             Assert.Equal("You are unauthorized.", UserDefinedFunctions.OpenApiGetClientKey());
+        }
+
+        [Fact]
+        public void TheSignInRequestNamesItsIssuerFirst()
+        {
+            var request = new System.Xml.XmlDocument();
+            request.LoadXml(new SamlAuthenticationRequest { Issuer = { Name = "http://127.0.0.1/host" } }.ToStringXml());
+            Assert.Equal(new[] { "Issuer", "NameIDPolicy" }, request.DocumentElement.ChildNodes.Cast<System.Xml.XmlNode>().Select(n => n.LocalName));
+        }
+
+        [Fact]
+        public void AGetSendsItsParametersInTheQuery()
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/q/";
+            port.Stop();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var served = listener.GetContextAsync().ContinueWith(t =>
+            {
+                var body = System.Text.Encoding.UTF8.GetBytes("{\"Query\":\"" + t.Result.Request.Url.Query + "\"}");
+                t.Result.Response.ContentType = "application/json";
+                t.Result.Response.OutputStream.Write(body, 0, body.Length);
+                t.Result.Response.Close();
+            });
+            try
+            {
+                var answer = new RestClient().GetAsync<Newtonsoft.Json.Linq.JObject>(url, new { ClientKey = "ck-alice" }, null);
+                Assert.Equal("?ClientKey=ck-alice", (string)answer.Result["Query"]);
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
 
         private static string Eventually(Func<string> read, string expected)

@@ -114,7 +114,10 @@ namespace OpenApiSecurityLib.Services
                 if (urlContent != null)
                 {
                     var urlContentDictionary = AnonymousObjectToDictionary(urlContent);
-                    msg.Content = new FormUrlEncodedContent(urlContentDictionary);
+                    if (method == HttpMethod.Get)
+                        msg.RequestUri = new Uri(resource + (resource.Contains("?") ? "&" : "?") + await new FormUrlEncodedContent(urlContentDictionary).ReadAsStringAsync().ConfigureAwait(false), UriKind.RelativeOrAbsolute);
+                    else
+                        msg.Content = new FormUrlEncodedContent(urlContentDictionary);
                 }
 
 

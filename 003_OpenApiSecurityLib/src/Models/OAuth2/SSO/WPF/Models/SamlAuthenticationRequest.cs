@@ -102,16 +102,16 @@ namespace OpenApiSecurityLib.Models.OAuth2.SSO.WPF.Models
                 xml.SetAttribute("ProviderName", ProviderName);
             }
 
-            if (NameIdPolicy != null) {
-                xml.AppendChild(NameIdPolicy.ToXml(document));
-            }
-
             if (Issuer != null) {
                 xml.AppendChild(Issuer.ToXml(document));
             }
 
             if (Extensions != null) {
                 xml.AppendChild(Extensions.ToXml(document));
+            }
+
+            if (NameIdPolicy != null) {
+                xml.AppendChild(NameIdPolicy.ToXml(document));
             }
 
 
