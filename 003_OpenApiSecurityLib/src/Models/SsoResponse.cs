@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
+using Newtonsoft.Json;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace OpenApiSecurityLib.Models
@@ -62,9 +63,9 @@ namespace OpenApiSecurityLib.Models
             var metaTagContent = await webView.ExecuteScriptAsync(
                 "document.querySelector('meta[name=\"Application-State\"]').getAttribute('content');");
 
-            // ExecuteScriptAsync returns JSON, so a string result arrives wrapped in quotes;
-            // trimming removes them but leaves any JSON escapes inside.
-            return metaTagContent.Trim('\"');
+            // ExecuteScriptAsync returns JSON, so a string result arrives quoted and escaped, and a
+            // missing tag gives JSON null; decoding gives the content, or null.
+            return JsonConvert.DeserializeObject<string>(metaTagContent);
         }
 
         private static async Task<string> GetAuthenticationTokenAsync(WebView2 webView)
