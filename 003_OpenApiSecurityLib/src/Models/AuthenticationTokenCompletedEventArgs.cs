@@ -26,7 +26,7 @@ namespace OpenApiSecurityLib.Models
         public AuthenticationTokenCompletedEventArgs(string authenticationToken, string authorizationCode,object error)
         {
             // SsoService raises the completion only when AuthenticationToken is non-empty. It
-            // exchanges only AuthorizationCode, and ignores the event if that code is blank.
+            // exchanges only AuthorizationCode, and raises LoginError if that code is blank.
             AuthenticationToken = authenticationToken;
             AuthorizationCode = authorizationCode;
             Error = error;

@@ -29,6 +29,7 @@ namespace OpenApiSecurityLib.Services
         private OpenApiOAuth2Token _token;
         private readonly ISecurityConfig _config;
         private System.Timers.Timer _refreshTimer;
+        private IDisposable _authenticationTokenRequest;
 
 
         /// <summary>
@@ -109,15 +110,18 @@ namespace OpenApiSecurityLib.Services
         public void LogOut(WebView2 webView, string userId)
         {
             RequestLogOut(webView, userId);
-            AuthenticationTokenCompleted -= OnAuthenticationTokenCompleted;
+            AuthenticationTokenCompleted -= OnAuthenticationTokenReceived;
+            _refreshTimer?.Dispose();
         }
 
         private void RequestAuthenticationToken(WebView2 webView, ILogger logger)
         {
             logger.Log(LogLevel.Verbose, "Initiating authentication on " + AuthenticationServiceUrl);
             // The request subscribes to the WebView's NavigationCompleted. It keeps receiving
-            // every navigation until it is disposed when a token arrives.
+            // every navigation until it is disposed when a token arrives or LogIn starts another.
+            _authenticationTokenRequest?.Dispose();
             var request = new AuthenticationTokenRequest(this, webView, logger);
+            _authenticationTokenRequest = request;
             string samlRequestXml = CreateAuthenticationPostData();
             request.RequestAsync(AuthenticationServiceUrl, samlRequestXml);
         
@@ -225,8 +229,8 @@ namespace OpenApiSecurityLib.Services
         }
 
         /// <summary>
-        /// Also async void, so exchange failures are only logged. LoginSuccess is raised only after
-        /// the token has been stored.
+        /// Also async void, so exchange failures are logged and raise LoginError. LoginSuccess is
+        /// raised only after the token has been stored.
         /// </summary>
         private async void OnAuthenticationTokenReceived(object sender, AuthenticationTokenCompletedEventArgs args)
         {
@@ -234,11 +238,11 @@ namespace OpenApiSecurityLib.Services
             {                
                 var authorizationCode = args.AuthorizationCode;
 
-                // A missing code raises neither LoginSuccess nor LoginError; only the log records
-                // it.
+                // A missing code is logged and raises LoginError.
                 if (string.IsNullOrWhiteSpace(authorizationCode))
                 {
                     _logger.Log(LogLevel.Error, "No authorization code in authentication token");
+                    LoginError?.Invoke(this, new EventArgs());
                     return;
                 }
 
@@ -254,6 +258,7 @@ namespace OpenApiSecurityLib.Services
             catch (Exception ex)
             {
                 _logger.Log(LogLevel.Error, "Could not exchange authorization code for access token: " + ex);
+                LoginError?.Invoke(this, new EventArgs());
             }
         }
 
@@ -305,7 +310,7 @@ namespace OpenApiSecurityLib.Services
                 RefreshTokenExpireDate = DateTime.UtcNow.AddSeconds(result.RefreshTokenExpiresIn)
             };
             _tokenStorageService.SetToken(_token);
-            SetRefreshTimer(_token.RefreshTokenExpiresIn);
+            SetRefreshTimer(_token.RefreshTokenExpiresIn * 1000);
             _logger.Log(LogLevel.Debug, "Stored token data");
         }
 
@@ -319,7 +324,8 @@ namespace OpenApiSecurityLib.Services
             if(ConfigurationManager.AppSettings["tokenRefreshInterval"]!=null)
                 Int32.TryParse(ConfigurationManager.AppSettings["tokenRefreshInterval"], out tokenRefreshInterval);
             // AutoReset defaults to true, so the timer fires repeatedly at this interval until
-            // disposed.
+            // disposed: by the next login or by logout.
+            _refreshTimer?.Dispose();
             _refreshTimer = new System.Timers.Timer()
             {
                 Interval = tokenRefreshInterval,
@@ -331,8 +337,8 @@ namespace OpenApiSecurityLib.Services
 
 
         /// <summary>
-        /// Runs on a thread-pool thread. It reads the stored token rather than _token, so once
-        /// logout deletes the token every tick only logs an error.
+        /// Runs on a thread-pool thread. It reads the stored token rather than _token; logout
+        /// stops the timer.
         /// </summary>
         private async void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
