@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using OpenApiClientLib.Models.Dynamic;
 using System.Globalization;
 using System.Linq;
-using System.Threading.Tasks;
 
 namespace ZenreVex.Application
 {
