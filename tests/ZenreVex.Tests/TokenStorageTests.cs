@@ -26,7 +26,7 @@ namespace ZenreVex.Tests
             Assert.True(storage.LoggedIn);
             var refreshed = Token(20);
             Assert.True(storage.RefreshToken(refreshed));
-            Assert.Same(refreshed, storage.GeToken());
+            Assert.Same(refreshed, storage.GetToken());
             storage.DeleteToken();
 
             Assert.False(storage.LoggedIn);

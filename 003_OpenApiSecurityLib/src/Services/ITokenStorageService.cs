@@ -19,7 +19,7 @@ namespace OpenApiSecurityLib.Services
         /// Retrieves the OAuth2 token from the storage service.
         /// </summary>
         /// <returns>The OAuth2 token if it exists, otherwise null.</returns>
-        OpenApiOAuth2Token GeToken();
+        OpenApiOAuth2Token GetToken();
 
         /// <summary>
         /// Retrieves the current OAuth 2.0 token from storage.

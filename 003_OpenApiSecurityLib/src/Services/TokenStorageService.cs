@@ -84,7 +84,7 @@ namespace OpenApiSecurityLib.Services
             return success;
         }
 
-        public OpenApiOAuth2Token GeToken()
+        public OpenApiOAuth2Token GetToken()
         {
             return this.OAuth2Token;
         }
