@@ -18,11 +18,11 @@ namespace OpenApiSecurityLib.Models
 
         public XmlElement ToXml(XmlDocument document)
         {
-            XmlElement issuerElement = document.CreateElement("saml", "NameID", "urn:oasis:names:tc:SAML:2.0:assertion");
+            XmlElement nameIdElement = document.CreateElement("saml", "NameID", "urn:oasis:names:tc:SAML:2.0:assertion");
             if (!String.IsNullOrEmpty(_name)) {
-                issuerElement.InnerText = _name;
+                nameIdElement.InnerText = _name;
             }            
-            return issuerElement;
+            return nameIdElement;
         }
     }
 }

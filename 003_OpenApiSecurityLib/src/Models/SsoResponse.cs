@@ -44,7 +44,7 @@ namespace OpenApiSecurityLib.Models
 
             string metaContent = await GetMetaContentAsync(webView);
 
-            var state = GetStatusCode(metaContent);
+            var state = GetState(metaContent);
             var serviceType = GetServiceType(metaContent);
             var isFederated = IsFederatedPage(metaContent);
 
@@ -167,7 +167,7 @@ namespace OpenApiSecurityLib.Models
         /// <summary>
         /// Checked in the order Ok, Error, Token. Only empty meta content gives None.
         /// </summary>
-        private static SsoResponseState GetStatusCode(string metaContent)
+        private static SsoResponseState GetState(string metaContent)
         {
             if (!string.IsNullOrEmpty(metaContent))
             {

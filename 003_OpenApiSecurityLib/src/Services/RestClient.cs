@@ -157,8 +157,8 @@ namespace OpenApiSecurityLib.Services
             {
                 foreach (PropertyDescriptor descriptor in TypeDescriptor.GetProperties(propertyBag))
                 {
-                    object obj = descriptor.GetValue(propertyBag);
-                    returnedValue.Add(descriptor.Name, (obj != null) ? obj.ToString() : "");
+                    object value = descriptor.GetValue(propertyBag);
+                    returnedValue.Add(descriptor.Name, (value != null) ? value.ToString() : "");
                 }
             }
 
