@@ -90,8 +90,7 @@ namespace OpenApiSecurityLib.Models
                 return string.Empty;
             }
 
-            string authorizationCode = GetAuthorizationCode(authenticationToken);
-            return authorizationCode;
+            return GetAuthorizationCode(authenticationToken);
         }
 
         private static string ConvertAuthenticationToken(string base64)
