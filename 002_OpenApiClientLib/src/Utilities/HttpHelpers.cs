@@ -63,12 +63,12 @@ namespace OpenApiClientLib.Utilities
                    "Bearer", accessToken);
             }
 
-            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
-            if (!task.IsSuccessStatusCode)
+            var response = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
             {
-                LogRequestInfo(uri, string.Empty, task);
+                LogRequestInfo(uri, string.Empty, response);
             }
-            return task;
+            return response;
         }
 
         /// <summary>
@@ -82,12 +82,12 @@ namespace OpenApiClientLib.Utilities
             var httpRequestMessage = new HttpRequestMessage(HttpMethod.Delete, uri);
             httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
-            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
-            if (!task.IsSuccessStatusCode)
+            var response = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
             {
-                LogRequestInfo(uri, string.Empty, task);
+                LogRequestInfo(uri, string.Empty, response);
             }
-            return task;
+            return response;
         }
 
         /// <summary>
@@ -113,13 +113,13 @@ namespace OpenApiClientLib.Utilities
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
                 httpRequestMessage.Content = content;
-                var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
-                if (!task.IsSuccessStatusCode)
+                var response = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
                 {
-                    LogRequestInfo(uri, req, task);
+                    LogRequestInfo(uri, req, response);
                 }
 
-                return task;
+                return response;
             }
         }
 
@@ -142,13 +142,13 @@ namespace OpenApiClientLib.Utilities
             using (var content = new StringContent(req, Encoding.UTF8, "application/json"))
             {
                 httpRequestMessage.Content = content;
-                var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
-                if (!task.IsSuccessStatusCode)
+                var response = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
                 {                  
-                    LogRequestInfo(uri, req, task);
+                    LogRequestInfo(uri, req, response);
                 }
 
-                return task;
+                return response;
             }
         }
 
@@ -169,14 +169,14 @@ namespace OpenApiClientLib.Utilities
             // Add authorization header
             httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", accessToken);
-            var task = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
+            var response = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
 
-            if (!task.IsSuccessStatusCode)
+            if (!response.IsSuccessStatusCode)
             {
-                LogRequestInfo(uri, req, task);
+                LogRequestInfo(uri, req, response);
             }
 
-            return task;
+            return response;
         }
 
         /// <summary>
