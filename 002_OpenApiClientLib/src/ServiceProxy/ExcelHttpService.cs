@@ -329,7 +329,7 @@ namespace OpenApiClientLib.ServiceProxy
             {
                 if (data != null)
                 {
-                    object[] newObj = new object[totalProperties];
+                    object[] row = new object[totalProperties];
                     var i = 0;
                     foreach (var token in parameters)
                     {
@@ -338,7 +338,7 @@ namespace OpenApiClientLib.ServiceProxy
                             // The token text itself is stored as a placeholder. The expansion
                             // below finds the columns to fill by matching cell text against the
                             // requested tokens.
-                            newObj[i] = token;
+                            row[i] = token;
                             i++;
                         }
                         else
@@ -353,7 +353,7 @@ namespace OpenApiClientLib.ServiceProxy
                                     // An empty array falls through to the empty-string cell below.
                                     if (arrayVal.Any())
                                     {
-                                        newObj[i] = arrayVal.First().Value<JValue>().Value;
+                                        row[i] = arrayVal.First().Value<JValue>().Value;
                                         i++;
                                         continue;
                                     }
@@ -362,7 +362,7 @@ namespace OpenApiClientLib.ServiceProxy
                                 if (val.GetType() == typeof(JValue))
                                 {
                                     JValue value = val.ToObject<JValue>();
-                                    newObj[i] = value.Value;
+                                    row[i] = value.Value;
                                     i++;
                                     continue;
                                 }
@@ -370,14 +370,14 @@ namespace OpenApiClientLib.ServiceProxy
 
                             // Reached for missing paths, empty arrays and object values alike.
                             _logger.Log(LogLevel.Trace, $"Toke is null for {token} with JToken {jtoken}");
-                            newObj[i] = "";
+                            row[i] = "";
                             i++;
                         }
                     }
 
                     if (!parameters.Any(p => p.Contains("[]")))
                     {
-                        listOfObjects.Add(newObj);
+                        listOfObjects.Add(row);
                     }
                     else
                     {
@@ -401,7 +401,7 @@ namespace OpenApiClientLib.ServiceProxy
 
                         // Each pass replaces newList with every earlier row times every element of
                         // the current array.
-                        List<object[]> newList = new List<object[]> { newObj.Clone() as object[] };
+                        List<object[]> newList = new List<object[]> { row.Clone() as object[] };
                         bool toAddMainElement = false;
                         foreach (var arrayproperty in arrayProperty)
                         {
@@ -417,12 +417,12 @@ namespace OpenApiClientLib.ServiceProxy
                                 {
                                     foreach (var element in arrayVal.ToObject<JArray>())
                                     {
-                                        var newObj1 = valToSet.Clone() as object[];
-                                        for (var j = 0; j < newObj1.Length; j++)
+                                        var elementRow = valToSet.Clone() as object[];
+                                        for (var j = 0; j < elementRow.Length; j++)
                                         {
                                             // A column still holding its placeholder text is one
                                             // to fill; cells already filled no longer match.
-                                            var arrayToken = reqList.FirstOrDefault(p => p == Convert.ToString(newObj1[j]));
+                                            var arrayToken = reqList.FirstOrDefault(p => p == Convert.ToString(elementRow[j]));
 
                                             if (arrayToken != null)
                                             {
@@ -431,7 +431,7 @@ namespace OpenApiClientLib.ServiceProxy
                                                 // null if the property is absent.
                                                 if (arrayToken.EndsWith("[]"))
                                                 {
-                                                    newObj1[j] = element?.ToObject<JValue>().Value;
+                                                    elementRow[j] = element?.ToObject<JValue>().Value;
                                                     toAddMainElement = true;
                                                 }
                                                 else
@@ -440,13 +440,13 @@ namespace OpenApiClientLib.ServiceProxy
                                                     // "Legs[].Amount" becomes "Amount".
                                                     var toReplace = $"{arrayproperty}[].";
                                                     var token = arrayToken.Replace(toReplace, "");
-                                                    newObj1[j] = element?[token]?.ToObject<JValue>().Value;
+                                                    elementRow[j] = element?[token]?.ToObject<JValue>().Value;
                                                     toAddMainElement = true;
                                                 }
                                             }
                                         }
 
-                                        newList.Add(newObj1);
+                                        newList.Add(elementRow);
                                     }
 
                                 }
@@ -464,7 +464,7 @@ namespace OpenApiClientLib.ServiceProxy
                         // some other cell has text; a row that would be entirely blank is dropped.
                         if (!toAddMainElement)
                         {
-                            var newCopy = newObj.Clone() as object[];
+                            var newCopy = row.Clone() as object[];
                             bool toAddEmptyElement = false;
                             for (int k = 0; k < newCopy.Length; k++)
                             {
@@ -557,13 +557,13 @@ namespace OpenApiClientLib.ServiceProxy
             var uri = new Uri(_clientContext.BaseUri, endpointUri);
             // Parsed before the try block, so malformed JSON throws to the caller without the
             // error log below.
-            object newObj = Newtonsoft.Json.JsonConvert.DeserializeObject(body);
+            object requestBody = Newtonsoft.Json.JsonConvert.DeserializeObject(body);
             try
             {
                 _logger.Log(LogLevel.Debug, string.Format("Post call for uri {0}", uri));
                 // The request body is logged only at Trace level.
                 _logger.Log(LogLevel.Trace, string.Format("Body Data for uri {0} is {1}", uri, body));
-                var response = await this.serviceBase.PostAsync(uri, accessToken, newObj, _clientContext.CookieContainer).ConfigureAwait(false);
+                var response = await this.serviceBase.PostAsync(uri, accessToken, requestBody, _clientContext.CookieContainer).ConfigureAwait(false);
                 _logger.Log(response.IsSuccessStatusCode ? LogLevel.Info : LogLevel.Error,
                     response.IsSuccessStatusCode
                         ? string.Format("Data successfully posted for uri {0}", uri)
