@@ -622,9 +622,9 @@ namespace OpenApiClientLib.ServiceProxy
         {
             // A separate HttpClient is used here instead of the base helpers, and it shares the
             // context's cookie container so session cookies still go with the request.
-            var cookie = new HttpClientHandler() { CookieContainer = _clientContext.CookieContainer };
+            var handler = new HttpClientHandler() { CookieContainer = _clientContext.CookieContainer };
 
-            using (HttpClient client = new HttpClient(cookie))
+            using (HttpClient client = new HttpClient(handler))
             {
                 MultipartContent multipartContent = new MultipartContent("mixed", "batch_" + Guid.NewGuid().ToString());
                 var baseUri = _clientContext.BaseUri;
