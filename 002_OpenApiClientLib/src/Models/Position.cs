@@ -738,15 +738,15 @@ namespace OpenApiClientLib.Models
             get
             {
                 // The first local holds P/L plus costs, and is null if either is missing.
-                var tradeCostsTotalInBaseCurrency = TradeCostsTotalInBaseCurrency == null ? null :
+                var profitLossWithCostsInBaseCurrency = TradeCostsTotalInBaseCurrency == null ? null :
                         ProfitLossOnTradeInBaseCurrency == null ? null :
                         (decimal?)ProfitLossOnTradeInBaseCurrency.GetValueOrDefault() + TradeCostsTotalInBaseCurrency.GetValueOrDefault();
 
                 // The conversion term is added only when the first sum exists, and a null
                 // conversion counts as 0. Example: -12.50 + 1.20 + 0.30 = -11.00. NetPositionView
                 // has no such term.
-                decimal? totalProfitLossInBaseCurrency = tradeCostsTotalInBaseCurrency == null ? null
-                    : (decimal?)tradeCostsTotalInBaseCurrency.GetValueOrDefault() + ProfitLossCurrencyConversion.GetValueOrDefault(); // ProfitLossCurrencyConversion can be null for some crossrates
+                decimal? totalProfitLossInBaseCurrency = profitLossWithCostsInBaseCurrency == null ? null
+                    : (decimal?)profitLossWithCostsInBaseCurrency.GetValueOrDefault() + ProfitLossCurrencyConversion.GetValueOrDefault(); // ProfitLossCurrencyConversion can be null for some crossrates
 
                 return totalProfitLossInBaseCurrency;
             }
