@@ -27,7 +27,7 @@ namespace OpenApiClientLib.Models.Orders
                 expirationInformation.Append(DurationType);
 
             if (ExpirationDate.HasValue)
-                expirationInformation.Append((object)ExpirationDate);
+                expirationInformation.Append(ExpirationDate);
 
             return expirationInformation.ToString();
         }
