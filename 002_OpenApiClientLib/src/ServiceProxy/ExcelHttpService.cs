@@ -81,7 +81,6 @@ namespace OpenApiClientLib.ServiceProxy
             {
                 _logger.Log(LogLevel.Debug, string.Format("Getting data for uri {0}", uri));
                 HttpResponseMessage response = await this.serviceBase.GetAsync(uri, accessToken, _clientContext.CookieContainer).ConfigureAwait(false);
-                var res = response.ToString();
                 // A non-success status is only logged at Error level and the response is still
                 // returned, so callers must check IsSuccessStatusCode themselves. Only exceptions
                 // thrown by the call reach the catch below.
