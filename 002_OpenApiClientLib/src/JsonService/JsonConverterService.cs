@@ -197,9 +197,9 @@ namespace OpenApiClientLib.JsonService
                     if (!siblingsWithoutIndexer.ContainsKey(columnName.ToUpperInvariant()))
                     {
                         List<string> paths = null;
-                        var dict = (from test in allColumns
-                                    where test.ContainsKey(columnName)
-                                    select test).FirstOrDefault();
+                        var dict = (from column in allColumns
+                                    where column.ContainsKey(columnName)
+                                    select column).FirstOrDefault();
 
                         if (dict != null)
                         {
@@ -245,9 +245,9 @@ namespace OpenApiClientLib.JsonService
                                     var pathWithoutIndexer = _regex.Replace(path, JsonArraySimbol);
                                     if (requestedProperties.ContainsKey(_regex.Replace(path, JsonArraySimbol)))
                                     {
-                                        dict = (from test in allColumns
-                                                where test.ContainsKey(pathWithoutIndexer)
-                                                select test).FirstOrDefault();
+                                        dict = (from column in allColumns
+                                                where column.ContainsKey(pathWithoutIndexer)
+                                                select column).FirstOrDefault();
 
                                         if (dict != null)
                                         {
