@@ -228,7 +228,7 @@ namespace OpenApiClientLib.JsonService
                                         { columnName, new List<string>() { path } }
                                     };
                                     allColumns.Add(newDict);
-                                    FindAndAddSiblings((JValue)jToken, allSiblingColumns, path, jsonData, allSiblings, siblingsWithoutIndexer);
+                                    FindAndAddSiblings(jToken, allSiblingColumns, path, jsonData, allSiblings, siblingsWithoutIndexer);
                                     FillDataInDictionary(jsonData, path, jToken);
                                 }
                             }
