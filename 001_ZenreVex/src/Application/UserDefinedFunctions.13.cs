@@ -4,7 +4,7 @@ namespace ZenreVex.Application
 {
     public partial class UserDefinedFunctions
     {
-        private sealed partial class bd
+        private sealed partial class RangeShiftContext
         {
             internal Range currentRange;
             internal int numberOfRowsInserted;
