@@ -146,7 +146,7 @@ namespace ZenreVex.Application
             DIEngine.Container.RegisterType<PropertyCopier, PropertyCopier>(new ContainerControlledLifetimeManager(), new InjectionConstructor(DIEngine.Container.Resolve<ILogger>()));
 
             DIEngine.Container.RegisterType<MarketData, MarketData>(new ContainerControlledLifetimeManager());
-            DIEngine.Container.RegisterType<WorsheetLinkHandler, WorsheetLinkHandler>(new ContainerControlledLifetimeManager());
+            DIEngine.Container.RegisterType<WorksheetLinkHandler, WorksheetLinkHandler>(new ContainerControlledLifetimeManager());
             DIEngine.Container.RegisterType<FormulaManager, FormulaManager>(new ContainerControlledLifetimeManager());
 
             //Account balances:

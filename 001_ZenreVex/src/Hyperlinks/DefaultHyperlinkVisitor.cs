@@ -8,7 +8,7 @@ namespace ZenreVex.Hyperlinks
 {
     /// <summary>
     /// Puts one hyperlink per comma-separated link in the cells right of the target, each showing
-    /// its link and tagged (as its screen tip) with the source, which WorsheetLinkHandler reads
+    /// its link and tagged (as its screen tip) with the source, which WorksheetLinkHandler reads
     /// when it is clicked.
     /// </summary>
     public class DefaultHyperlinkVisitor : IHyperlinkVisitor

@@ -14,7 +14,7 @@ namespace ZenreVex.Application.InstrumentSearch
 
         public void RegisterHyperlinkHandler(Worksheet worksheet)
         {
-            DIEngine.Container.Resolve<WorsheetLinkHandler>().RegisterOpenApiLinkHandler(worksheet);
+            DIEngine.Container.Resolve<WorksheetLinkHandler>().RegisterOpenApiLinkHandler(worksheet);
         }
 
         public override string[] GetHeaders()

@@ -9,14 +9,14 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace ZenreVex.Application.Handlers
 {
-    public partial class WorsheetLinkHandler : IDisposable
+    public partial class WorksheetLinkHandler : IDisposable
     {
         private readonly ILogger _logger;
         private readonly List<Worksheet> _worksheets = new List<Worksheet>();
 
         private bool _disposed;
 
-        public WorsheetLinkHandler(ILogger logger)
+        public WorksheetLinkHandler(ILogger logger)
         {
             _logger = logger;
         }

@@ -2,7 +2,7 @@ using Microsoft.Office.Interop.Excel;
 
 namespace ZenreVex.Application.Handlers
 {
-    public partial class WorsheetLinkHandler
+    public partial class WorksheetLinkHandler
     {
         /// <summary>
         /// Sends the sheet's hyperlink clicks to OpenApi_linkEventHandler, once per sheet.
