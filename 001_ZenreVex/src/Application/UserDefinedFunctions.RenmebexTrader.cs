@@ -105,7 +105,7 @@ namespace ZenreVex.Application
                 {
                     // "Uic" must be present, or ToString on the null token throws. A known entry
                     // swaps the given text for the real UIC and AssetType.
-                    if (excelSubscriptionHandler.SubscatoryUrls.TryGetValue(body["Uic"].ToString(), out var InstrumentIdentity))
+                    if (excelSubscriptionHandler.InstrumentsBySymbol.TryGetValue(body["Uic"].ToString(), out var InstrumentIdentity))
                     {
                         body["Uic"] = InstrumentIdentity.IdentityKeys.UIC;
                         body["AssetType"] = InstrumentIdentity.IdentityKeys.AssetType;

@@ -100,7 +100,7 @@ namespace ZenreVex.Application.Contracts
         /// <summary>
         /// Instrument symbol to its Uic and AssetType, from the reference data read so far.
         /// </summary>
-        ConcurrentDictionary<string, InstrumentIdentity> SubscatoryUrls { get; }
+        ConcurrentDictionary<string, InstrumentIdentity> InstrumentsBySymbol { get; }
 
         /// <summary>
         /// A subscription client per subscription uri.

@@ -1092,7 +1092,7 @@ namespace ZenreVex.Application.RTDServer
 
         public ConcurrentDictionary<string, string> RefIdToSubscriptionParms { get; } = new ConcurrentDictionary<string, string>();
 
-        public ConcurrentDictionary<string, InstrumentIdentity> SubscatoryUrls { get; } = new ConcurrentDictionary<string, InstrumentIdentity>();
+        public ConcurrentDictionary<string, InstrumentIdentity> InstrumentsBySymbol { get; } = new ConcurrentDictionary<string, InstrumentIdentity>();
 
         public RenmebexClients AttachedRenmebexClients { get; } = new RenmebexClients();
 
@@ -1101,7 +1101,7 @@ namespace ZenreVex.Application.RTDServer
             var response = await DIEngine.Container.Resolve<ApiClient>().GetDataAsync(uri, queryParams).ConfigureAwait(false);
             // Instruments read are kept by symbol, so a subscription may name its Uic by symbol.
             foreach (var item in response?.Data.OfType<JObject>().Where(i => i["Symbol"] != null && i["Identifier"] != null && i["AssetType"] != null) ?? Enumerable.Empty<JObject>())
-                SubscatoryUrls[(string)item["Symbol"]] = new InstrumentIdentity((int)item["Identifier"], (string)item["AssetType"]);
+                InstrumentsBySymbol[(string)item["Symbol"]] = new InstrumentIdentity((int)item["Identifier"], (string)item["AssetType"]);
             return response;
         }
 
