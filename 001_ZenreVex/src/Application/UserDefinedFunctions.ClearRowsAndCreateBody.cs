@@ -14,8 +14,8 @@ namespace ZenreVex.Application
         private static void CheckAndClearRows(Range range)
         {
             // Last row of the used range; rows below the table are checked up to here.
-            int num = range.Worksheet.UsedRange.Row + range.Worksheet.UsedRange.Rows.Count - 1;
-            for (int i = range.Cells[range.Rows.Count, 1].Row + 1; i <= num; i++)
+            int lastUsedRow = range.Worksheet.UsedRange.Row + range.Worksheet.UsedRange.Rows.Count - 1;
+            for (int i = range.Cells[range.Rows.Count, 1].Row + 1; i <= lastUsedRow; i++)
             {
                 Range rowRange = range.Worksheet.Range[range.Worksheet.Rows[i].Cells[1, range.Cells[1, 1].Column], range.Worksheet.Rows[i].Cells[1, range.Cells[1, 1].Column + range.Columns.Count - 1]];
                 // HasFormula is DBNull when only some cells hold formulas. That, like a row of all
@@ -57,16 +57,16 @@ namespace ZenreVex.Application
         private static string CreateBody(string uri, string arguments, string fieldGroups, string referenceId)
         {
             arguments = StringExtensions.ToKeyValueJsonString(arguments);
-            bool flag = uri.ToLowerInvariant().Contains("accounts");
+            bool isAccountsUri = uri.ToLowerInvariant().Contains("accounts");
             // Account URIs refresh every 10000 ms, others every 1000 ms, matched
             // case-insensitively anywhere in the URI.
-            string text = $"\"ReferenceId\":\"{referenceId}\",\"RefreshRate\":{(flag ? 10000 : 1000)}";
-            string[] array = fieldGroups.Split(',');
+            string referenceIdAndRefreshRate = $"\"ReferenceId\":\"{referenceId}\",\"RefreshRate\":{(isAccountsUri ? 10000 : 1000)}";
+            string[] fieldGroupNames = fieldGroups.Split(',');
             // Turns "A,B" into A","B so the quotes added below give ["A","B"]; an empty list stays
             // empty and FieldGroups is left out.
-            fieldGroups = string.Join("\",\"", array);
+            fieldGroups = string.Join("\",\"", fieldGroupNames);
             arguments = (string.IsNullOrEmpty(arguments) ? arguments : (arguments + ","));
-            return "{\"Arguments\":{" + arguments + (string.IsNullOrEmpty(fieldGroups) ? string.Empty : ("\"FieldGroups\":[\"" + fieldGroups + "\"]")) + "},\"ContextId\":\"" + OpenApiGetContextId() + "\"," + text + "}";
+            return "{\"Arguments\":{" + arguments + (string.IsNullOrEmpty(fieldGroups) ? string.Empty : ("\"FieldGroups\":[\"" + fieldGroups + "\"]")) + "},\"ContextId\":\"" + OpenApiGetContextId() + "\"," + referenceIdAndRefreshRate + "}";
         }
     }
 }

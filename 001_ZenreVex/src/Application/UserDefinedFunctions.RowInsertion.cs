@@ -21,22 +21,22 @@ namespace ZenreVex.Application
         private static void AdjustRowsForNewRange(Microsoft.Office.Interop.Excel.Range newRange, Object[,] dataArray, string refID)
         {           
             int rowsToAdjust = 0;
-            int firstEmptyRow = 0;
+            int firstFormulaRow = 0;
             for (int index = 1; index <= newRange.Rows.Count; index++)
             {
                 // Row-by-row scan; a row with mixed formula and non-formula cells reports
                 // HasFormula as DBNull, and it is treated like a formula row.
                 if (newRange.Rows[index].HasFormula.GetType() == typeof(DBNull) || newRange.Rows[index].HasFormula)
                 {
-                    firstEmptyRow = index;
+                    firstFormulaRow = index;
                     break;
                 }
             }            
-            if(firstEmptyRow > 0)
+            if(firstFormulaRow > 0)
             {
                 // Counts from the first formula row to the range end, e.g. 5 rows with the first
                 // formula at row 3 gives 5 + 1 - 3 = 3 rows.
-                rowsToAdjust = (newRange.Rows.Count + 1) - firstEmptyRow;
+                rowsToAdjust = (newRange.Rows.Count + 1) - firstFormulaRow;
             }
             
             if (rowsToAdjust > 0)

@@ -96,7 +96,7 @@ namespace ZenreVex.Application
                                             var numberOfRows = GetNumberOfRowsForRange(snapshot.Snapshot, parametersList, uniqueId, uic, excelRefId);
                                             // The target is one row high and as wide as
                                             // columnHeaders, starting at the anchor column.
-                                            ExcelReference er_dmp = new ExcelReference(
+                                            ExcelReference rowReference = new ExcelReference(
                                                             currentCell.RowFirst + i + rowTotal,
                                                             currentCell.RowFirst + i + rowTotal,
                                                             currentCell.ColumnFirst,
@@ -111,7 +111,7 @@ namespace ZenreVex.Application
                                             if (el is JObject elObject)
                                             {
                                                 var uicToken = elObject.GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase);
-                                                Range rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
+                                                Range rowRange = ExcelUtilities.ConvertExcelReferenceToRange2(rowReference);
                                                 // InvariantCulture keeps the formula text the same
                                                 // under any regional settings.
                                                 string formula = string.Format(
@@ -121,7 +121,7 @@ namespace ZenreVex.Application
                                                         uicToken.Value<string>());
                                                 // Writing FormulaArray puts one array formula across
                                                 // the whole row range.
-                                                rng_dmp.FormulaArray = formula;
+                                                rowRange.FormulaArray = formula;
                                             }
                                             i++;
                                         }
@@ -133,7 +133,7 @@ namespace ZenreVex.Application
                                     {
                                         var uic = ((JObject)el).GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase);
                                         int numberOfRows = GetNumberOfRowsForRange(snapshot.Snapshot, parametersList, uniqueId, uic.Value<string>(), excelRefId);
-                                        ExcelReference er_dmp = new ExcelReference(
+                                        ExcelReference rowReference = new ExcelReference(
                                                 currentCell.RowFirst + i + rowTotal,
                                                 currentCell.RowFirst + i + rowTotal,
                                                 currentCell.ColumnFirst,
@@ -141,13 +141,13 @@ namespace ZenreVex.Application
                                                 currentCell.SheetId);
                                         rowTotal += numberOfRows;
 
-                                        Range rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
+                                        Range rowRange = ExcelUtilities.ConvertExcelReferenceToRange2(rowReference);
                                         string formula = string.Format(
                                                 CultureInfo.InvariantCulture,
                                                 @"=OPENAPISUBSCRIBERTD(""{0}"",""{1}"",""{2}"")",
                                                 excelRefId, uniqueId,
                                                 uic.Value<string>());
-                                        rng_dmp.FormulaArray = formula;
+                                        rowRange.FormulaArray = formula;
                                         i++;
                                     }
                                 }
@@ -161,7 +161,7 @@ namespace ZenreVex.Application
                                 {
                                     var uic = snapshot.Snapshot.Value<string>(uniqueId);
                                     int numberOfRows = GetNumberOfRowsForRange(snapshot.Snapshot, parametersList, uniqueId, uic, excelRefId);
-                                    var er_dmp = new ExcelReference(
+                                    var rowReference = new ExcelReference(
                                             currentCell.RowFirst + i + rowTotal,
                                             currentCell.RowFirst + i + rowTotal,
                                             currentCell.ColumnFirst,
@@ -169,11 +169,11 @@ namespace ZenreVex.Application
                                             currentCell.SheetId);
 
                                     rowTotal += numberOfRows;
-                                    var rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
+                                    var rowRange = ExcelUtilities.ConvertExcelReferenceToRange2(rowReference);
                                     string formula = string.Format(CultureInfo.InvariantCulture,
                                             @"=OPENAPISUBSCRIBERTD(""{0}"",""{1}"",""{2}"")",
                                             excelRefId, uniqueId, uic);
-                                    rng_dmp.FormulaArray = formula;
+                                    rowRange.FormulaArray = formula;
                                 }
                             }
                             // This branch handles an array snapshot. It is separate from the
@@ -185,18 +185,18 @@ namespace ZenreVex.Application
                                 {
                                     var uic = ((JObject)el).GetValue(uniqueId, StringComparison.InvariantCultureIgnoreCase);
                                     int numberOfRows = GetNumberOfRowsForRange(snapshot.Snapshot, parametersList, uniqueId, uic.Value<string>(), excelRefId);
-                                    var er_dmp = new ExcelReference(
+                                    var rowReference = new ExcelReference(
                                             currentCell.RowFirst + i + rowTotal,
                                             currentCell.RowFirst + i + rowTotal,
                                             currentCell.ColumnFirst,
                                             currentCell.ColumnFirst + columnHeaders.Count() - 1,
                                             currentCell.SheetId);
                                     rowTotal += numberOfRows;
-                                    var rng_dmp = ExcelUtilities.ConvertExcelReferenceToRange2(er_dmp);
+                                    var rowRange = ExcelUtilities.ConvertExcelReferenceToRange2(rowReference);
                                     string formula = string.Format(CultureInfo.InvariantCulture,
                                             @"=OPENAPISUBSCRIBERTD(""{0}"",""{1}"",""{2}"")",
                                             excelRefId, uniqueId, uic.Value<string>());
-                                    rng_dmp.FormulaArray = formula;
+                                    rowRange.FormulaArray = formula;
                                     i++;
                                 }
                             }

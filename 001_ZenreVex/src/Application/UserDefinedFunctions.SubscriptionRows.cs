@@ -68,17 +68,17 @@ namespace ZenreVex.Application
                 }
                 else
                 {
-                    ExcelReference otherRefereceFields = XlCall.Excel(XlCall.xlfCaller) as ExcelReference;
+                    ExcelReference caller = XlCall.Excel(XlCall.xlfCaller) as ExcelReference;
                     dataHandler.ExcelSubscriptionList.TryGetValue(excelRefId, out string jsonPropertyName);
                     var returnData = ExcelHttpService.GetObjectResponse(snapShot.Snapshot, jsonPropertyName, uniqueId, uniqueValue, GetUrlForRefId(excelRefId));
 
                     FormatDateInResult(returnData);
 
-                    int totalRows = returnData.GetLength(1);
+                    int columnCount = returnData.GetLength(1);
 
                     // Spill rows only when the caller spans several columns or the second
                     // dimension of the result has length 1.
-                    if (otherRefereceFields.ColumnFirst != otherRefereceFields.ColumnLast || totalRows == 1)
+                    if (caller.ColumnFirst != caller.ColumnLast || columnCount == 1)
                     {
                         ExcelAsyncUtil.QueueAsMacro(() =>
                         {
@@ -92,16 +92,16 @@ namespace ZenreVex.Application
                                     // from row 2, so the range covers 3 rows and 4 columns.
                                     int rows = returnDataRefined.GetLength(0) - 1;
                                     int columns = returnDataRefined.GetLength(1) - 1;
-                                    var newRows = newRange.Cells[2, 1].Offset[rows, columns];
-                                    Range newExcelRange = newRange.Worksheet.Range[newRange.Cells[2, 1], newRows];
+                                    var bottomRightCell = newRange.Cells[2, 1].Offset[rows, columns];
+                                    Range newExcelRange = newRange.Worksheet.Range[newRange.Cells[2, 1], bottomRightCell];
 
                                     AdjustRowsForNewRange(newExcelRange, returnDataRefined, excelRefId);
 
                                     // The rows were inserted or removed just above, which can
                                     // shift the range, so it is found again before writing.
                                     newRange = FindNewRangeIfUpdated(currentCell.ConvertExcelReferenceToRange2(), excelRefId);
-                                    newRows = newRange.Cells[2, 1].Offset[rows, columns];
-                                    newExcelRange = newRange.Worksheet.Range[newRange.Cells[2, 1], newRows];
+                                    bottomRightCell = newRange.Cells[2, 1].Offset[rows, columns];
+                                    newExcelRange = newRange.Worksheet.Range[newRange.Cells[2, 1], bottomRightCell];
                                     // The text format is set before writing, so Excel keeps the
                                     // values as text and does not convert them.
                                     newExcelRange.Columns.NumberFormat = "@";
