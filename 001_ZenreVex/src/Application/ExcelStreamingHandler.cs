@@ -199,13 +199,13 @@ namespace ZenreVex.Application
 
 
             var webSocketClient = DIEngine.Container.Resolve<StreamingClientV2>();
-            var clientContext = DIEngine.Container.Resolve<ApiClient>();
+            var apiClient = DIEngine.Container.Resolve<ApiClient>();
 
             _logger.Log(LogLevel.Debug, "Trying Reconnection:");
 
             // The context id gets a new value on every close, before the check below. Example: 123
             // ticks gives "excel_123".
-            clientContext.ClientContext.ContextId = "excel_" + DateTime.UtcNow.Ticks.ToString();
+            apiClient.ClientContext.ContextId = "excel_" + DateTime.UtcNow.Ticks.ToString();
 
 
             //not a fault.. close called and then close again..
@@ -214,11 +214,11 @@ namespace ZenreVex.Application
 
                 // Wait blocks until the start completes. A failed start surfaces from this method
                 // as an AggregateException.
-                webSocketClient.Start(clientContext.ClientContext.StreamingCloudConnectUri,
-                                    clientContext.ClientContext.StreamingCloudAuthorizeUri,
+                webSocketClient.Start(apiClient.ClientContext.StreamingCloudConnectUri,
+                                    apiClient.ClientContext.StreamingCloudAuthorizeUri,
                                     tokenStorageService.OAuth2Token.AccessToken,
-                                    clientContext.ClientContext.ContextId,
-                                    clientContext.ClientContext.CookieContainer,
+                                    apiClient.ClientContext.ContextId,
+                                    apiClient.ClientContext.CookieContainer,
                                     new CancellationTokenSource()).Wait();
 
                 _errorMessageRaised = false;

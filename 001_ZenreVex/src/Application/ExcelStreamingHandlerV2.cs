@@ -161,7 +161,7 @@ namespace ZenreVex.Application
             System.Threading.Thread.Sleep(5000);//wait till application call the close method
 
             var webSocketClient = DIEngine.Container.Resolve<StreamingClientV2>();
-            var clientContext = DIEngine.Container.Resolve<ApiClient>();
+            var apiClient = DIEngine.Container.Resolve<ApiClient>();
 
             _logger.Log(LogLevel.Information, "Closing all subscriptions.");
 
@@ -173,13 +173,13 @@ namespace ZenreVex.Application
 
             // A fresh context id is taken before Start, so the new connection uses a different id
             // from the lost one.
-            clientContext.ClientContext.UpdateContextId();
+            apiClient.ClientContext.UpdateContextId();
 
-            await webSocketClient.Start(clientContext.ClientContext.StreamingCloudConnectUri,
-                                clientContext.ClientContext.StreamingCloudAuthorizeUri,
+            await webSocketClient.Start(apiClient.ClientContext.StreamingCloudConnectUri,
+                                apiClient.ClientContext.StreamingCloudAuthorizeUri,
                                 tokenStorageService.OAuth2Token.AccessToken,
-                                clientContext.ClientContext.ContextId,
-                                clientContext.ClientContext.CookieContainer,
+                                apiClient.ClientContext.ContextId,
+                                apiClient.ClientContext.CookieContainer,
                                 new CancellationTokenSource());
             
             _logger.Log(LogLevel.Information, "Trying to refresh all formulas.");

@@ -18,7 +18,7 @@ namespace ZenreVex.Utilities
         internal static string ConvertCsvToQuotedStrings(this string input, char seperator, char keyvalueSeperator)
         {
             StringBuilder quotedString = new StringBuilder(string.Empty);
-            var doubleQuote = '\'';
+            var singleQuote = '\'';
             var arArguments = input.Split(new[] { seperator });
 
             for (int index = 0; index < arArguments.Length; index++)
@@ -36,11 +36,11 @@ namespace ZenreVex.Utilities
                         // A part stays bare if it already starts or ends with a quote or is one
                         // character long, so "5" stays bare but "10" becomes '10'. An empty key or
                         // value throws here.
-                        if (keyvaluePair[i][0] != doubleQuote
+                        if (keyvaluePair[i][0] != singleQuote
                             && keyvaluePair[i].Length - 1 > 0
-                            && keyvaluePair[i][keyvaluePair[i].Length - 1] != doubleQuote)
+                            && keyvaluePair[i][keyvaluePair[i].Length - 1] != singleQuote)
                         {
-                            keyvaluePair[i] = string.Format("{0}{1}{0}", doubleQuote, keyvaluePair[i].Trim());
+                            keyvaluePair[i] = string.Format("{0}{1}{0}", singleQuote, keyvaluePair[i].Trim());
                         }
                     }
 
@@ -50,7 +50,7 @@ namespace ZenreVex.Utilities
                 {
                     // Items without exactly one key/value separator are quoted whole and
                     // untrimmed.
-                    quotedString.Append(string.Format("{0}{1}{0}", doubleQuote, item));
+                    quotedString.Append(string.Format("{0}{1}{0}", singleQuote, item));
                 }
 
                 //Dont add seperator char at the end

@@ -42,7 +42,7 @@ namespace ZenreVex.Application.AccountBalances
             // property.
             var balanceProps = new List<object>(ModelHelper.GetPropertiesAsDictionary(balances, _accountBalanceHeaders).Values);
 
-            var orderIdAsStr = balanceProps[0].ToString();
+            var firstValue = balanceProps[0].ToString();
             balanceProps.RemoveAt(0);
 
             // The values are captured before queuing, so the queued write does not read the
@@ -51,16 +51,16 @@ namespace ZenreVex.Application.AccountBalances
             {
                 // ExcelReference indexes from 0 and Interop Cells from 1. So +2 is one column
                 // right of the start cell, and +1 is the start cell itself.
-                int orderIdColumn = startCell.ColumnFirst + 2;
+                int firstColumn = startCell.ColumnFirst + 2;
                 int row = startCell.RowFirst + 1;
 
-                sheet.Range[sheet.Cells[row, orderIdColumn],
+                sheet.Range[sheet.Cells[row, firstColumn],
                         sheet.Cells[
-                            row, orderIdColumn + _accountBalanceHeaders.Length-2]].Value
+                            row, firstColumn + _accountBalanceHeaders.Length-2]].Value
                     = balanceProps.ToArray();
             }));
 
-            return orderIdAsStr;
+            return firstValue;
         }
 
         /// <summary>
@@ -73,12 +73,12 @@ namespace ZenreVex.Application.AccountBalances
 
             ExcelAsyncUtil.QueueAsMacro((delegate
             {
-                int orderIdColumn = startCell.ColumnFirst + 1;
+                int firstColumn = startCell.ColumnFirst + 1;
                 int row = startCell.RowFirst + 1;
 
-                sheet.Range[sheet.Cells[row, orderIdColumn],
+                sheet.Range[sheet.Cells[row, firstColumn],
                         sheet.Cells[
-                            row, orderIdColumn + _accountBalanceHeaders.Length-1]].Value
+                            row, firstColumn + _accountBalanceHeaders.Length-1]].Value
                     = balanceProps;
             }));
 
@@ -92,14 +92,14 @@ namespace ZenreVex.Application.AccountBalances
         {
             ExcelAsyncUtil.QueueAsMacro((delegate
             {
-                int orderIdColumn = startCell.ColumnFirst + 2;
+                int firstColumn = startCell.ColumnFirst + 2;
                 int row = startCell.RowFirst + 1;
                 var headerList = _accountBalanceHeaders.ToList();
 
                 headerList.RemoveAt(0);
-                sheet.Range[sheet.Cells[row, orderIdColumn],
+                sheet.Range[sheet.Cells[row, firstColumn],
                         sheet.Cells[
-                            row, orderIdColumn + _accountBalanceHeaders.Length-2]].Value
+                            row, firstColumn + _accountBalanceHeaders.Length-2]].Value
                     = headerList.ToArray();
             }));
             return _accountBalanceHeaders[0];

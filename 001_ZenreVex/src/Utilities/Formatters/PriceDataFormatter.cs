@@ -93,12 +93,12 @@ namespace ZenreVex.Utilities.Formatters
             // AllDecimals; otherwise it is rounded to a whole number, where Math.Round's default
             // round-half-to-even gives 12.
             var displayAndFormat = priceData.DisplayAndFormat;
-            bool decimalPlaces = true;
+            bool showAllDecimals = true;
             double roundLimit = 2;
 
             if (displayAndFormat != null)
             {
-                decimalPlaces = displayAndFormat.Format.GetValueOrDefault() == PriceDisplayFormatType.AllDecimals;
+                showAllDecimals = displayAndFormat.Format.GetValueOrDefault() == PriceDisplayFormatType.AllDecimals;
 
                 roundLimit = displayAndFormat.Decimals == null
                 ? 2 : Convert.ToDouble(displayAndFormat.Decimals);
@@ -110,7 +110,7 @@ namespace ZenreVex.Utilities.Formatters
             double spread = Convert.ToDouble(priceData.Quote.Ask.Value - bid)
                                     * Math.Pow(Convert.ToDouble(10), roundLimit);
 
-            if (decimalPlaces)
+            if (showAllDecimals)
             {
                 spread = Math.Round(spread * 10) / 10;
                 if (spread.ToString(CultureInfo.InvariantCulture).EndsWith("0"))

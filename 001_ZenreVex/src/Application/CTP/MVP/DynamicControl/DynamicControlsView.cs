@@ -358,15 +358,15 @@ namespace ZenreVex.Application.CTP.MVP.DynamicControl
         /// </summary>
         private void ComboBox_Validating(object sender, CancelEventArgs e)
         {
-            ComboBox textBox = sender as ComboBox;
-            if (textBox?.Text == "")
+            ComboBox comboBox = sender as ComboBox;
+            if (comboBox?.Text == "")
             {
-                _errorProvider.SetError(textBox, textBox?.Name + " is a mandatory field");
+                _errorProvider.SetError(comboBox, comboBox?.Name + " is a mandatory field");
                 _isValidated = false;
             }
             else
             {
-                if (textBox != null) _errorProvider.SetError(textBox, "");
+                if (comboBox != null) _errorProvider.SetError(comboBox, "");
             }
         }
 
