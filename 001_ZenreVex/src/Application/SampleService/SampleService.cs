@@ -44,7 +44,7 @@ namespace ZenreVex.Application.SampleService
         private readonly object _parseSync = new object();
         /// <summary>
         /// Entries must match the documented type name exactly after trimming, including the space
-        /// before "[]". Primitive arrays whose names are not listed produce no column in GetString.
+        /// before "[]". Primitive arrays whose names are not listed produce no column in GetColumnPaths.
         /// </summary>
         private readonly IList<string> _primitiveTypesArrayList = new List<string> {"Decimal []",
       "Boolean []",
@@ -634,7 +634,7 @@ namespace ZenreVex.Application.SampleService
                         if (getContractColumns != null)
                         {
                             var membersOfContracts = getContractColumns.Members.ToList();
-                            columns = GetString(membersOfContracts, linkIDToMemeberMapping);
+                            columns = GetColumnPaths(membersOfContracts, linkIDToMemeberMapping);
                         }
                     }
                     break;
@@ -665,7 +665,7 @@ namespace ZenreVex.Application.SampleService
                                 {
                                     // Array members are left out of subscription columns.
                                     var members = snapshotContract.Members.Where(item => !item.PropertyType.Name.Contains("[]")).ToList();
-                                    columns = GetString(members, linkIDToMemeberMapping);
+                                    columns = GetColumnPaths(members, linkIDToMemeberMapping);
                                 }
                             }
                         }
@@ -686,7 +686,7 @@ namespace ZenreVex.Application.SampleService
         /// its type name contains "[]". The LinkId test comes first, so a linked KeyValuePair array
         /// is expanded rather than split into Key and Value.
         /// </summary>
-        private List<string> GetString(List<Member> tokenList, ConcurrentDictionary<string, List<Member>> mappedLinkIds)
+        private List<string> GetColumnPaths(List<Member> tokenList, ConcurrentDictionary<string, List<Member>> mappedLinkIds)
         {
             var properties = new List<string>();
             foreach (var token in tokenList)
@@ -694,7 +694,7 @@ namespace ZenreVex.Application.SampleService
                 PropertyType propertyType = token.PropertyType;
                 if (!String.IsNullOrEmpty(propertyType.LinkId))
                 {
-                    properties.AddRange(GetString(propertyType.LinkId, mappedLinkIds, token.PropertyType.Name.Contains("[]") ? token.Name + "[]" : token.Name));
+                    properties.AddRange(GetColumnPaths(propertyType.LinkId, mappedLinkIds, token.PropertyType.Name.Contains("[]") ? token.Name + "[]" : token.Name));
                 }
                 else if (propertyType.Name == "KeyValuePair []")
                 {
@@ -719,7 +719,7 @@ namespace ZenreVex.Application.SampleService
         /// A LinkId absent from the map yields no columns. That includes array contracts, which
         /// were never added.
         /// </summary>
-        private List<string> GetString(string linkId, ConcurrentDictionary<string, List<Member>> mappedLinkIds, string name = "")
+        private List<string> GetColumnPaths(string linkId, ConcurrentDictionary<string, List<Member>> mappedLinkIds, string name = "")
         {
 
             List<Member> data;
@@ -735,7 +735,7 @@ namespace ZenreVex.Application.SampleService
                         {
                             if (!String.IsNullOrEmpty(propertyType.LinkId))
                             {
-                                properties.AddRange(GetString(propertyType.LinkId, mappedLinkIds, name + "." + token.Name + "[]"));
+                                properties.AddRange(GetColumnPaths(propertyType.LinkId, mappedLinkIds, name + "." + token.Name + "[]"));
                             }
                             else if (_primitiveTypesArrayList.Any(primitiveTypeArrayName => (propertyType.Name.Trim().Equals(primitiveTypeArrayName))))
                             {
@@ -749,7 +749,7 @@ namespace ZenreVex.Application.SampleService
                         }
                         else if (propertyType.LinkId != null)
                         {
-                            properties.AddRange(GetString(propertyType.LinkId, mappedLinkIds, name + "." + token.Name));
+                            properties.AddRange(GetColumnPaths(propertyType.LinkId, mappedLinkIds, name + "." + token.Name));
                         }
                         else
                         {
