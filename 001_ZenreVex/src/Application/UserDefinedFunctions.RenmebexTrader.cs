@@ -215,7 +215,7 @@ namespace ZenreVex.Application
                                             // refId. With exactly one, it shows that entry as
                                             // text, falling back to the refId if the entry is
                                             // null.
-                                            return ((JToken)subscriptionResponse.Snapshot["Data"]).Count() > 1 ? returnVal : ((JToken)subscriptionResponse.Snapshot["Data"]).FirstOrDefault()?.ToObject<string>() ?? returnVal;
+                                            return subscriptionResponse.Snapshot["Data"].Count() > 1 ? returnVal : subscriptionResponse.Snapshot["Data"].FirstOrDefault()?.ToObject<string>() ?? returnVal;
                                         }
 
                                         // No error code means data has not arrived yet. The
@@ -462,14 +462,14 @@ namespace ZenreVex.Application
                                         {
 
                                             {
-                                                return (string)Convert.ToString(((Newtonsoft.Json.Linq.JToken)subscriptionResponse.Data.First()).First);
+                                                return Convert.ToString(subscriptionResponse.Data.First().First);
                                             }
                                         }
 
                                         else
                                         {
                                             List<object> values = new List<object>();
-                                            subscriptionResponse.Data.ForEach(item => values.Add(Convert.ToString(((Newtonsoft.Json.Linq.JToken)item).First)));
+                                            subscriptionResponse.Data.ForEach(item => values.Add(Convert.ToString(item.First)));
                                             return values;
                                         }
                                     }

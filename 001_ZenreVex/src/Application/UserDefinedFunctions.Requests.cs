@@ -600,7 +600,7 @@ namespace ZenreVex.Application
                         // Compares absolute external A1 addresses, which include the workbook and
                         // sheet. The same cell address on another sheet is therefore not treated
                         // as the earlier subscription.
-                        if (keyValuePair.Key.Address[(object)true, (object)true, XlReferenceStyle.xlA1, (object)true] == currentCellRange.Address[(object)true, (object)true, XlReferenceStyle.xlA1, (object)true])
+                        if (keyValuePair.Key.Address[true, true, XlReferenceStyle.xlA1, true] == currentCellRange.Address[true, true, XlReferenceStyle.xlA1, true])
                         {
                             earlierRange = keyValuePair;
                             break;

@@ -74,8 +74,8 @@ namespace ZenreVex.Application.InstrumentSearch
                     foreach (var link in currentRange.Worksheet.Range[worksheet.Cells[currentRange.Row + replicatedRow, currentRange.Column + GetHeaders().Length],
                                                      worksheet.Cells[currentRange.Row + replicatedRow, currentRange.Column + GetHeaders().Length + linkCount]].Cells.Hyperlinks.Cast<Hyperlink>().ToList())
                     {
-                        ((Hyperlink)link).TextToDisplay = " ";
-                        ((Hyperlink)link).Delete();
+                        link.TextToDisplay = " ";
+                        link.Delete();
                     }
                     replicatedRow += 1;
 
