@@ -795,8 +795,7 @@ namespace ZenreVex.Application
                 }
 
             }
-            var rows = (data.GetLength(0) - (rowEmptyNullCount + 1));
-            return rows;
+            return data.GetLength(0) - (rowEmptyNullCount + 1);
 
 
         }

@@ -202,8 +202,7 @@ namespace ZenreVex.Utilities
             // xlSheetNm returns the name in "[Book]Sheet" form, and that text is passed to the
             // lookup unchanged.
             var sheetName = ExcelDna.Integration.XlCall.Excel(ExcelDna.Integration.XlCall.xlSheetNm, new object[] { excelReference });
-            var sheet = ZenreVex.Application.DIEngine.Container.Resolve<WorkSheetInstances>().GetWorksheet(sheetName.ToString());
-            return sheet;
+            return ZenreVex.Application.DIEngine.Container.Resolve<WorkSheetInstances>().GetWorksheet(sheetName.ToString());
         }
 
 

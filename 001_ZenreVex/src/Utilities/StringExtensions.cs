@@ -205,8 +205,7 @@ namespace ZenreVex.Utilities
 
         public static JObject ToJsonObject(this string source)
         {
-            var json = JObject.Parse(source);
-            return json;
+            return JObject.Parse(source);
         }
 
         /// <summary>

@@ -753,8 +753,7 @@ namespace ZenreVex.Application.SampleService
                         }
                         else
                         {
-                            String str = name + "." + token.Name;
-                            properties.Add(str);
+                            properties.Add(name + "." + token.Name);
                         }
                     }
                 }
