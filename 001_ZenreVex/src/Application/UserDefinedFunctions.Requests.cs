@@ -600,7 +600,7 @@ namespace ZenreVex.Application
                         // Compares absolute external A1 addresses, which include the workbook and
                         // sheet. The same cell address on another sheet is therefore not treated
                         // as the earlier subscription.
-                        if (keyValuePair.Key.Address[(object)true, (object)true, XlReferenceStyle.xlA1, (object)true] == currentCellRange.Address[(object)true, (object)true, XlReferenceStyle.xlA1, (object)true])
+                        if (keyValuePair.Key.Address[true, true, XlReferenceStyle.xlA1, true] == currentCellRange.Address[true, true, XlReferenceStyle.xlA1, true])
                         {
                             earlierRange = keyValuePair;
                             break;
@@ -795,8 +795,7 @@ namespace ZenreVex.Application
                 }
 
             }
-            var rows = (data.GetLength(0) - (rowEmptyNullCount + 1));
-            return rows;
+            return data.GetLength(0) - (rowEmptyNullCount + 1);
 
 
         }
